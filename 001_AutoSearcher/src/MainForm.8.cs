@@ -1,0 +1,5 @@
+namespace AutoSearcher;
+
+internal sealed partial class MainForm
+{
+}

@@ -1,0 +1,6 @@
+namespace AutoSearcher.Core;
+
+public sealed partial class ListingInspector(PortalHttp http,
+    IPortalBrowser browser) : IListingInspector
+{
+}
