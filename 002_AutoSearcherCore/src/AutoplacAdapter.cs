@@ -11,9 +11,10 @@ public sealed class AutoplacAdapter : IPortalAdapter
 {
   PortalHttp http;
   Func<List<Listing>>? loadKnown;
+  public AutoplacAdapter(PortalHttp http, Func<List<Listing>>? known = null) { this.http = http; loadKnown = known; }
   public string Name => "Autoplac";
   public Action<string>? ScanProgress { get; set; }
-  public SyncDiagnostics Diagnostics { get; set; } = SyncDiagnostics.Null;
+  public SyncDiagnostics Diagnostics { get; set; } = SyncDiagnostics.None;
   public static Uri SearchUrl(SearchProfile p)
   {
     var path = "https://autoplac.pl/oferty/samochody-osobowe";
@@ -94,7 +95,7 @@ public sealed class AutoplacAdapter : IPortalAdapter
     async Task<ScanResult> result(bool complete, string message) {
       var refreshed = 0;
       if (deferred > 0) message = message.Replace("Pełny skan:", "Częściowy skan:", StringComparison.Ordinal);
-      foreach (var l in known.Where(l => !l.Hidden && l.InactiveAt is null && !seen.Contains(l.Key) && Matcher.Evaluate(profile, l).Kind != MatchKind.Reject).OrderBy(l => l.LastSeen).Take(6)) {
+      foreach (var l in known.Where(l => !l.Hidden && l.InactiveAt is null && !seen.Contains(l.Key) && Matcher.Evaluate(profile, l).Kind != MatchKind.Rejected).OrderBy(l => l.LastSeen).Take(6)) {
         ScanProgress?.Invoke($"odświeżam wcześniejsze oferty: {refreshed + 1}/6");
         try { var old = DetailCache.Read(ParseDetail(await http.GetAsync(new Uri(l.Url), ct))); if (old.Key == l.Key) { old.Published ??= l.Published; all.Add(old); refreshed++; } }
         catch (PortalException ex) when (ex.Message.Contains("HTTP 404") || ex.Message.Contains("HTTP 410")) { }

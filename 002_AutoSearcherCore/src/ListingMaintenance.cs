@@ -23,7 +23,7 @@ public static class ListingMaintenance
         // hours is skipped entirely.
         var configured = listings
             .Where(l => l.Source == source && !l.Hidden &&
-                Matcher.Evaluate(profile, l).Kind != MatchKind.Hidden &&
+                Matcher.Evaluate(profile, l).Kind != MatchKind.Rejected &&
                 Stale(l.VinCheckedAt) && Stale(l.AvailabilityCheckedAt))
             .ToArray();
         // Never-checked listings sort first via MinValue; ties go to the listing seen longest ago.

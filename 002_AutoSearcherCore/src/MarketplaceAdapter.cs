@@ -15,6 +15,11 @@ public sealed class MarketplaceAdapter : IPortalAdapter
     private Func<List<Listing>>? knownListings;
     public const int DetailLimit = 12;
 
+    public MarketplaceAdapter(IPortalBrowser browser, Func<List<Listing>>? knownListings = null)
+    {
+        this.browser = browser; this.knownListings = knownListings;
+    }
+
     public string Name => "Marketplace";
 
     public Action<string>? ScanProgress
@@ -47,7 +52,7 @@ public sealed class MarketplaceAdapter : IPortalAdapter
         foreach (HtmlNode link in links ?? Enumerable.Empty<HtmlNode>())
         {
             Uri url = BrowserUrls.Validate(new Uri(new Uri(page.Url), WebUtility.HtmlDecode(link.GetAttributeValue("href", ""))).AbsoluteUri, "Marketplace");
-            string[] lines = WebUtility.HtmlDecode(link.InnerText).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] lines = WebUtility.HtmlDecode(link.InnerText).Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
             string label = WebUtility.HtmlDecode(link.GetAttributeValue("aria-label", ""));
             // Visible card lines are preferred, and the aria-label is used when the link has no
             // text.
@@ -168,6 +173,6 @@ public sealed class MarketplaceAdapter : IPortalAdapter
         // Pending means candidates not attempted. For example, 20 candidates with 10 read and 2
         // failed leave 8 pending.
         Diagnostics.Write("adapter.summary", ("details", read), ("failed", failed), ("deferred", candidates.Count - read - failed), ("reason", "partial_browser_results"));
-        return new ScanResult(listings, paginationComplete: false, $"Marketplace: {listings.Count} ofert, uzupełniono szczegóły {read}; nieodczytane {failed}; oczekujące {candidates.Count - read - failed}. {coverage}Skan częściowy. Niepodane parametry i pełna cena pozostają do weryfikacji.", failure);
+        return new ScanResult(listings, Complete: false, $"Marketplace: {listings.Count} ofert, uzupełniono szczegóły {read}; nieodczytane {failed}; oczekujące {candidates.Count - read - failed}. {coverage}Skan częściowy. Niepodane parametry i pełna cena pozostają do weryfikacji.", failure);
     }
 }

@@ -26,7 +26,7 @@ public static class MarketplaceDetails
         // in Measure.
         var decoded = WebUtility.HtmlDecode(info.InnerText)
             .Replace('\u00A0', ' ').Replace('\u202F', ' ');
-        var lines = decoded.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var lines = decoded.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
         // The price is taken only when the first line repeats the title and the second line
         // follows it.
         if (lines.Length > 1 && lines[0] == title)

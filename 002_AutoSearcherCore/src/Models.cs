@@ -72,8 +72,8 @@ public sealed class SearchProfile
     {
         const int MaximumRadiusKm = 1000;
         if (string.IsNullOrWhiteSpace(Name)) throw new ArgumentException("Podaj nazwę profilu.");
-        if (!string.IsNullOrWhiteSpace(OlxSearchUrl)) BrowserUrls.Validate(OlxSearchUrl, "OLX", required: true);
-        if (!string.IsNullOrWhiteSpace(MarketplaceSearchUrl)) BrowserUrls.Validate(MarketplaceSearchUrl, "Marketplace", required: true);
+        if (!string.IsNullOrWhiteSpace(OlxSearchUrl)) BrowserUrls.Validate(OlxSearchUrl, "OLX", searchOnly: true);
+        if (!string.IsNullOrWhiteSpace(MarketplaceSearchUrl)) BrowserUrls.Validate(MarketplaceSearchUrl, "Marketplace", searchOnly: true);
         // Every source must equal a catalogue name exactly, and an empty list is rejected.
         if (Sources.Length == 0 || Sources.Any(s => !PortalCatalog.All.Any(p => p.Name == s)))
             throw new ArgumentException("Wybierz przynajmniej jeden znany portal.");

@@ -50,7 +50,7 @@ public static class OfferView
     {
         var ps = profiles.ToArray();
         return listings
-            .Where(l => ps.Any(p => Matcher.Evaluate(p, l).Kind != MatchKind.None))
+            .Where(l => ps.Any(p => Matcher.Evaluate(p, l).Kind != MatchKind.Rejected))
             .GroupBy(l => l.VehicleId)
             .Select(g =>
             {

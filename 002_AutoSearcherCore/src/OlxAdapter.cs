@@ -17,6 +17,11 @@ public sealed class OlxAdapter : IPortalAdapter
     private PortalHttp http;
     private Func<List<Listing>>? knownListings;
 
+    public OlxAdapter(IPortalBrowser browser, PortalHttp http, Func<List<Listing>>? knownListings = null)
+    {
+        this.browser = browser; this.http = http; this.knownListings = knownListings;
+    }
+
     public string Name => "OLX";
 
     public Action<string>? ScanProgress
@@ -407,7 +412,7 @@ public sealed class OlxAdapter : IPortalAdapter
                 catch (PortalException error)
                 {
                     all.Add(merged);
-                    return new ScanResult(all, paginationComplete: false, "OLX: przerwany odczyt szczegółów. " + error.Message, error);
+                    return new ScanResult(all, Complete: false, "OLX: przerwany odczyt szczegółów. " + error.Message, error);
                 }
             }
 
@@ -424,7 +429,7 @@ public sealed class OlxAdapter : IPortalAdapter
         // first. They must be visible, active and still matching the profile. 404 or 410 drops
         // one, and other errors propagate.
         foreach (Listing value in (from l in known
-                                   where !l.Hidden && !l.InactiveAt.HasValue && !seen.Contains(l.Key) && Matcher.Evaluate(p, l).Kind != MatchKind.None
+                                   where !l.Hidden && !l.InactiveAt.HasValue && !seen.Contains(l.Key) && Matcher.Evaluate(p, l).Kind != MatchKind.Rejected
                                    orderby l.LastSeen
                                    select l).Take(6))
         {

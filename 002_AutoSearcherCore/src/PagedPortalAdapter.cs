@@ -14,6 +14,11 @@ public abstract class PagedPortalAdapter : IPortalAdapter
     private Func<List<Listing>>? knownListings;
     private const int DetailLimitPerScan = 24;
 
+    protected PagedPortalAdapter(PortalHttp http, Func<List<Listing>>? knownListings = null)
+    {
+        this.http = http; this.knownListings = knownListings;
+    }
+
     public abstract string Name { get; }
     public System.Action<string>? ScanProgress { get; set; }
     public SyncDiagnostics? Diagnostics { get; set; }

@@ -182,7 +182,7 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
                             // de-duplicated array only feeds the counts and inspection
                             // diagnostics.
                             int beforeUi = store.Ingest(result.Listings, p, source, result, state, settings);
-                            Diagnostics.Write("check.saved", ("unique", evaluated.Length), ("newMatches", beforeUi), ("hidden", listings.Count(l => l.Hidden)), ("read", listings.Count(l => l.Read)), ("inactive", listings.Count(l => l.Inactive)));
+                            Diagnostics.Write("check.saved", ("unique", evaluated.Length), ("newMatches", beforeUi), ("hidden", listings.Count(l => l.Hidden)), ("read", listings.Count(l => l.Read)), ("inactive", listings.Count(l => l.InactiveAt is not null)));
                             observed = listings.Length;
                             // Listings from a partial scan are already stored before the failure
                             // is thrown. The count is appended to the status so they show as

@@ -397,9 +397,9 @@ PRAGMA user_version=2;");
         string id = related.OrderBy(l => l.FirstSeen).ThenBy(l => l.Key, StringComparer.Ordinal).First().VehicleId;
         var oldIds = related.Select(l => l.VehicleId).ToHashSet();
         var evidence = related.SelectMany((a, i) => related.Skip(i + 1).Select(b => DuplicateMatcher.Compare(a, b))).ToArray();
-        // Order of strength is Parameters, then Vin, then Similarity. Once Parameters is present
+        // Order of strength is Parameters, then Vin, then Link. Once Parameters is present
         // it stays.
-        var merged = related.Any(l => l.GroupingEvidence == DuplicateEvidence.Parameters) || evidence.Contains(DuplicateEvidence.Parameters) ? DuplicateEvidence.Parameters : evidence.Contains(DuplicateEvidence.Vin) ? DuplicateEvidence.Vin : DuplicateEvidence.Similarity;
+        var merged = related.Any(l => l.GroupingEvidence == DuplicateEvidence.Parameters) || evidence.Contains(DuplicateEvidence.Parameters) ? DuplicateEvidence.Parameters : evidence.Contains(DuplicateEvidence.Vin) ? DuplicateEvidence.Vin : DuplicateEvidence.Link;
         bool favorite = related.Any(l => l.Favorite), hidden = related.Any(l => l.Hidden);
         // Every offer carrying any of the old ids joins, so whole groups merge, not just the
         // related offers.

@@ -78,7 +78,7 @@ public static class VehicleMap
                     return (listing: l, location: located, rank);
                 }).OrderBy(x => x.location.Located ? x.rank : 3).First();
                 var listing = woj.listing;
-                return new MapVehicle(listing.VehicleId, listing.Key, listing.Title, listing.PriceText, listing.City ?? "Nie podano", listing.Source, listing.Url, offer.Copies.Any(c => c.Favorite), ps.Where(p => offer.Copies.Any(c => Matcher.Evaluate(p, c).Kind != MatchKind.NoMatch)).Select(p => p.Id).ToArray(), woj.location);
+                return new MapVehicle(listing.VehicleId, listing.Key, listing.Title, listing.PriceText, listing.City ?? "Nie podano", listing.Source, listing.Url, offer.Copies.Any(c => c.Favorite), ps.Where(p => offer.Copies.Any(c => Matcher.Evaluate(p, c).Kind != MatchKind.Rejected)).Select(p => p.Id).ToArray(), woj.location);
             }).ToList();
     }
 
@@ -97,7 +97,7 @@ public static class VehicleMap
         {
             // Skips cars whose listing is unknown or that the trip did not add. Otherwise the last
             // stop is the one just added.
-            if (!byKey.TryGetValue(car.ListingKey, out var listing) || trip.AddListings(listing) == 0) continue;
+            if (!byKey.TryGetValue(car.ListingKey, out var listing) || trip.AddListings([listing]) == 0) continue;
             added++;
             var stop = trip.Stops[^1];
             if (car.Location.Located)
