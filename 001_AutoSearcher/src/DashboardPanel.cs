@@ -147,6 +147,9 @@ internal sealed class DashboardPanel : UserControl
                     })).Where(t => t.HasValue).Min() is DateTimeOffset due
                         ? due <= DateTimeOffset.UtcNow ? "przy najbliższej kontroli" : due.ToLocalTime().ToString("g")
                         : "skonfiguruj źródła";
+        // Every chosen portal paused by its own retry time: the check waits for the end of it.
+        if (!settings.Paused && !scheduler.IsRunning && enabled.Length > 0 && enabled.SelectMany(p => p.Sources).All(source => states.Any(s => s.Key == "portal:" + source && s.NextTry > DateTimeOffset.UtcNow)))
+            next = $"zaraz po przerwie narzuconej przez portal ({next})";
         schedule.Text = $"Ostatni odczyt: {lastRun?.ToLocalTime().ToString("g") ?? "jeszcze nie wykonano"}\nNastępna kontrola: {next}\nOdstęp automatyczny: {settings.IntervalMinutes} min";
         string[] used = enabled.SelectMany(p => p.Sources).Distinct().ToArray();
         // Each source counts at most once, however many states fail. The EndsWith test keeps other

@@ -20,7 +20,7 @@ internal static partial class LoadingUiSmoke
         var scheduler = new Scheduler(store, new IPortalAdapter[] { immediate, waiting }, notifier);
         using var portal = new PortalBrowser(output, store.Settings);
         using var signal = new EventWaitHandle(false, EventResetMode.AutoReset);
-        using var form = new MainForm(store, scheduler, notifier, output, signal, start: false, loading: true, portal, null);
+        using var form = new MainForm(store, scheduler, notifier, output, signal, false, true, portal, null);
         using var cancellation = new CancellationTokenSource();
         form.Show();
         // This is not awaited, so the frames below are captured while the scan is still in
@@ -54,7 +54,7 @@ internal static partial class LoadingUiSmoke
             if (!stopped.Item8 || !stopped.Item9)
                 throw new InvalidOperationException("Przycisk sprawdzania nie został przywrócony po anulowaniu.");
 
-            var removed = scheduler.ScanAsync(force: true);
+            var removed = scheduler.ScanAsync(force: true, default);
             foreach (var profileToRemove in store.Profiles()) store.DeleteProfile(profileToRemove.Id);
             // If deleting the profiles does not end the running scan, WaitAsync throws
             // TimeoutException after 3 seconds, which fails the run.
@@ -69,13 +69,13 @@ internal static partial class LoadingUiSmoke
             // Every profile was deleted above, and an empty profile list leaves the fill at 0.
             // This scan needs a profile to reach 100%.
             store.SaveProfile(new SearchProfile { Sources = ["OTOMOTO"] });
-            await scheduler.ScanAsync(force: true);
+            await scheduler.ScanAsync(force: true, default);
             var completed = form.CaptureLoadingFrame(Path.Combine(output, "loading-complete.png"));
             if (!completed.Item8 || !completed.Item9 || completed.Shown != 100)
                 throw new InvalidOperationException("Przycisk nie został przywrócony po zakończeniu skanu.");
 
             immediate.Fail = true;
-            await scheduler.ScanAsync(force: true);
+            await scheduler.ScanAsync(force: true, default);
             var failed = form.CaptureLoadingFrame(Path.Combine(output, "loading-failure.png"));
             if (!failed.Item8 || !failed.Item9 || scheduler.ProblemChecks != 1)
                 throw new InvalidOperationException("Przycisk nie został przywrócony po błędzie portalu.");

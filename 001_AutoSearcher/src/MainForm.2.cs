@@ -92,7 +92,7 @@ internal sealed partial class MainForm : Form
         Shown += (_, _) => { RefreshViews(); if (smoke) return; telemetry?.Start(); if (!background) AskPrivacy(); if (background) Hide(); if (store.Settings().FirstRun && !background) Onboard(); timer.Start(); StartScan(true); };
         // The zero timeout polls openEvent without blocking the UI thread. nextTick limits
         // unforced scans to one every 30 seconds, whatever the timer interval is.
-        timer.Tick += (_, _) => { if (openEvent.WaitOne(0)) OpenWindow(); if (DateTimeOffset.UtcNow >= nextTick) { nextTick = DateTimeOffset.UtcNow.AddSeconds(30); StartScan(); } };
+        timer.Tick += (_, _) => { if (openEvent.WaitOne(0)) OpenWindow(); if (DateTimeOffset.UtcNow >= nextTick) { nextTick = DateTimeOffset.UtcNow.AddSeconds(30); StartScan(false); } };
     }
 
     private TabPage Page(string title) { var p = new TabPage(title) { BackColor = Ui.Background, Padding = new Padding(18) }; tabs.TabPages.Add(p); return p; }
@@ -101,7 +101,7 @@ internal sealed partial class MainForm : Form
     {
         // Tab indices 2 and 3 rely on the page order set by the Build calls in the constructor.
         var p = Page("Pulpit"); dashboard = new DashboardPanel(() => ShowCars(0, true), () => ShowCars(2, false), () => ShowCars(5, false),
-            () => tabs.SelectedIndex = 2, () => EditProfile(), () => tabs.SelectedIndex = 3);
+            () => tabs.SelectedIndex = 2, () => EditProfile(null), () => tabs.SelectedIndex = 3);
         p.Controls.Add(dashboard);
     }
     /// <summary>
@@ -129,17 +129,17 @@ internal sealed partial class MainForm : Form
         cars.Columns[3].ToolTipText = "Rok produkcji; dopisek (model) oznacza rok modelowy lub rok z tytułu, który nie potwierdza filtra roku produkcji.";
         cars.Columns.Add(new DataGridViewLinkColumn { Name = "OpenOffer", HeaderText = "Ogłoszenie", Width = 150, MinimumWidth = 150,
             AutoSizeMode = DataGridViewAutoSizeColumnMode.None, SortMode = DataGridViewColumnSortMode.NotSortable,
-            LinkColor = Ui.Accent, ActiveLinkColor = Ui.Accent, VisitedLinkColor = Ui.Accent, TrackVisitedState = false,
             ToolTipText = "Otwórz ogłoszenie bezpośrednio w domyślnej przeglądarce i oznacz auto jako obejrzane." });
         cars.Columns["OpenOffer"]!.DisplayIndex = 2;
         cars.Columns.Add(new DataGridViewLinkColumn { Name = "OfferGroup", HeaderText = "Oferty", Width = 78, MinimumWidth = 78,
             AutoSizeMode = DataGridViewAutoSizeColumnMode.None, SortMode = DataGridViewColumnSortMode.NotSortable,
-            LinkColor = Ui.Accent, ActiveLinkColor = Ui.Accent, VisitedLinkColor = Ui.Accent, TrackVisitedState = false,
             ToolTipText = "Rozwiń pozostałe ogłoszenia tego samochodu. OTOMOTO jest preferowaną ofertą główną. Strzałki lewo/prawo zwijają i rozwijają grupę." });
         // Setting this after OpenOffer's index of 2 shifts the later columns right, so the row
         // reads Oferty, Stan, Samochód, Ogłoszenie, Cena. Reordering these two assignments changes
         // that layout. Columns[i] still follows add order.
         cars.Columns["OfferGroup"]!.DisplayIndex = 0;
+        // Mono's link column sets its colours only once it belongs to a grid.
+        foreach (var link in cars.Columns.OfType<DataGridViewLinkColumn>()) { link.LinkColor = link.ActiveLinkColor = link.VisitedLinkColor = Ui.Accent; link.TrackVisitedState = false; }
         photoPreview = new OfferPhotoPreview(this, cars, null) { Enabled = store.Settings().ShowPhotoPreview };
         cars.Columns[1].ToolTipText = "Najedź na wiersz, aby zobaczyć pierwsze zdjęcie. Dwuklik otwiera ogłoszenie.";
         cars.ColumnHeaderMouseClick += CarsColumnHeaderClick;
@@ -191,13 +191,13 @@ internal sealed partial class MainForm : Form
             // second default paint from covering it.
             e.Paint(e.ClipBounds, e.PaintParts);
             // The spinner is 18 px at 96 DPI, so at 144 DPI it is 27 px.
-            var size = 18 * DeviceDpi / 96;
-            LoadingSpinner.Draw(e.Graphics, new Rectangle(e.CellBounds.Left + 9 * DeviceDpi / 96, e.CellBounds.Top + (e.CellBounds.Height - size) / 2, size, size), loadingSpinner.Angle);
+            var size = 18 * this.DeviceDpi / 96;
+            LoadingSpinner.Draw(e.Graphics, new Rectangle(e.CellBounds.Left + 9 * this.DeviceDpi / 96, e.CellBounds.Top + (e.CellBounds.Height - size) / 2, size, size), loadingSpinner.Angle);
             e.Handled = true;
         };
         // Row index -1 is the header, so double-clicking it does not open the editor.
         profiles.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) EditSelected(); };
-        var actions = Ui.Flow(Ui.Button("Nowy profil", () => EditProfile(), true), Ui.Button("Edytuj", EditSelected), Ui.Button("Duplikuj", Duplicate),
+        var actions = Ui.Flow(Ui.Button("Nowy profil", () => EditProfile(null), true), Ui.Button("Edytuj", EditSelected), Ui.Button("Duplikuj", Duplicate),
             Ui.Button("Włącz / wyłącz", ToggleProfile), Ui.Button("Usuń", DeleteProfile), Ui.Button("Eksport konfiguracji", ExportProfiles), Ui.Button("Import konfiguracji", ImportProfiles));
         page.Controls.Add(profiles); page.Controls.Add(actions);
     }

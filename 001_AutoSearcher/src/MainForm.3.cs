@@ -106,7 +106,7 @@ internal sealed partial class MainForm : Form
             if (row.Tag is not SearchProfile p) continue;
             var running = scheduler.ActiveScans.Any(a => a.ProfileId == p.Id);
             // Left padding scales with DPI using integer division, e.g. 34 * 144 / 96 = 51 px.
-            row.Cells[0].Value = running ? "Pobieranie…" : p.Enabled ? "Aktywny" : "Wstrzymany"; row.Cells[0].Style.Padding = running ? new Padding(34 * DeviceDpi / 96, 5, 5, 5) : new Padding(5); row.Cells[0].ToolTipText = running ? string.Join(" | ", scheduler.ActiveScans.Where(a => a.ProfileId == p.Id).Select(a => a.Progress)) : "";
+            row.Cells[0].Value = running ? "Pobieranie…" : p.Enabled ? "Aktywny" : "Wstrzymany"; row.Cells[0].Style.Padding = running ? new Padding(34 * this.DeviceDpi / 96, 5, 5, 5) : new Padding(5); row.Cells[0].ToolTipText = running ? string.Join(" | ", scheduler.ActiveScans.Where(a => a.ProfileId == p.Id).Select(a => a.Progress)) : "";
         }
     }
 }

@@ -29,23 +29,29 @@ sealed partial class MainForm : Form
         var profilesToUse = selectedProfile != null
             ? new[] { selectedProfile }
             : store.Profiles().Where(p => p.Enabled).ToArray();
+        bool hasNew = onlyNew.Checked && stateFilter.Text != "Nieaktywne";
+        // Hidden cars show only in the Ukryte view. The portal and text filters pick single
+        // listings, so a group keeps only its copies that pass them.
         var allListings = store.Listings()
-            .Where(l => l.Status != Core.ListingStatus.Hidden)
+            .Where(l => (!l.Hidden || stateFilter.Text == "Ukryte") && (sourceFilter.SelectedIndex <= 0 || l.Source == sourceFilter.Text)
+                && (string.IsNullOrWhiteSpace(search.Text) || Normalize.Text($"{l.Title} {l.City} {l.Vin}").Contains(Normalize.Text(search.Text))))
             .ToList();
-        // Offers that match no profile are dropped. Inactive offers stay only when marked
-        // favourite.
+        // Offers that match no profile are dropped by Build. Inactive offers stay only when marked
+        // favourite, or in the Nieaktywne view. State index 0 shows every state.
         var allOffers = OfferView.Build(allListings, profilesToUse)
-            .Where(o => o.Profiles.Length > 0 && (OfferView.Status(o) != "Nieaktywne" || o.Favorite))
+            .Where(o => (o.Status != "Nieaktywne" || o.Copies.Any(c => c.Favorite) || stateFilter.Text == "Nieaktywne")
+                && (stateFilter.SelectedIndex <= 0 || o.Status == stateFilter.Text) && (!hasNew || o.HasUnread))
             .ToList();
         // A SelectedIndex of -1 falls back to the first sort option.
         var sortOption = CarSortOptions[Math.Max(0, sortFilter.SelectedIndex)];
-        // Missing price, mileage or power become the type's MaxValue, so those offers sort last
-        // ascending and first descending. A missing year counts as 0.
-        var offers = OfferSorting.Sort(allOffers.Select(o => new OfferSortRow(o, o.FirstSeen, o.Price ?? decimal.MaxValue, o.Mileage ?? int.MaxValue, o.Power ?? decimal.MaxValue, e => e.Year ?? 0)), sortOption.Field, sortOption.Descending);
-        // A child row that was visible keeps its group expanded. The group is found by listing key
-        // and recorded under its current lead VehicleId, so re-sorting that changes the lead still
-        // leaves the group open.
-        foreach (var old in visibleCarRows.Where(r => r.IsChild))
+        // Sources and Profiles are the texts of the Portale and Profil columns; missing values
+        // sort last in both directions (OfferSorting).
+        var offers = OfferSorting.Sort(allOffers.Select(o => new OfferSortRow(o, string.Join(", ", o.Copies.Select(c => c.Source).Distinct()),
+            string.Join(", ", profilesToUse.Where(p => o.Copies.Any(c => Matcher.Evaluate(p, c).Kind != MatchKind.Rejected)).Select(p => p.Name).Distinct().Order(StringComparer.Ordinal)))), sortOption.Field, sortOption.Descending);
+        // A child row that was visible keeps its group expanded unless the group was collapsed. The
+        // group is found by listing key and recorded under its current lead VehicleId, so a merge
+        // that changes the VehicleId still leaves the group open.
+        foreach (var old in visibleCarRows.Where(r => r.IsChild && expandedCars.Contains(r.Listing.VehicleId)))
         {
             var offer = offers.FirstOrDefault(g => g.Offer.Copies.Any(l => l.Key == old.Listing.Key));
             if (offer != null) expandedCars.Add(offer.Offer.Listing.VehicleId);
@@ -70,7 +76,6 @@ sealed partial class MainForm : Form
         string locationFilter = activeProfile is { City: { } activeCity } && !string.IsNullOrWhiteSpace(activeCity)
             ? " Lokalizacja: " + activeCity + (activeProfile.RadiusKm is { } activeRadius ? $" + {activeRadius} km." : " — tylko ta miejscowość.")
             : "";
-        bool hasNew = onlyNew.Checked && stateFilter.Text != "Nieaktywne";
         carSummary.Text = $"Widok „{stateFilter.Text}”: {allOffers.Count} samochodów · {allOffers.Sum(o => o.Copies.Length)} ogłoszeń." +
             (hasNew ? " Tylko nowe i zmiany ceny." : "") + locationFilter +
             (allOffers.Count == 0
@@ -93,7 +98,7 @@ sealed partial class MainForm : Form
             // A child row lists only the profiles that match that one listing, not the whole
             // group.
             string copyProfiles = entry.IsChild
-                ? string.Join(", ", profilesToUse.Where(p => Matcher.Evaluate(p, l).Kind != Core.Match.No).Select(p => p.Name).Distinct().Order(StringComparer.Ordinal))
+                ? string.Join(", ", profilesToUse.Where(p => Matcher.Evaluate(p, l).Kind != MatchKind.Rejected).Select(p => p.Name).Distinct().Order(StringComparer.Ordinal))
                 : entry.Group.Profiles;
             var values = new object[] { entry.IsChild ? OfferView.Status([l]) : o.Status, (entry.IsChild ? "↳ " : "") + l.Title, l.PriceText, l.YearText, l.Mileage?.ToString("N0") ?? "?", l.Power?.ToString("0.#") ?? "?", entry.IsChild ? l.Source : entry.Group.Sources, copyProfiles, (entry.IsChild ? l.FirstSeen : o.FirstSeen).ToLocalTime().ToString("g"), "Otwórz · " + l.Source, line };
             if (keepRows)
@@ -117,10 +122,12 @@ sealed partial class MainForm : Form
         }
         if (!keepRows)
         {
-            // Keep a selected offer anchored while sorting or responding to filters.
+            // Keep a selected offer anchored while sorting or responding to filters. A copy row
+            // that is gone (its group collapsed) hands over to its car's main row.
             if (oldVisibleKey is not null)
             {
                 int newRow = visibleRowIndex(oldVisibleKey);
+                if (newRow < 0) newRow = rows.FindIndex(x => !x.IsChild && x.Listing.VehicleId == oldVisibleKey.Listing.VehicleId);
                 if (newRow >= 0) cars.CurrentCell = cars.Rows[newRow].Cells[oldColumn];
             }
             // Setting CurrentCell selects its row, so the selection is cleared afterwards and the
@@ -134,10 +141,10 @@ sealed partial class MainForm : Form
         }
         if (cars.Rows.Count > 0)
         {
-            // The view scrolls back to the previous current row, or to the previous top row if
+            // The view scrolls back to the previous top row, or to the previous current row if
             // that row is gone. With resetScroll it scrolls to the top instead.
-            int first = resetScroll ? 0 : rows.FindIndex(x => x.RowId == oldVisibleKey?.RowId);
-            if (!resetScroll && first < 0 && topRow is not null) first = rows.FindIndex(x => x.RowId == topRow.RowId);
+            int first = resetScroll ? 0 : rows.FindIndex(x => x.RowId == topRow?.RowId);
+            if (!resetScroll && first < 0 && oldVisibleKey is not null) first = rows.FindIndex(x => x.RowId == oldVisibleKey.RowId);
             if (first >= 0) cars.FirstDisplayedScrollingRowIndex = first;
             cars.HorizontalScrollingOffset = oldHorizontalScroll;
         }

@@ -57,7 +57,7 @@ sealed partial class MainForm : Form
     void Details()
     {
         if (cars.CurrentRow?.Tag is not Listing listing) return;
-        store.SetFlags(listing.VehicleId, seen: true);
+        store.SetFlags(listing.VehicleId, read: true);
         using var form = new DetailsForm(store, listing, telemetry: telemetry);
         form.ShowDialog(this);
         RefreshViews();
@@ -259,7 +259,7 @@ sealed partial class MainForm : Form
         Close();
     }
 
-    internal (bool visible, bool timer, int angle, int preparing, string text, int progress, string progressText, (bool renderer, bool worker) buttons) CaptureLoadingFrame(string path)
+    internal (bool Visible, bool Running, int Angle, int Mode, string Status, int Shown, string Label, bool, bool) CaptureLoadingFrame(string path)
     {
         tabs.SelectedIndex = 2;
         RefreshViews();
@@ -267,7 +267,7 @@ sealed partial class MainForm : Form
         using var bitmap = new Bitmap(Width, Height);
         DrawToBitmap(bitmap, new Rectangle(Point.Empty, Size));
         bitmap.Save(path);
-        return (loadingBanner.Visible, loadingTimer.Enabled, loadingSpinner.Angle, profiles.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[0].Value?.ToString() == "Pobieranie…"), loadingText.Text, scanProgress.Value, scanProgressText.Text, (scanButton.Enabled, scanMenuItem.Enabled));
+        return (loadingBanner.Visible, loadingTimer.Enabled, loadingSpinner.Angle, profiles.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[0].Value?.ToString() == "Pobieranie…"), loadingText.Text, scanProgress.Value, scanProgressText.Text, scanButton.Enabled, scanMenuItem.Enabled);
     }
 
     public void CaptureViews(string output)
@@ -293,7 +293,7 @@ sealed partial class MainForm : Form
         using var profile = new ProfileForm(new SearchProfile
         {
             Year = new(year), Power = new(power), Mileage = new(Max: mileage),
-            Capacity = new(capacity, IncludeMissing: true), Bodies = ["Kombi"], Damaged = false
+            Capacity = new(capacity, MinExclusive: true), Bodies = ["Kombi"], Damaged = false
         });
         profile.Show(); profile.PerformLayout(); profile.Refresh(); Application.DoEvents();
         using var profileBitmap = new Bitmap(profile.Width, profile.Height);

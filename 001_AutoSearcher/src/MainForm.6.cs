@@ -78,7 +78,7 @@ internal sealed partial class MainForm : Form
         store.SaveProfile(q);
         void Car(string id,decimal price,string source)
         {
-            var car=SampleListing(id,price,source);
+            var car=SampleOffer(id,price,source);
             store.Ingest([car],p,source,new ScanResult([car],true,"Test",null),store.State(p.Id+":"+source),store.Settings());
         }
         Car("1",80000,"Autoplac");

@@ -24,16 +24,16 @@ internal sealed partial class MainForm
         };
         p = ford;
         store.SaveProfile(p);
-        AddListing(TestListing("Autoplac", "focus"));
-        AddListing(TestListing("OLX", "focus"));
-        AddListing(TestListing("OTOMOTO", "focus"));
-        var other = TestListing("Autoplac", "other");
+        AddListing(Photo("Autoplac", "focus"));
+        AddListing(Photo("OLX", "focus"));
+        AddListing(Photo("OTOMOTO", "focus"));
+        var other = Photo("Autoplac", "other");
         other.Title = "Ford Focus · inny samochód";
         other.Price = firstPrice;
         AddListing(other);
         // This VIN and a year below the profile's lower bound keep the car out of the view, so
         // five listings must show as 2 cars and 4 offers.
-        excluded = TestListing("Autoplac", "old");
+        excluded = Photo("Autoplac", "old");
         excluded.Vin = "TMBGK6NW9P3010768";
         excluded.Year = firstYear;
         AddListing(excluded);
@@ -93,7 +93,7 @@ internal sealed partial class MainForm
         Check(opened.SequenceEqual([child.Url]) && store.Listings().Where(IsOpenedGroupListing).All(l => l.Read), "Link kopii otworzył zły portal lub nie oznaczył grupy jako obejrzanej.");
         // Same source and id as the grouped OLX ad, so this updates that copy's price rather than
         // adding a car.
-        var newerOlx = TestListing("OLX", "focus");
+        var newerOlx = Photo("OLX", "focus");
         newerOlx.Price = priceChange;
         AddListing(newerOlx);
         RefreshViews();
@@ -120,7 +120,7 @@ internal sealed partial class MainForm
         DetachOffer();
         // Adding the OLX listing again stands in for a rescan; a manual detach must survive it and
         // stay a separate car.
-        AddListing(TestListing("OLX", "focus"));
+        AddListing(Photo("OLX", "focus"));
         RefreshViews();
         Check(OfferView.Build(store.Listings(), [p]).Count == 3 && visibleCarRows.Count(r => !r.IsChild) == 3, "Odłączona kopia ponownie połączyła się przy skanowaniu.");
         Check(store.Listings().Single(IsDetachedListing).ManualIdentity, "Nie zapamiętano ręcznego odłączenia.");
@@ -150,6 +150,16 @@ internal sealed partial class MainForm
             offerColumnsCanSwap = true,
             freshnessTimeline = true
         }));
+        void AddListing(Listing l) => store.Ingest([l], p, l.Source, new ScanResult([l], true, "Test"), store.State(p.Id + ":" + l.Source), store.Settings());
+        // The lead row of the one group with copies; it cannot read vehicle, which is set only
+        // after the first call.
+        int SelectedRowIndex() => visibleCarRows.FindIndex(r => !r.IsChild && r.Group.Offer.Copies.Length >= 2);
+        bool CommonMatch(OfferTableRow row) => Matcher.Evaluate(p, row.Listing).Kind != MatchKind.Rejected;
+        bool IsSelectedGroupListing(Listing l) => l.VehicleId == vehicle;
+        bool IsRevertedGroupListing(Listing l) => l.VehicleId == vehicle;
+        bool IsOpenedGroupListing(Listing l) => l.VehicleId == vehicle;
+        bool IsDetachedListing(Listing l) => l.Key == child.Key;
+        bool IsChildListing(Listing l) => l.Key == child.Key;
     }
     internal void VerifyListingMaintenance(string output)
     {

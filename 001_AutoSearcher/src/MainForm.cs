@@ -22,38 +22,38 @@ internal sealed partial class MainForm : Form
 	private long? lastOfferOpen;
 	private OfferPhotoPreview? photoPreview;
 	private readonly CancellationTokenSource stop = new();
-	private readonly System.Windows.Forms.Timer timer;
-	private readonly System.Windows.Forms.Timer loadingTimer;
-	private readonly LoadingSpinner loadingSpinner;
-	private readonly Panel loadingBanner;
-	private readonly Label loadingText;
-	private readonly ProgressBar scanProgress;
-	private readonly Label scanProgressText;
+	private readonly System.Windows.Forms.Timer timer = new() { Interval = 1000 };
+	private readonly System.Windows.Forms.Timer loadingTimer = new() { Interval = 80 };
+	private readonly LoadingSpinner loadingSpinner = new() { Dock = DockStyle.Left, Width = 48 };
+	private readonly Panel loadingBanner = new() { Dock = DockStyle.Top, Height = 56, BackColor = Color.FromArgb(220, 239, 233), Padding = new Padding(14, 4, 14, 4), Visible = false };
+	private readonly Label loadingText = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
+	private readonly ProgressBar scanProgress = new() { Dock = DockStyle.Fill, Minimum = 0, Maximum = 100 };
+	private readonly Label scanProgressText = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, ForeColor = Ui.Muted };
 	private readonly NotifyIcon tray;
-	private readonly System.Drawing.Icon appIcon;
-	private readonly TabControl tabs;
-	private readonly Label status;
+	private readonly System.Drawing.Icon appIcon = new(typeof(MainForm).Assembly.GetManifestResourceStream("AutoSearcher.Assets.app.ico")!);
+	private readonly TabControl tabs = new() { Dock = DockStyle.Fill };
+	private readonly Label status = new();
 	private DashboardPanel? dashboard;
 	private VinPanel? vinPanel;
 	private TabPage? vinPage;
 	private TabPage? mapPage;
 	private VehicleMapForm? vehicleMap;
-	private readonly CheckBox onlyNew;
-	private readonly Label carSummary;
-	private readonly DataGridView cars;
-	private readonly DataGridView profiles;
-	private readonly DataGridView sourceGrid;
-	private readonly ComboBox profileFilter;
-	private readonly ComboBox sourceFilter;
-	private readonly ComboBox stateFilter;
-	private readonly ComboBox sortFilter;
-	private readonly TextBox search;
-	private readonly TextBox diagnostic;
+	private readonly CheckBox onlyNew = new() { Text = "Tylko nowe i zmiany ceny", AutoSize = true, Margin = new Padding(8, 12, 5, 5) };
+	private readonly Label carSummary = Ui.Label("", 9).With(l => l.Dock = DockStyle.Top);
+	private readonly DataGridView cars = Ui.Grid();
+	private readonly DataGridView profiles = Ui.Grid();
+	private readonly DataGridView sourceGrid = Ui.Grid().With(g => g.ScrollBars = ScrollBars.Vertical); // Mono flips a horizontal bar on and off forever with wrapped, auto-height rows
+	private readonly ComboBox profileFilter = Ui.Combo("Wszystkie profile");
+	private readonly ComboBox sourceFilter = Ui.Combo("Wszystkie portale");
+	private readonly ComboBox stateFilter = Ui.Combo(["Wszystkie", .. OfferView.Statuses]);
+	private readonly ComboBox sortFilter = Ui.Combo(CarSortOptions.Select(o => o.Label).ToArray());
+	private readonly TextBox search = new() { Width = 220, Margin = new Padding(5, 9, 5, 5), AccessibleName = "Szukaj w ogłoszeniach" };
+	private readonly TextBox diagnostic = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, BackColor = Color.White };
 	private readonly Button pause;
 	private readonly Button scanButton;
 	private Button deleteCarsButton = null!;
-	private readonly Label selectionCount;
-	private readonly ToolStripMenuItem scanMenuItem;
+	private readonly Label selectionCount = Ui.Label("Zaznaczone: 0", 9);
+	private readonly ToolStripMenuItem scanMenuItem = new("Sprawdź teraz");
 	private bool exiting;
 	private bool refreshing;
 	private string? lastViewLog;
@@ -138,7 +138,7 @@ internal sealed partial class MainForm : Form
 	{
 		var options = new List<CarSortOption>
 		{
-			new("Najnowsze", OfferSortField.Top, true),
+			new("Najnowsze", OfferSortField.Detected, true),
 			new("Cena rosnąco", OfferSortField.Price, false),
 			new("Rocznik malejąco", OfferSortField.Year, true),
 			new("Przebieg rosnąco", OfferSortField.Mileage, false)
@@ -176,7 +176,7 @@ internal sealed partial class MainForm : Form
 		// for Year and Top, and ascending for the rest.
 		var descending = current.Field == field
 			? !current.Descending
-			: field is OfferSortField.Year or OfferSortField.Top;
+			: field is OfferSortField.Year or OfferSortField.Detected;
 		// FindIndex relies on CreateCarSortOptions producing every field in both directions; a
 		// missing pair would yield -1.
 		sortFilter.SelectedIndex = Array.FindIndex(CarSortOptions, x => x.Field == field && x.Descending == descending);
@@ -222,7 +222,7 @@ internal sealed partial class MainForm : Form
 			Log.Sync.Write("ui.smoke", ("export", true));
 			var zip = Path.Combine(output, "diagnostics-ui.zip");
 			// Drops any "+build" suffix from the product version.
-			global::AutoSearcher.Core.Log.SyncFile.Export(zip, store, Application.ProductVersion.Split('+')[0]);
+			Log.SyncFile.Export(zip, store, Application.ProductVersion.Split('+')[0]);
 			using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
 			{
 				if (archive.GetEntry("sync.log") == null || archive.GetEntry("system.json") == null)
@@ -266,18 +266,17 @@ internal sealed partial class MainForm : Form
 		store.SaveProfile(profile);
 		Listing Sample(string id)
 		{
-			var item = Prepared(FixedSource.For("OTOMOTO"), id);
+			var item = Photo("OTOMOTO", id);
 			item.Latitude = 51.1;
 			item.Longitude = 17.0;
 			item.Make = "Ford";
 			item.Model = "Focus";
-			item.Curated = true;
 			return item;
 		}
 
 		void Save(params Listing[] items)
 		{
-			store.Save(items, profile.Id, profile.Sources);
+			foreach (var item in items) store.Ingest([item], profile, item.Source, new ScanResult([item], true, "Test"), store.State(profile.Id + ":" + item.Source), store.Settings());
 		}
 
 		Save(Sample("first"), Sample("second"), Sample("third"));

@@ -42,7 +42,7 @@ internal static class OfferUiSmoke
         }
         using var directStore = new Store(Path.Combine(output, "direct-links-" +
             Guid.NewGuid().ToString("N") + ".db"));
-        directStore.SaveSettings(new AppSettings { FirstRun = false });
+        directStore.SaveSettings(new AppSettings { FirstRun = false, ShowPhotoPreview = true });
         var opened = new List<string>();
         var groupLinks = new List<string>();
         // This delegate takes the place of opening links: a URL ending in /fails throws to drive

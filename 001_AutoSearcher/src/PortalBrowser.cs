@@ -332,8 +332,8 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
                     "Automatyczne próby wstrzymano.", retryAfter, completed.HttpStatusCode);
             if (completed.HttpStatusCode >= 400) throw new AutoSearcher.Core.PortalException(
                 $"Portal zwrócił HTTP {completed.HttpStatusCode}.",
-                httpStatusCode: completed.HttpStatusCode,
-                browserDiagnostics: window.View.CoreWebView2.Source);
+                statusCode: completed.HttpStatusCode,
+                responseUrl: window.View.CoreWebView2.Source);
             if (!completed.IsSuccess) throw new AutoSearcher.Core.PortalException(
                 "Przeglądarka nie mogła otworzyć portalu: " + completed.WebErrorStatus.ToString());
         }

@@ -84,6 +84,8 @@ internal sealed class ProfileForm:Form
         foreach(var r in ranges.Values){r.l.TextChanged+=(_,_)=>Summary();r.u.TextChanged+=(_,_)=>Summary();r.lo.SelectedIndexChanged+=(_,_)=>Summary();r.uo.SelectedIndexChanged+=(_,_)=>Summary();}
         make.TextChanged+=(_,_)=>Summary();model.TextChanged+=(_,_)=>Summary();Summary();
     }
+    // Pictures of the form go through this (see Compat.CaptureScreen).
+    public new void DrawToBitmap(Bitmap bitmap,Rectangle targetBounds)=>this.CaptureScreen(bitmap,targetBounds);
     static CheckedListBox Choices(params string[] items){var l=new CheckedListBox{BorderStyle=BorderStyle.None,Width=185,Height=142,CheckOnClick=true};l.Items.AddRange(items);return l;}
     static GroupBox Group(string text,Control c){var g=new GroupBox{Text=text,Size=new(204,176),Margin=new(4)};c.Location=new(9,25);g.Controls.Add(c);return g;}
     /// <summary>
@@ -93,7 +95,7 @@ internal sealed class ProfileForm:Form
     static void Check(CheckedListBox c,string[] values){for(int i=0;i<c.Items.Count;i++)c.SetItemChecked(i,values.Contains(c.Items[i].ToString()));}
     void AddRange(TableLayoutPanel t,string name,RangeFilter r)
     {
-        var min=new TextBox{Text=r.Min?.ToString(),Width=135,Margin=new(5,9,5,5)},max=new TextBox{Text=r.Max?.ToString(),Width=135,Margin=new(5,9,5,5)};
+        var min=new TextBox{Text=r.Min?.ToString(),Width=135,Margin=new(5,9,5,5)};var max=new TextBox{Text=r.Max?.ToString(),Width=135,Margin=new(5,9,5,5)};
         // Index 0 is the inclusive operator and index 1 the exclusive one. Range reads them back
         // the same way.
         var lo=Ui.Combo("≥",">");lo.Width=65;lo.SelectedIndex=r.MinExclusive?1:0;var uo=Ui.Combo("≤","<");uo.Width=65;uo.SelectedIndex=r.MaxExclusive?1:0;

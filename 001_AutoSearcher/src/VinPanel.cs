@@ -325,6 +325,18 @@ internal sealed class VinPanel : UserControl
         RefreshArchive();
     });
 
+    /// <summary>
+    /// Saves a picture of the window holding this panel under the given file name in the data
+    /// folder.
+    /// </summary>
+    internal void CaptureRequested(string name)
+    {
+        Control window = FindForm() ?? (Control)this;
+        using var image = new Bitmap(window.Width, window.Height);
+        window.CaptureScreen(image, new Rectangle(Point.Empty, window.Size));
+        image.Save(Path.Combine(folder, name));
+    }
+
     internal void VerifyStateAndCapture(string output, Action<string> capture)
     {
         VinReport report = new(

@@ -1,0 +1,24 @@
+using System.Diagnostics;
+using AutoSearcher.Core;
+
+namespace AutoSearcher.Tests;
+
+public class ProgramStartTests
+{
+    [Fact]
+    public void ProgramStartsOnNewDataFolderWithItsEightTabs()
+    {
+        string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_AutoSearcher/bin/Debug/net48/AutoSearcher.exe"));
+        string data = Path.Combine(Path.GetTempPath(), "as-start-" + Guid.NewGuid().ToString("N"));
+        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --ui-smoke --data \"{data}\"") { UseShellExecute = false });
+        Assert.True(program!.WaitForExit(180_000), "The program did not end its start check.");
+        var state = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "ui-state.json"))).RootElement;
+        Assert.Equal("FenlaRen 1.0.0 · Twój następny samochód", state.GetProperty("Title").GetString());
+        Assert.Equal(("Wszystkie", 7), (state.GetProperty("Filter").GetString(), state.GetProperty("Count").GetInt32()));
+        Assert.All(Enumerable.Range(0, 8), i => Assert.True(new FileInfo(Path.Combine(data, $"ui-{i}.png")).Length > 0));
+        // The later self-checks of the mode (offers, loading, VIN, diagnostics, maintenance) report here.
+        string error = Path.Combine(data, "ui-error.txt");
+        Assert.False(File.Exists(error), File.Exists(error) ? File.ReadAllText(error) : "");
+        Assert.Contains("session.end", File.ReadAllText(Path.Combine(data, "logs", "sync.log")));
+    }
+}
