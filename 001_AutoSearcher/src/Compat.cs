@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace AutoSearcher;
@@ -68,39 +67,9 @@ internal static class Compat
         public async Task<T> WaitAsync(TimeSpan timeout, CancellationToken ct = default) { await ((Task)task).WaitAsync(timeout, ct); return await task; }
         public Task<T> WaitAsync(CancellationToken ct) => task.WaitAsync(Timeout.InfiniteTimeSpan, ct);
     }
-    extension<T>(IEnumerable<T> source)
-    {
-        public IEnumerable<T> DistinctBy<TKey>(Func<T, TKey> key)
-        {
-            var seen = new HashSet<TKey>();
-            foreach (var item in source) if (seen.Add(key(item))) yield return item;
-        }
-        public IOrderedEnumerable<T> Order(IComparer<T>? comparer = null) => source.OrderBy(x => x, comparer);
-        public IOrderedEnumerable<T> OrderDescending() => source.OrderByDescending(x => x);
-    }
     extension(string text)
     {
         public string ReplaceLineEndings() => Regex.Replace(text, "\r\n|[\r\n\f\u0085\u2028\u2029]", Environment.NewLine);
-    }
-    extension(Convert)
-    {
-        public static string ToHexString(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "");
-    }
-    extension(SHA256)
-    {
-        public static byte[] HashData(byte[] data) { using var sha = SHA256.Create(); return sha.ComputeHash(data); }
-    }
-    extension(File)
-    {
-        public static void Move(string source, string destination, bool overwrite)
-        {
-            if (overwrite && File.Exists(destination)) File.Delete(destination);
-            File.Move(source, destination);
-        }
-    }
-    extension(HttpContent content)
-    {
-        public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => content.ReadAsStreamAsync();
     }
     /// <summary>Runs configure on the value and returns the value, for building controls inline.</summary>
     public static T With<T>(this T value, Action<T> configure) { configure(value); return value; }

@@ -4,9 +4,10 @@ using System.Security.Cryptography;
 namespace AutoSearcher.Core;
 
 /// <summary>
-/// Newer .NET APIs that Mono's class library lacks, each written with what Mono has.
+/// Newer .NET APIs that Mono's class library lacks, each written with what Mono has. Public, so
+/// the program uses the same ones.
 /// </summary>
-internal static class Compat
+public static class Compat
 {
     extension<T>(IEnumerable<T> source)
     {
@@ -15,7 +16,8 @@ internal static class Compat
             var seen = new HashSet<TKey>();
             foreach (var item in source) if (seen.Add(key(item))) yield return item;
         }
-        public IOrderedEnumerable<T> Order(IComparer<T> comparer) => source.OrderBy(x => x, comparer);
+        public IOrderedEnumerable<T> Order(IComparer<T>? comparer = null) => source.OrderBy(x => x, comparer);
+        public IOrderedEnumerable<T> OrderDescending() => source.OrderByDescending(x => x);
     }
     extension(File)
     {
