@@ -5,12 +5,13 @@ namespace AutoSearcher.Tests;
 
 public class ProgramStartTests
 {
+    internal static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_AutoSearcher/bin/Debug/net48/AutoSearcher.exe"));
+
     [Fact]
     public void ProgramStartsOnNewDataFolderWithItsEightTabs()
     {
-        string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_AutoSearcher/bin/Debug/net48/AutoSearcher.exe"));
         string data = Path.Combine(Path.GetTempPath(), "as-start-" + Guid.NewGuid().ToString("N"));
-        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --ui-smoke --data \"{data}\"") { UseShellExecute = false });
+        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" --ui-smoke --data \"{data}\"") { UseShellExecute = false });
         Assert.True(program!.WaitForExit(180_000), "The program did not end its start check.");
         var state = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "ui-state.json"))).RootElement;
         Assert.Equal("FenlaRen 1.0.0 · Twój następny samochód", state.GetProperty("Title").GetString());
