@@ -3,7 +3,8 @@
 // members the program calls. CoreWebView2Environment.CreateAsync starts one Chromium per user data
 // folder (its --user-data-dir), with the options' AdditionalBrowserArguments and the
 // WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS variable; without /usr/bin/chromium it fails with
-// WebView2RuntimeNotFoundException, as the real library does without its runtime. Each CoreWebView2 is
+// WebView2RuntimeNotFoundException, as the real library does without its runtime. Chromium is closed
+// when the program exits (a Chromium left on the folder by a killed run is ended). Each CoreWebView2 is
 // one page of that browser. Its events are raised on the thread that created it (the WinForms UI
 // thread), as the real control does. Requests are intercepted: a main-frame navigation raises
 // NavigationStarting (Cancel aborts it), then the WebResourceRequested filters (a handler's Response
@@ -12,6 +13,7 @@
 // denies permission prompts by itself, so PermissionRequested is never raised; a download raises
 // DownloadStarting and Cancel stops it; a popup raises NewWindowRequested and is closed, as no window
 // can show it.
+using System.Diagnostics;
 using System.Drawing;
 using System.Net;
 using System.Text;
@@ -52,6 +54,7 @@ public class CoreWebView2Environment
         string arguments = "--disable-background-networking --disable-component-update --disable-sync --no-first-run --disable-quic "
             + (Environment.UserName == "root" ? "--no-sandbox " : "") + options?.AdditionalBrowserArguments + " "
             + Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS");
+        if (folder != null) EndLeftOver(folder);
         var browser = await Puppeteer.LaunchAsync(new LaunchOptions
         {
             ExecutablePath = Chromium, Headless = true, UserDataDir = folder, DefaultViewport = null,
@@ -60,6 +63,15 @@ public class CoreWebView2Environment
         // Closed, not killed, at exit, so Chromium writes the session's cookies to the profile.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => browser.CloseAsync().Wait(5000);
         return new() { Browser = browser, BrowserVersionString = (await browser.GetVersionAsync()).Split('/').Last() };
+    }
+
+    // A Chromium of a run that was killed or crashed outlives it and keeps the folder locked. The program
+    // runs once per data folder, so a Chromium already on this folder is such a leftover: it is ended.
+    static void EndLeftOver(string folder)
+    {
+        foreach (string process in Directory.GetDirectories("/proc"))
+            try { if (File.ReadAllText(process + "/cmdline").Split('\0').Contains("--user-data-dir=" + folder)) Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill(); }
+            catch (Exception e) when (e is IOException or FormatException or ArgumentException or InvalidOperationException or UnauthorizedAccessException) { }
     }
 
     public string BrowserVersionString { get; private set; }

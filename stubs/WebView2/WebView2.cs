@@ -15,8 +15,6 @@ public class WebView2 : Control
     Bitmap frame;
     Task input = Task.CompletedTask;
 
-    public WebView2() => SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable, true);
-
     public CoreWebView2 CoreWebView2 { get; private set; }
 
     // Null until a browser is attached; setting it navigates that browser (the app sets it only after
@@ -47,11 +45,10 @@ public class WebView2 : Control
         if (ClientSize is { Width: > 0, Height: > 0 } size) _ = CoreWebView2?.Resize(size);
     }
 
-    protected override void OnPaint(PaintEventArgs e)
-    {
-        if (frame != null) e.Graphics.DrawImageUnscaled(frame, 0, 0);
-        else e.Graphics.Clear(Color.White);
-    }
+    // Unbuffered: Mono's double buffering shows nothing here. The frame covers the control, so the
+    // background is painted only until the first frame.
+    protected override void OnPaintBackground(PaintEventArgs e) { if (frame == null) base.OnPaintBackground(e); }
+    protected override void OnPaint(PaintEventArgs e) { if (frame != null) e.Graphics.DrawImageUnscaled(frame, 0, 0); }
 
     // Input goes to the page in the order it came.
     void Send(Func<IPage, Task> action)
