@@ -61,7 +61,7 @@ public class CoreWebView2Environment
             Args = arguments.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
         });
         // Closed, not killed, at exit, so Chromium writes the session's cookies to the profile.
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => browser.CloseAsync().Wait(5000);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { browser.CloseAsync().Wait(5000); } catch (AggregateException) { } };
         return new() { Browser = browser, BrowserVersionString = (await browser.GetVersionAsync()).Split('/').Last() };
     }
 
