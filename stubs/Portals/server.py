@@ -1,0 +1,344 @@
+#!/usr/bin/env python3
+# Stand-in for the servers of the car portals (www.otomoto.pl, autoplac.pl, motogratka.pl,
+# sprzedajemy.pl, www.olx.pl) and of their photo hosts, which can't be reached from here. One small
+# HTTPS server answers under the portals' own host names (run through ./run, which points those names
+# at 127.0.0.1). Every page is built on each request from cars.json beside this file and from the
+# request: the path's make/model and the query filters that each adapter writes pick the cars, and
+# page= cuts them into pages. A car not in the file, or not listed on that portal, answers 404.
+# Photos are plain PNGs in the car's colour. Usage: server.py <cert.pem> <key.pem> [port]
+import html, json, os, re, ssl, struct, sys, unicodedata, zlib
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import parse_qsl, urlsplit
+
+HERE = os.path.dirname(os.path.abspath(__file__))
+PAGE = 4
+PHOTO = {"OTOMOTO": "ireland.apollo.olxcdn.com", "OLX": "ireland.apollo.olxcdn.com", "Autoplac": "img.autoplac.pl",
+         "Gratka": "d-pl.cdngr.pl", "Sprzedajemy": "thumbs.img-sprzedajemy.pl"}
+PHOTO_HOSTS = set(PHOTO.values())
+
+
+def cars(portal=None):
+    with open(os.path.join(HERE, "cars.json"), encoding="utf-8") as f:
+        return [c for c in json.load(f) if portal is None or portal in c["portals"]]
+
+
+def slug(text):
+    text = unicodedata.normalize("NFKD", str(text).lower().replace("ł", "l"))
+    return re.sub(r"[^a-z0-9]+", "-", "".join(c for c in text if not unicodedata.combining(c))).strip("-")
+
+
+def title(c):
+    return f"{c['make']} {c['model']} {c['capacity'] / 1000:.1f} {c['fuel']}"
+
+
+def kw(c):
+    return round(c["power"] / 1.359621617, 2)
+
+
+def photo(c, portal):
+    return f"https://{PHOTO[portal]}/photo/{c['id']}.png"
+
+
+def number(text):
+    try:
+        return float(text)
+    except (TypeError, ValueError):
+        return None
+
+
+def pick(portal, make, model, rules):
+    """The portal's cars whose make and model slugs fit the path and whose values fit every rule:
+    (field, 'min'|'max'|'in'|'is', value) with portal values already turned into the car's own."""
+    def fits(c):
+        if make and slug(c["make"]) != make or model and slug(c["model"]) != model:
+            return False
+        for field, kind, value in rules:
+            v = c[field]
+            if kind == "min" and v < value or kind == "max" and v > value or kind == "in" and v not in value \
+                    or kind == "is" and v != value or kind == "text" and value.lower() not in title(c).lower():
+                return False
+        return True
+    return [c for c in cars(portal) if fits(c)]
+
+
+def ranges(query, names):
+    """names: the portal's parameter -> (car field, 'min' or 'max')."""
+    return [(*names[k], number(v)) for k, v in query if k in names and number(v) is not None]
+
+
+def path_make_model(path, prefix):
+    parts = [p for p in path[len(prefix):].split("/") if p]
+    return (parts + [None, None])[:2]
+
+
+def page_of(found, query):
+    page = max(1, int(dict(query).get("page", "1") or 1))
+    return page, found[(page - 1) * PAGE:page * PAGE], page * PAGE < len(found)
+
+
+def with_page(path, query, page):
+    rest = [f"{k}={v}" for k, v in query if k != "page"] + [f"page={page}"]
+    return html.escape(path + "?" + "&".join(rest))
+
+
+def doc(title_text, body, head=""):
+    return f"<!doctype html><html lang=\"pl\"><head><meta charset=\"utf-8\"><title>{html.escape(title_text)}</title>{head}</head><body>{body}</body></html>"
+
+
+def script(id_, data, kind="application/json"):
+    text = json.dumps(data, ensure_ascii=False).replace("</", "<\\/")
+    name = f' id="{id_}"' if id_ else ""
+    return f"<script{name} type=\"{kind}\">{text}</script>"
+
+
+def ld(data):
+    return script(None, data, "application/ld+json")
+
+
+# OTOMOTO ------------------------------------------------------------------------------------------
+OTO_ENUM = {"body_type": ("body", {"combi": "Kombi", "suv": "SUV", "compact": "Hatchback", "sedan": "Sedan", "coupe": "Coupe", "cabrio": "Kabriolet", "minivan": "Minivan"}),
+            "gearbox": ("gearbox", {"manual": "Manualna", "automatic": "Automatyczna"}),
+            "fuel_type": ("fuel", {"petrol": "Benzyna", "diesel": "Diesel", "hybrid": "Hybryda", "plugin-hybrid": "Hybryda Plug-in", "petrol-lpg": "Benzyna + LPG", "electric": "Elektryczny"})}
+
+
+def otomoto_url(c):
+    return f"https://www.otomoto.pl/osobowe/oferta/{slug(title(c))}-ID{c['id']}.html"
+
+
+def otomoto_search(path, query):
+    make, model = path_make_model(path, "/osobowe")
+    fields = {"year": "year", "price": "price", "mileage": "mileage", "engine_power": "power", "engine_capacity": "capacity"}
+    names = {f"search[filter_float_{k}:{e}]": (v, "min" if e == "from" else "max") for k, v in fields.items() for e in ("from", "to")}
+    rules = ranges(query, names)
+    for k, v in query:
+        m = re.fullmatch(r"search\[filter_enum_(\w+)\]\[0\]", k)
+        if m and m.group(1) in OTO_ENUM:
+            rules.append((OTO_ENUM[m.group(1)][0], "is", OTO_ENUM[m.group(1)][1].get(v)))
+        if k == "search[filter_enum_damaged]":
+            rules.append(("damaged", "is", v == "1"))
+    found = pick("OTOMOTO", make, model, rules)
+    page, shown, _ = page_of(found, query)
+    edges = [{"node": {"id": str(c["id"]), "title": title(c), "url": otomoto_url(c),
+                       "thumbnail": {"x1": photo(c, "OTOMOTO")},
+                       "price": {"amount": {"value": str(c["price"]), "currencyCode": c["currency"]}, "isGross": True},
+                       "location": {"city": {"name": c["city"]}},
+                       "parameters": [{"key": k, "displayValue": str(v)} for k, v in (
+                           ("make", c["make"]), ("model", c["model"]), ("year", c["year"]), ("mileage", c["mileage"]),
+                           ("engine_power", c["power"]), ("engine_capacity", c["capacity"]), ("gearbox", c["gearbox"]),
+                           ("fuel_type", c["fuel"]), ("body_type", c["body"]), ("damaged", "Tak" if c["damaged"] else "Nie"))]}}
+             for c in shown]
+    search = {"advertSearch": {"totalCount": len(found), "pageInfo": {"pageSize": PAGE, "currentOffset": (page - 1) * PAGE}, "edges": edges}}
+    state = {"props": {"pageProps": {"urqlState": {"search": {"data": json.dumps(search, ensure_ascii=False)}}}}}
+    return doc("Osobowe", script("__NEXT_DATA__", state))
+
+
+def otomoto_offer(c):
+    advert = {"id": str(c["id"]), "title": title(c), "url": otomoto_url(c),
+              "images": {"photos": [{"url": photo(c, "OTOMOTO")}]},
+              "details": [{"key": k, "value": str(v)} for k, v in (
+                  ("make", c["make"]), ("model", c["model"]), ("year", c["year"]), ("mileage", c["mileage"]),
+                  ("engine_power", c["power"]), ("engine_capacity", c["capacity"]), ("gearbox", c["gearbox"]),
+                  ("fuel_type", c["fuel"]), ("body_type", c["body"]), ("damaged", "Tak" if c["damaged"] else "Nie"))],
+              "price": {"value": str(c["price"]), "currency": c["currency"], "labels": []},
+              "advertPriceForPriceDrop": {"showNet": False},
+              "seller": {"location": {"city": c["city"], "map": {"latitude": c["lat"], "longitude": c["lon"]}}}}
+    # The VIN is shown only after "Wyświetl VIN", as on the portal; the page data leaves it out.
+    reveal = ("<div data-testid=\"advert-vin\"><button type=\"button\" onclick=\"this.parentNode.textContent="
+              f"'VIN: {c['vin']}'\">Wyświetl VIN</button></div>") if c.get("vin") else ""
+    body = (f"<h1>{html.escape(title(c))}</h1><p>{c['price']} {c['currency']}</p><p>{html.escape(c['city'])}</p>{reveal}"
+            + script("__NEXT_DATA__", {"props": {"pageProps": {"advert": advert}}}))
+    return doc(title(c), body, f"<meta property=\"og:image\" content=\"{photo(c, 'OTOMOTO')}\">")
+
+
+# Autoplac -----------------------------------------------------------------------------------------
+def autoplac_offer_json(c):
+    return {"offer": {"id": str(c["id"]), "webUrl": f"/oferta/{slug(title(c))}-{c['id']}", "title": title(c), "brand": c["make"],
+                      "model": c["model"], "productionYear": c["year"], "mileage": c["mileage"], "enginePowerKW": kw(c),
+                      "engineCapacity": c["capacity"], "bodyTypeText": c["body"], "transmissionTypeText": c["gearbox"],
+                      "fuelTypeText": c["fuel"], "priceInfo": {"currency": c["currency"], "primary": {"price": c["price"], "brutto": True}},
+                      "damaged": c["damaged"], "vin": c.get("vin"),
+                      "locationInfo": {"city": c["city"], "coordinates": {"latitude": c["lat"], "longitude": c["lon"]}}},
+            "photoList": [{"url": photo(c, "Autoplac")}]}
+
+
+def autoplac_search(path, query):
+    make, model = path_make_model(path, "/oferty/samochody-osobowe")
+    fields = {"year": "year", "mileage": "mileage", "enginePower": "power", "engineCapacity": "capacity", "price": "price"}
+    rules = ranges(query, {f"{k}{e}": (v, "min" if e == "From" else "max") for k, v in fields.items() for e in ("From", "To")})
+    q = dict(query)
+    bodies = {"KOMBI": "Kombi", "CABRIO": "Kabriolet", "SUV": "SUV", "HATCHBACK": "Hatchback", "SEDAN": "Sedan", "COUPE": "Coupe", "MINIVAN": "Minivan"}
+    fuels = {"GASOLINE": "Benzyna", "DIESEL": "Diesel", "HYBRID": "Hybryda", "EV": "Elektryczny", "LPG": "Benzyna + LPG", "PLUG_IN_HYBRID": "Hybryda Plug-in"}
+    for key, field, names in (("bodyTypes", "body", bodies), ("fuelTypes", "fuel", fuels),
+                              ("transmissionTypes", "gearbox", {"MANUAL": "Manualna", "AUTOMATIC": "Automatyczna"})):
+        if key in q:
+            rules.append((field, "in", [names.get(x) for x in q[key].split(",")]))
+    found = pick("Autoplac", make, model, rules)
+    page, shown, more = page_of(found, query)
+    state = {"offer-response": {"offerCount": len(found), "offerList": [autoplac_offer_json(c) for c in shown]}}
+    nxt = f"<a rel=\"next\" href=\"{with_page(path, query, page + 1)}\">Dalej</a>" if more else ""
+    return doc("Samochody osobowe", script("ng-state", state) + nxt)
+
+
+def autoplac_offer(c):
+    return doc(title(c), script("ng-state", {f"https://api.autoplac.pl/offer/{c['id']}": {"body": autoplac_offer_json(c)}}))
+
+
+# Gratka -------------------------------------------------------------------------------------------
+def gratka_url(c):
+    return f"https://motogratka.pl/motoryzacja/osobowe/{slug(c['make'] + ' ' + c['model'])}/ob/{c['id']}"
+
+
+def gratka_car(c):
+    return {"@type": "Car", "name": title(c), "offers": {"url": gratka_url(c), "price": c["price"], "priceCurrency": c["currency"]},
+            "image": photo(c, "Gratka"), "brand": {"@type": "Brand", "name": c["make"]}, "model": c["model"], "bodyType": c["body"],
+            "fuelType": c["fuel"], "vehicleEngine": {"enginePower": {"value": kw(c), "unitCode": "KWT"}, "engineDisplacement": {"value": c["capacity"]}},
+            "mileageFromOdometer": {"value": c["mileage"]}, "vehicleIdentificationNumber": c.get("vin")}
+
+
+def gratka_search(path, query):
+    make, model = path_make_model(path, "/motoryzacja/osobowe")
+    fields = {"rok-produkcji": "year", "cena-calkowita": "price", "przebieg": "mileage", "moc-silnika": "power", "pojemnosc-silnika": "capacity"}
+    rules = ranges(query, {f"{k}:{e}": (v, e) for k, v in fields.items() for e in ("min", "max")})
+    q = dict(query)
+    for key, field, names in (
+            ("typ-nadwozia[0]", "body", {"kombi": "Kombi", "terenowe-suv": "SUV", "hatchback": "Hatchback", "sedan-limuzyna-liftback": "Sedan", "coupe-sportowe": "Coupe", "cabrio-roadster": "Kabriolet", "minivan": "Minivan"}),
+            ("rodzaj-paliwa[0]", "fuel", {"benzyna": ["Benzyna"], "diesel": ["Diesel"], "benzyna-gaz": ["Benzyna + LPG"], "technologia-hybrydowa": ["Hybryda", "Hybryda Plug-in"], "naped-elektryczny": ["Elektryczny"]}),
+            ("skrzynia-biegow[0]", "gearbox", {"manualna": "Manualna", "automatyczna": "Automatyczna"})):
+        if key in q:
+            value = names.get(q[key])
+            rules.append((field, "in", value if isinstance(value, list) else [value]))
+    if q.get("stan-techniczny[0]") == "uszkodzony":
+        rules.append(("damaged", "is", True))
+    found = pick("Gratka", make, model, rules)
+    page, shown, more = page_of(found, query)
+    data = {"@context": "https://schema.org", "@type": "Product", "name": "Osobowe",
+            "offers": {"@type": "AggregateOffer", "offers": [{"@type": "Offer", "itemOffered": gratka_car(c)} for c in shown]}}
+    nxt = f"<a data-cy=\"paginationNextPage\" href=\"{with_page(path, query, page + 1)}\">Następna</a>" if more else ""
+    return doc("Osobowe", f"<h1 data-cy=\"listingTitle\">Osobowe <span data-cy=\"offersCount\">({len(found)})</span></h1>"
+               + (ld(data) if found else "") + nxt)
+
+
+def rows(c):
+    items = (("Marka", c["make"]), ("Model", c["model"]), ("Rok produkcji", c["year"]), ("Przebieg", f"{c['mileage']} km"),
+             ("Pojemność silnika", f"{c['capacity']} cm3"), ("Moc silnika", f"{c['power']} KM"), ("Skrzynia biegów", c["gearbox"]),
+             ("Rodzaj paliwa", c["fuel"]), ("Typ nadwozia", c["body"]), ("Stan techniczny", "Uszkodzony" if c["damaged"] else "Nieuszkodzony"))
+    return "<ul>" + "".join(f"<li><span>{k}</span><strong>{html.escape(str(v))}</strong></li>" for k, v in items) + "</ul>"
+
+
+def gratka_offer(c):
+    body = (ld(gratka_car(c)) + f"<h1 data-cy=\"offerTitle\">{html.escape(title(c))}</h1>" + rows(c)
+            + f"<b data-cy=\"offerLocation\"><a href=\"#\">{html.escape(c['city'])}</a></b><div class=\"priceInfo\">{c['price']} zł</div>")
+    return doc(title(c), body, f"<meta property=\"og:image\" content=\"{photo(c, 'Gratka')}\">")
+
+
+# Sprzedajemy --------------------------------------------------------------------------------------
+SP_BODY = {"1080": "Sedan", "1081": "Hatchback", "1082": "Kombi", "1083": "Coupe", "1084": "Kabriolet", "1089": "SUV"}
+SP_FUEL = {"1996": ["Benzyna"], "2001": ["Benzyna + LPG"], "2011": ["Diesel"], "2016": ["Hybryda", "Hybryda Plug-in"], "20700": ["Elektryczny"]}
+
+
+def sprzedajemy_url(c):
+    return f"https://sprzedajemy.pl/{slug(title(c))}-nr{c['id']}"
+
+
+def sprzedajemy_search(path, query):
+    make, model = path_make_model(path, "/motoryzacja/samochody-osobowe")
+    fields = {"inp_price": "price", "inp_attribute_466": "year", "inp_attribute_456": "power", "inp_attribute_476": "capacity", "inp_attribute_471": "mileage"}
+    rules = ranges(query, {f"{k}[{e}]": (v, "min" if e == "from" else "max") for k, v in fields.items() for e in ("from", "to")})
+    q = dict(query)
+    if "inp_text[v]" in q:
+        rules.append(("model", "text", q["inp_text[v]"]))
+    if "inp_attribute_221[0]" in q:
+        rules.append(("body", "is", SP_BODY.get(q["inp_attribute_221[0]"])))
+    if "inp_attribute_481[0]" in q:
+        rules.append(("fuel", "in", SP_FUEL.get(q["inp_attribute_481[0]"], [])))
+    if "inp_attribute_491" in q:
+        rules.append(("gearbox", "is", {"2036": "Manualna", "2041": "Automatyczna"}.get(q["inp_attribute_491"])))
+    if "inp_attribute_461" in q:
+        rules.append(("damaged", "is", q["inp_attribute_461"] == "1991"))
+    found = pick("Sprzedajemy", make, model, rules)
+    page, shown, more = page_of(found, query)
+    items = [{"@type": "ListItem", "position": i + 1, "item": {"url": sprzedajemy_url(c), "name": title(c),
+              "offers": {"price": c["price"], "priceCurrency": c["currency"]}, "image": photo(c, "Sprzedajemy")}} for i, c in enumerate(shown)]
+    cards = "".join(f"<li id=\"offer-{c['id']}\"><h2 class=\"title\"><a href=\"/{slug(title(c))}-nr{c['id']}\">{html.escape(title(c))}</a></h2>"
+                    f"<span class=\"price\">{c['price']} zł</span><strong class=\"city\">{html.escape(c['city'])}</strong>"
+                    f"<p class=\"attributes\"><span>Rok prod.: {c['year']}</span><span>Przebieg: {c['mileage']} km</span></p></li>" for c in shown)
+    body = (ld({"@type": "ItemList", "itemListElement": items}) + f"<section class=\"offers\"><ul>{cards}</ul></section>" if shown
+            else "<p class=\"head\">Brak ofert spełniających Twoje kryteria wyszukiwania.</p>")
+    nxt = f"<a rel=\"next\" href=\"{with_page(path, query, page + 1)}\">Następna</a>" if more else ""
+    return doc("Samochody osobowe", body + nxt)
+
+
+def sprzedajemy_offer(c):
+    car = {"@type": "Car", "url": sprzedajemy_url(c), "name": title(c), "offers": {"price": c["price"], "priceCurrency": c["currency"]},
+           "image": photo(c, "Sprzedajemy"), "brand": {"@type": "Brand", "name": c["make"]}, "model": c["model"],
+           "productionDate": str(c["year"]), "fuelType": c["fuel"], "mileageFromOdometer": {"value": c["mileage"]},
+           "vehicleIdentificationNumber": c.get("vin")}
+    body = (ld(car) + f"<h1 class=\"offerTitle\">{html.escape(title(c))}</h1>" + rows(c)
+            + f"<span class=\"locationName\"><strong>{html.escape(c['city'])}</strong></span>"
+            + f"<div data-coordinates=\"{{'lat':{c['lat']},'lng':{c['lon']}}}\"></div>"
+            + f"<strong class=\"priceWrpWithLabel\">{c['price']} zł</strong>")
+    return doc(title(c), body, f"<meta property=\"og:image\" content=\"{photo(c, 'Sprzedajemy')}\">")
+
+
+# Photos -------------------------------------------------------------------------------------------
+def png(colour, width=320, height=200):
+    rgb = bytes.fromhex(colour.lstrip("#"))
+    dark = bytes(v // 2 for v in rgb)
+    raw = b"".join(b"\0" + (dark if height // 2 < y < height * 3 // 4 else rgb) * width for y in range(height))
+    chunk = lambda kind, data: struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data))
+    return b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", width, height, 8, 2, 0, 0, 0)) + chunk(b"IDAT", zlib.compress(raw)) + chunk(b"IEND", b"")
+
+
+def by_id(portal, text):
+    return next((c for c in cars(portal) if str(c["id"]) == text), None) if text else None
+
+
+ROUTES = [  # host, path pattern, portal, page builder for the car in group 1
+    ("www.otomoto.pl", r"/osobowe/oferta/.+-ID(\w+)\.html", "OTOMOTO", otomoto_offer),
+    ("autoplac.pl", r"/oferta/.+-(\d+)", "Autoplac", autoplac_offer),
+    ("motogratka.pl", r"/motoryzacja/osobowe/.+/o[ib]/(\d+)", "Gratka", gratka_offer),
+    ("sprzedajemy.pl", r"/.+-nr(\d+)", "Sprzedajemy", sprzedajemy_offer),
+]
+SEARCHES = [("www.otomoto.pl", "/osobowe", otomoto_search), ("autoplac.pl", "/oferty/samochody-osobowe", autoplac_search),
+            ("motogratka.pl", "/motoryzacja/osobowe", gratka_search), ("sprzedajemy.pl", "/motoryzacja/samochody-osobowe", sprzedajemy_search)]
+
+
+class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def send(self, status, body, kind="text/html; charset=utf-8"):
+        body = body.encode("utf-8") if isinstance(body, str) else body
+        self.send_response(status)
+        self.send_header("Content-Type", kind)
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def do_GET(self):
+        host = (self.headers.get("Host") or "").split(":")[0].lower()
+        url = urlsplit(self.path)
+        query = parse_qsl(url.query, keep_blank_values=True)
+        if url.path == "/robots.txt":
+            return self.send(200, "User-agent: *\nAllow: /\n", "text/plain; charset=utf-8")
+        if host in PHOTO_HOSTS and (m := re.fullmatch(r"/photo/(\d+)\.png", url.path)):
+            c = next((c for c in cars() if str(c["id"]) == m.group(1)), None)
+            return self.send(200, png(c["colour"]), "image/png") if c else self.send(404, "")
+        for h, pattern, portal, build in ROUTES:
+            if host == h and (m := re.fullmatch(pattern, url.path)):
+                c = by_id(portal, m.group(1))
+                return self.send(200, build(c)) if c else self.send(404, doc("Nie znaleziono", "<h1>Ogłoszenie nie istnieje</h1>"))
+        for h, prefix, build in SEARCHES:
+            if host == h and (url.path == prefix or url.path.startswith(prefix + "/")):
+                return self.send(200, build(url.path, query))
+        self.send(404, doc("Nie znaleziono", "<h1>Nie znaleziono strony</h1>"))
+
+    def log_message(self, fmt, *args):
+        sys.stderr.write("%s %s\n" % (self.headers.get("Host"), fmt % args))
+
+
+if __name__ == "__main__":
+    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[3]) if len(sys.argv) > 3 else 443), Handler)
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(sys.argv[1], sys.argv[2])
+    server.socket = context.wrap_socket(server.socket, server_side=True)
+    server.serve_forever()
