@@ -101,6 +101,18 @@ OTO_ENUM = {"body_type": ("body", {"combi": "Kombi", "suv": "SUV", "compact": "H
             "fuel_type": ("fuel", {"petrol": "Benzyna", "diesel": "Diesel", "hybrid": "Hybryda", "plugin-hybrid": "Hybryda Plug-in", "petrol-lpg": "Benzyna + LPG", "electric": "Elektryczny"})}
 
 
+def search_filters(query, fields, enums, damaged):
+    """The rules of OTOMOTO's and OLX's search[filter_float_*] and search[filter_enum_*][0] parameters."""
+    rules = ranges(query, {f"search[filter_float_{k}:{e}]": (v, "min" if e == "from" else "max") for k, v in fields.items() for e in ("from", "to")})
+    for k, v in query:
+        m = re.fullmatch(r"search\[filter_enum_(\w+)\]\[0\]", k)
+        if m and m.group(1) in enums:
+            rules.append((enums[m.group(1)][0], "is", enums[m.group(1)][1].get(v)))
+        if k == damaged[0]:
+            rules.append(("damaged", "is", v == damaged[1]))
+    return rules
+
+
 def otomoto_url(c):
     return f"https://www.otomoto.pl/osobowe/oferta/{slug(title(c))}-ID{c['id']}.html"
 
@@ -108,14 +120,7 @@ def otomoto_url(c):
 def otomoto_search(path, query):
     make, model = path_make_model(path, "/osobowe")
     fields = {"year": "year", "price": "price", "mileage": "mileage", "engine_power": "power", "engine_capacity": "capacity"}
-    names = {f"search[filter_float_{k}:{e}]": (v, "min" if e == "from" else "max") for k, v in fields.items() for e in ("from", "to")}
-    rules = ranges(query, names)
-    for k, v in query:
-        m = re.fullmatch(r"search\[filter_enum_(\w+)\]\[0\]", k)
-        if m and m.group(1) in OTO_ENUM:
-            rules.append((OTO_ENUM[m.group(1)][0], "is", OTO_ENUM[m.group(1)][1].get(v)))
-        if k == "search[filter_enum_damaged]":
-            rules.append(("damaged", "is", v == "1"))
+    rules = search_filters(query, fields, OTO_ENUM, ("search[filter_enum_damaged]", "1"))
     found = pick("OTOMOTO", make, model, rules)
     page, shown, _ = page_of(found, query)
     edges = [{"node": {"id": str(c["id"]), "title": title(c), "url": otomoto_url(c),
@@ -280,6 +285,51 @@ def sprzedajemy_offer(c):
     return doc(title(c), body, f"<meta property=\"og:image\" content=\"{photo(c, 'Sprzedajemy')}\">")
 
 
+# OLX (read in the program's browser) -------------------------------------------------------------
+OLX_ENUM = {"transmission": ("gearbox", {"manual": "Manualna", "automatic": "Automatyczna"}),
+            "petrol": ("fuel", {"petrol": "Benzyna", "diesel": "Diesel", "lpg": "Benzyna + LPG", "cng": "Hybryda", "plugin-hybrid": "Hybryda Plug-in", "electric": "Elektryczny"}),
+            "car_body": ("body", {"estate-car": "Kombi", "sedan": "Sedan", "hatchback": "Hatchback", "suv": "SUV", "mvp": "Minivan", "coupe": "Coupe", "cabriolet": "Kabriolet"})}
+
+
+def olx_path(c):
+    return f"/d/oferta/{slug(title(c))}-ID{c['id']}.html"
+
+
+def olx_search(path, query):
+    parts = [p for p in path[len("/motoryzacja/samochody"):].split("/") if p]
+    make = next((p for p in parts if not p.startswith("q-")), None)
+    text = next((p[2:] for p in parts if p.startswith("q-")), None)
+    fields = {"price": "price", "year": "year", "milage": "mileage", "enginepower": "power", "enginesize": "capacity"}
+    rules = search_filters(query, fields, OLX_ENUM, ("search[filter_enum_condition][0]", "damaged"))
+    if text:
+        rules.append(("model", "text", text.replace("-", " ")))
+    found = pick("OLX", make, None, rules)
+    page, shown, more = page_of(found, query)
+    cards = "".join(f"<div data-cy=\"l-card\"><a data-testid=\"card-title-link\" href=\"{olx_path(c)}\" aria-label=\"{html.escape(title(c))}\">"
+                    f"<h6>{html.escape(title(c))}</h6></a><p data-testid=\"ad-price\">{c['price']} zł</p>"
+                    f"<p data-testid=\"location-date\">{html.escape(c['city'])} - Dzisiaj</p><span>{c['year']} - {c['mileage']} km</span>"
+                    f"<img src=\"{photo(c, 'OLX')}\" width=\"160\" height=\"100\"></div>" for c in shown)
+    nxt = f"<a data-testid=\"pagination-forward\" href=\"{with_page(path, query, page + 1)}\">Następna strona</a>" if more else ""
+    return doc("Samochody osobowe - OLX", f"<h1>Samochody osobowe</h1>{cards or '<p>Nie znaleźliśmy ogłoszeń.</p>'}{nxt}")
+
+
+def olx_offer(c):
+    params = "".join(f"<p>{k}: {html.escape(str(v))}</p>" for k, v in (
+        ("Marka", c["make"]), ("Model", c["model"]), ("Rok produkcji", c["year"]), ("Przebieg", f"{c['mileage']} km"),
+        ("Poj. silnika", f"{c['capacity']} cm3"), ("Moc", f"{c['power']} KM"), ("Skrzynia biegów", c["gearbox"]),
+        ("Paliwo", c["fuel"]), ("Typ nadwozia", c["body"]), ("Stan techniczny", "Uszkodzony" if c["damaged"] else "Nieuszkodzony")))
+    # The VIN is shown only after "Pokaż VIN", as on the portal.
+    reveal = f"<button type=\"button\" onclick=\"this.outerHTML='<p>VIN: {c['vin']}</p>'\">Pokaż VIN</button>" if c.get("vin") else ""
+    body = (f"<div data-testid=\"breadcrumbs\"><a href=\"/motoryzacja/samochody/\">Samochody</a> <a href=\"/motoryzacja/samochody/{slug(c['make'])}/\">{html.escape(c['make'])}</a></div>"
+            f"<h4 data-testid=\"offer_title\">{html.escape(title(c))}</h4><div data-testid=\"ad-price-container\">{c['price']} zł</div>"
+            f"<p>{html.escape(c['city'])}</p><div data-testid=\"ad-parameters-container\">{params}{reveal}</div>")
+    return doc(title(c), body, f"<meta property=\"og:image\" content=\"{photo(c, 'OLX')}\">")
+
+
+def home(name):
+    return doc(name, f"<h1>{name}</h1><p>Strona zastępcza portalu {name}.</p>")
+
+
 # Photos -------------------------------------------------------------------------------------------
 def png(colour, width=320, height=200):
     rgb = bytes.fromhex(colour.lstrip("#"))
@@ -298,9 +348,12 @@ ROUTES = [  # host, path pattern, portal, page builder for the car in group 1
     ("autoplac.pl", r"/oferta/.+-(\d+)", "Autoplac", autoplac_offer),
     ("motogratka.pl", r"/motoryzacja/osobowe/.+/o[ib]/(\d+)", "Gratka", gratka_offer),
     ("sprzedajemy.pl", r"/.+-nr(\d+)", "Sprzedajemy", sprzedajemy_offer),
+    ("www.olx.pl", r"/d/oferta/.+-ID(\w+)\.html", "OLX", olx_offer),
 ]
 SEARCHES = [("www.otomoto.pl", "/osobowe", otomoto_search), ("autoplac.pl", "/oferty/samochody-osobowe", autoplac_search),
-            ("motogratka.pl", "/motoryzacja/osobowe", gratka_search), ("sprzedajemy.pl", "/motoryzacja/samochody-osobowe", sprzedajemy_search)]
+            ("motogratka.pl", "/motoryzacja/osobowe", gratka_search), ("sprzedajemy.pl", "/motoryzacja/samochody-osobowe", sprzedajemy_search),
+            ("www.olx.pl", "/motoryzacja/samochody", olx_search)]
+HOMES = {"www.otomoto.pl": "OTOMOTO", "www.olx.pl": "OLX", "autoplac.pl": "Autoplac", "motogratka.pl": "Gratka", "sprzedajemy.pl": "Sprzedajemy"}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -330,6 +383,8 @@ class Handler(BaseHTTPRequestHandler):
         for h, prefix, build in SEARCHES:
             if host == h and (url.path == prefix or url.path.startswith(prefix + "/")):
                 return self.send(200, build(url.path, query))
+        if url.path == "/" and host in HOMES:
+            return self.send(200, home(HOMES[host]))
         self.send(404, doc("Nie znaleziono", "<h1>Nie znaleziono strony</h1>"))
 
     def log_message(self, fmt, *args):
