@@ -26,7 +26,8 @@ static void OpenBugReport(){var version=Application.ProductVersion.Split('+')[0]
 var body=Uri.EscapeDataString("Wersja IzerKa: "+version+"\r\n\r\nCo się stało?\r\n\r\nKroki do odtworzenia problemu:\r\n1. \r\n\r\nOczekiwany rezultat:\r\n\r\n");
 // UseShellExecute is required for a mailto URI to open in the default mail handler. A failure is
 // rethrown with guidance for the user, and the original error is kept as the inner exception.
-try{Process.Start(new ProcessStartInfo($"mailto:{SupportEmail}?subject={subject}&body={body}"){UseShellExecute=true});}
+var mail=$"mailto:{SupportEmail}?subject={subject}&body={body}";
+try{WindowsIntegration.Start(new ProcessStartInfo(mail){UseShellExecute=true},mail);}
 catch(Exception x)when(x is System.ComponentModel.Win32Exception or InvalidOperationException){throw new InvalidOperationException("Nie udało się otworzyć programu pocztowego. Użyj przycisku „Kopiuj adres e-mail” i napisz zgłoszenie w swojej poczcie.",x);}}
 /// <summary>
 /// The bitmap is disposed after base disposal has released the button that uses it as its

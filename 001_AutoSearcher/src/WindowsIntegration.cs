@@ -22,8 +22,13 @@ internal static class WindowsIntegration{
  /// <summary>
  /// Only absolute HTTPS links without user info are opened.
  /// </summary>
- public static void OpenLink(string url){if(!Uri.TryCreate(url,UriKind.Absolute,out var uri)||uri.Scheme!=Uri.UriSchemeHttps||!string.IsNullOrEmpty(uri.UserInfo))throw new ArgumentException("Nieprawidłowy link HTTPS.");Process.Start(new ProcessStartInfo(uri.AbsoluteUri){UseShellExecute=true});}
- public static void OpenFolder(string path){Process.Start(new ProcessStartInfo("explorer.exe","\""+path+"\""){UseShellExecute=true});}
+ public static void OpenLink(string url){if(!Uri.TryCreate(url,UriKind.Absolute,out var uri)||uri.Scheme!=Uri.UriSchemeHttps||!string.IsNullOrEmpty(uri.UserInfo))throw new ArgumentException("Nieprawidłowy link HTTPS.");Start(new ProcessStartInfo(uri.AbsoluteUri){UseShellExecute=true},uri.AbsoluteUri);}
+ public static void OpenFolder(string path){Start(new ProcessStartInfo("explorer.exe","\""+path+"\""){UseShellExecute=true},path);}
+ /// <summary>
+ /// Outside Windows the desktop's opener, xdg-open, gets the address or folder: Mono's shell-execute
+ /// never runs it, and there is no explorer.exe.
+ /// </summary>
+ public static void Start(ProcessStartInfo windows,string target){if(Environment.OSVersion.Platform==PlatformID.Unix)Process.Start(new ProcessStartInfo("xdg-open","\""+target+"\""){UseShellExecute=false});else Process.Start(windows);}
 }
 /// <summary>
 /// Equal keys give equal 16-character tags, so a newer toast replaces the older one in the group.
