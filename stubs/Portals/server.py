@@ -330,10 +330,70 @@ def home(name):
     return doc(name, f"<h1>{name}</h1><p>Strona zastępcza portalu {name}.</p>")
 
 
+# VIN decoders -------------------------------------------------------------------------------------
+# The make comes from the VIN's manufacturer code and the model year from its tenth character; the
+# rest from cars.json when the VIN is listed there.
+MAKES = {"WF0": "FORD", "TMB": "SKODA", "SB1": "TOYOTA", "U5Y": "KIA"}
+YEARS = "ABCDEFGHJKLMNPRSTVWXY"
+DECODERS = {"www.mdecoder.com", "bimmer.work", "mb.vin", "partsouq.com", "vagcode.info", "7zap.com", "vpic.nhtsa.dot.gov"}
+
+
+def decode(vin):
+    vin = vin.upper()
+    car = next((c for c in cars() if c.get("vin") == vin), None)
+    year = 2010 + YEARS.index(vin[9]) if len(vin) == 17 and vin[9] in YEARS else None
+    values = {"Make": MAKES.get(vin[:3], ""), "ModelYear": str(year or "")}
+    if car:
+        values.update(Model=car["model"], BodyClass=car["body"], DisplacementL=f"{car['capacity'] / 1000:.1f}",
+                      FuelTypePrimary=car["fuel"], EngineHP=str(car["power"]), TransmissionStyle=car["gearbox"])
+    return car, values
+
+
+def nhtsa(vin):
+    car, values = decode(vin)
+    known = car is not None and values["Make"] != ""
+    return json.dumps({"Count": 1, "Results": [dict(values, VIN=vin.upper(), ErrorCode="0" if known else "11",
+                                                     ErrorText="" if known else "11 - VIN not found in the decoder's data")]})
+
+
+def lines(vin):
+    _, values = decode(vin)
+    names = {"Make": "Marka", "Model": "Model", "ModelYear": "Rok modelowy", "BodyClass": "Nadwozie", "DisplacementL": "Pojemność (l)",
+             "FuelTypePrimary": "Paliwo", "EngineHP": "Moc (KM)", "TransmissionStyle": "Skrzynia biegów"}
+    return [(names[k], v) for k, v in values.items() if v]
+
+
+def ford_card(vin):
+    rows = "".join(f"<div class=\"c-vin-car-info__item\"><div class=\"c-vin-car-info__attribute\">{k}:</div>"
+                   f"<div class=\"c-vin-car-info__value\">{html.escape(v)}</div></div>" for k, v in lines(vin))
+    equipment = "".join(f"<div class=\"c-vin-car-info__value\"><div>{k}</div><div>{v}</div></div>" for k, v in
+                        (("Klimatyzacja", "automatyczna"), ("Czujniki parkowania", "przód i tył")))
+    card = (f"<div class=\"c-vin-car-info\">{rows}<div class=\"c-vin-car-info__item\"><div class=\"c-vin-car-info__attribute\">Wyposażenie:</div>{equipment}</div></div>"
+            if decode(vin)[0] else "<p>Nie znaleziono karty tego pojazdu.</p>")
+    return doc("Karta pojazdu", f"<h1>Karta pojazdu {html.escape(vin.upper())}</h1>{card}")
+
+
+def lastvin_card(vin):
+    car, _ = decode(vin)
+    if not car:
+        return doc("LastVIN", "<p>Nie znaleziono pojazdu.</p>")
+    general = "".join(f"<tr><td>{k}</td><td>{html.escape(v)}</td></tr>" for k, v in [("VIN", vin.upper())] + lines(vin))
+    codes = "<tr><td>L</td><td>Lakier metalizowany</td></tr><tr><td>K</td><td>Klimatyzacja automatyczna</td></tr>"
+    return doc("LastVIN", f"<div class=\"dataTableGeneral\"><table><tbody>{general}</tbody></table></div>"
+                          f"<div class=\"dataTable\"><table><tbody>{codes}</tbody></table></div>")
+
+
+def decoder_page(name, vin):
+    form = (f"<form method=\"get\"><label>VIN <input name=\"vin\" value=\"{html.escape(vin or '')}\"></label>"
+            "<button type=\"submit\">Dekoduj</button></form>")
+    result = f"<pre>{html.escape(chr(10).join(f'{k}: {v}' for k, v in lines(vin)))}</pre>" if vin else ""
+    return doc(f"{name} · dekoder VIN", f"<h1>{name}</h1>{form}{result}")
+
+
 # Photos -------------------------------------------------------------------------------------------
-def png(colour, width=320, height=200):
+def png(colour, width=320, height=200, band=True):
     rgb = bytes.fromhex(colour.lstrip("#"))
-    dark = bytes(v // 2 for v in rgb)
+    dark = bytes(v // 2 for v in rgb) if band else rgb
     raw = b"".join(b"\0" + (dark if height // 2 < y < height * 3 // 4 else rgb) * width for y in range(height))
     chunk = lambda kind, data: struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data))
     return b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", width, height, 8, 2, 0, 0, 0)) + chunk(b"IDAT", zlib.compress(raw)) + chunk(b"IEND", b"")
@@ -383,6 +443,21 @@ class Handler(BaseHTTPRequestHandler):
         for h, prefix, build in SEARCHES:
             if host == h and (url.path == prefix or url.path.startswith(prefix + "/")):
                 return self.send(200, build(url.path, query))
+        if host == "tile.openstreetmap.org":
+            return self.send(200, png("#f2efe9", 256, 256, False), "image/png")
+        if host == "vpic.nhtsa.dot.gov" and (m := re.fullmatch(r"/api/vehicles/DecodeVinValues/(\w+)", url.path)):
+            return self.send(200, nhtsa(m.group(1)), "application/json")
+        if host == "ford-esklep.pl" and (m := re.fullmatch(r"/vin-img/(\w+)/0/?", url.path)):
+            return self.send(200, ford_card(m.group(1)))
+        if host == "www.lastvin.com" and (m := re.fullmatch(r"/(?:[a-z]{2}/)?vin/(\w+)/?", url.path)):
+            return self.send(200, lastvin_card(m.group(1)))
+        if host == "www.lastvin.com" and "vin" in dict(query):
+            self.send_response(302)
+            self.send_header("Location", "/vin/" + dict(query)["vin"].strip().upper())
+            self.send_header("Content-Length", "0")
+            return self.end_headers()
+        if host == "www.lastvin.com" or host in DECODERS or host == "ford-esklep.pl" and url.path == "/":
+            return self.send(200, decoder_page(host, dict(query).get("vin")))
         if url.path == "/" and host in HOMES:
             return self.send(200, home(HOMES[host]))
         self.send(404, doc("Nie znaleziono", "<h1>Nie znaleziono strony</h1>"))
