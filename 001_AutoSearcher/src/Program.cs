@@ -212,7 +212,8 @@ static class Program
                         // For a live portal failure, a screenshot of the page is saved next to the
                         // error text.
                         if (liveProbe) await browser.CaptureProbe(
-                            args[Array.IndexOf(args, "--portal-smoke") + 1],
+                            !Uri.TryCreate(args[Array.IndexOf(args, "--portal-smoke") + 1], UriKind.Absolute, out var page) ? ""
+                                : page.Host switch { "www.olx.pl" => "OLX", "www.otomoto.pl" => "OTOMOTO", _ => "Marketplace" },
                             Path.Combine(folder, "portal-error.png"));
                     }
                     finally { form.ExitForTest(); }
