@@ -1,19 +1,20 @@
 #!/usr/bin/env python3
 # Stand-in for the servers of the car portals (www.otomoto.pl, autoplac.pl, motogratka.pl,
-# sprzedajemy.pl, www.olx.pl) and of their photo hosts, which can't be reached from here. One small
-# HTTPS server answers under the portals' own host names (run through ./run, which points those names
-# at 127.0.0.1). Every page is built on each request from cars.json beside this file and from the
-# request: the path's make/model and the query filters that each adapter writes pick the cars, and
-# page= cuts them into pages. A car not in the file, or not listed on that portal, answers 404.
-# Photos are plain PNGs in the car's colour. Usage: server.py <cert.pem> <key.pem> [port]
-import html, json, os, re, ssl, struct, sys, unicodedata, zlib
+# sprzedajemy.pl, www.olx.pl, Marketplace on www.facebook.com), their photo hosts, the VIN decoders
+# and the map tiles, which can't be reached from here. One small HTTPS server answers under their own
+# host names (run through ./run, which points those names at 127.0.0.1). Every page is built on each
+# request from cars.json beside this file and from the request: the path's make/model and the query
+# filters that each adapter writes pick the cars, and page= cuts them into pages. A car not in the
+# file, or not listed on that portal, answers 404. Photos are plain PNGs in the car's colour, tiles
+# blank. Usage: server.py <cert.pem> <key.pem> [port]
+import html, json, math, os, re, ssl, struct, sys, unicodedata, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qsl, urlsplit
+from urllib.parse import parse_qsl, unquote, urlsplit
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 PAGE = 4
 PHOTO = {"OTOMOTO": "ireland.apollo.olxcdn.com", "OLX": "ireland.apollo.olxcdn.com", "Autoplac": "img.autoplac.pl",
-         "Gratka": "d-pl.cdngr.pl", "Sprzedajemy": "thumbs.img-sprzedajemy.pl"}
+         "Gratka": "d-pl.cdngr.pl", "Sprzedajemy": "thumbs.img-sprzedajemy.pl", "Marketplace": "scontent.xx.fbcdn.net"}
 PHOTO_HOSTS = set(PHOTO.values())
 
 
@@ -330,6 +331,79 @@ def home(name):
     return doc(name, f"<h1>{name}</h1><p>Strona zastępcza portalu {name}.</p>")
 
 
+# Marketplace (read in the program's browser) -----------------------------------------------------
+# The location dialog keeps the chosen town and radius in a cookie, as the real page keeps them in
+# the session; the category page then shows the cars within that distance, filtered by minPrice,
+# maxPrice and query, and un-hides the next cards when scrolled to the bottom.
+MP_SCRIPT = """
+const cities = %s, dialog = document.querySelector('[role=dialog]'), input = dialog.querySelector('input'), list = dialog.querySelector('[role=listbox]');
+let chosen = null;
+document.getElementById('location').onclick = () => { dialog.hidden = false; input.focus(); };
+input.addEventListener('input', () => {
+  list.replaceChildren(...cities.filter(c => input.value && c.Name.toLowerCase().startsWith(input.value.toLowerCase())).map(c => {
+    const o = document.createElement('li'); o.setAttribute('role', 'option'); o.textContent = c.Name + ', ' + c.Region;
+    o.onclick = () => { chosen = c; input.value = c.Name; list.replaceChildren(); }; return o; }));
+});
+document.getElementById('apply').onclick = () => {
+  if (chosen) document.cookie = 'mp_location=' + encodeURIComponent([chosen.Name, chosen.Latitude, chosen.Longitude, dialog.querySelector('select').value].join('|')) + '; path=/';
+  location.reload();
+};
+addEventListener('scroll', () => {
+  if (innerHeight + scrollY < document.documentElement.scrollHeight - 20) return;
+  [...document.querySelectorAll('#cards a[hidden]')].slice(0, %d).forEach(a => a.hidden = false);
+});
+"""
+
+
+def distance(lat1, lon1, lat2, lon2):
+    p1, p2, dp, dl = map(math.radians, (lat1, lat2, lat2 - lat1, lon2 - lon1))
+    return 12742 * math.asin(math.sqrt(math.sin(dp / 2) ** 2 + math.cos(p1) * math.cos(p2) * math.sin(dl / 2) ** 2))
+
+
+def zl(price):
+    return f"{price:,}".replace(",", "\u00a0") + " zł"
+
+
+def marketplace_search(query, cookie):
+    q = dict(query)
+    place = cookie.get("mp_location", "").split("|")
+    found = cars("Marketplace")
+    if len(place) == 4:
+        found = [c for c in found if distance(float(place[1]), float(place[2]), c["lat"], c["lon"]) <= float(place[3])]
+    rules = ranges(query, {"minPrice": ("price", "min"), "maxPrice": ("price", "max")})
+    words = q.get("query", "").lower().split()
+    found = [c for c in found if all(w in f"{c['year']} {title(c)}".lower() for w in words) and c in pick("Marketplace", None, None, rules)]
+    cards = "".join(f"<a href=\"/marketplace/item/{c['id']}/\" aria-label=\"{c['year']} {html.escape(title(c))}, {zl(c['price'])}, {html.escape(c['city'])}\"{' hidden' if i >= PAGE else ''}>"
+                    f"<img src=\"{photo(c, 'Marketplace')}\" width=\"320\" height=\"200\"><div>{zl(c['price'])}</div><div>{c['year']} {html.escape(title(c))}</div>"
+                    f"<div>{html.escape(c['city'])}, PL</div></a>" for i, c in enumerate(found))
+    with open(os.path.join(HERE, "..", "..", "002_AutoSearcherCore", "Cities.json"), encoding="utf-8") as f:
+        cities = f.read()
+    shown = f"{place[0]} · {place[3]} km" if len(place) == 4 else "cała Polska"
+    radii = "".join(f"<option value=\"{r}\">{r} km</option>" for r in (1, 2, 5, 10, 20, 40, 60, 80, 100, 250, 500))
+    body = (f"<div role=\"main\"><h2>Marketplace · samochody</h2><div role=\"button\" id=\"location\" tabindex=\"0\">Lokalizacja: {html.escape(shown)}</div>"
+            f"<div role=\"dialog\" hidden><input type=\"text\" aria-label=\"Lokalizacja\"><ul role=\"listbox\"></ul>"
+            f"<label>Promień <select>{radii}</select></label><div role=\"button\" id=\"apply\" tabindex=\"0\">Zastosuj</div></div>"
+            f"<div id=\"cards\">{cards or '<p>Brak ofert w tej okolicy.</p>'}</div></div>"
+            f"<style>#cards a {{display: block; margin: 8px 0}} #cards a[hidden] {{display: none}}</style><script>{MP_SCRIPT % (cities, PAGE)}</script>")
+    return doc("Marketplace", body)
+
+
+def marketplace_offer(c):
+    rows = "".join(f"<div>{k}: {html.escape(str(v))}</div>" for k, v in (
+        ("Marka", c["make"]), ("Model", c["model"]), ("Rok produkcji", c["year"]), ("Przebieg", f"{c['mileage']} km"),
+        ("Moc", f"{c['power']} KM"), ("Pojemność", f"{c['capacity']} cm³"), ("Skrzynia biegów", c["gearbox"]),
+        ("Paliwo", c["fuel"]), ("Nadwozie", c["body"]), ("Uszkodzony", "tak" if c["damaged"] else "nie"), ("VIN", c["vin"])))
+    body = (f"<div role=\"main\"><img src=\"{photo(c, 'Marketplace')}\" width=\"320\" height=\"200\"><h1>{c['year']} {html.escape(title(c))}</h1>"
+            f"<div>{zl(c['price'])}</div><div>{html.escape(c['city'])}, PL</div><h2>Informacje</h2>{rows}</div>")
+    return doc(f"{c['year']} {title(c)} | Marketplace", body, f"<meta property=\"og:image\" content=\"{photo(c, 'Marketplace')}\">")
+
+
+def facebook_login(query):
+    target = html.escape(dict(query).get("next", "/marketplace/"))
+    return doc("Facebook", f"<h1>Facebook</h1><form action=\"{target}\" method=\"get\"><input name=\"email\" aria-label=\"E-mail\">"
+                           f"<input type=\"password\" aria-label=\"Hasło\"><button type=\"submit\">Dalej</button></form>")
+
+
 # VIN decoders -------------------------------------------------------------------------------------
 # The make comes from the VIN's manufacturer code and the model year from its tenth character; the
 # rest from cars.json when the VIN is listed there.
@@ -409,6 +483,7 @@ ROUTES = [  # host, path pattern, portal, page builder for the car in group 1
     ("motogratka.pl", r"/motoryzacja/osobowe/.+/o[ib]/(\d+)", "Gratka", gratka_offer),
     ("sprzedajemy.pl", r"/.+-nr(\d+)", "Sprzedajemy", sprzedajemy_offer),
     ("www.olx.pl", r"/d/oferta/.+-ID(\w+)\.html", "OLX", olx_offer),
+    ("www.facebook.com", r"/marketplace/item/(\d+)/?", "Marketplace", marketplace_offer),
 ]
 SEARCHES = [("www.otomoto.pl", "/osobowe", otomoto_search), ("autoplac.pl", "/oferty/samochody-osobowe", autoplac_search),
             ("motogratka.pl", "/motoryzacja/osobowe", gratka_search), ("sprzedajemy.pl", "/motoryzacja/samochody-osobowe", sprzedajemy_search),
@@ -443,6 +518,11 @@ class Handler(BaseHTTPRequestHandler):
         for h, prefix, build in SEARCHES:
             if host == h and (url.path == prefix or url.path.startswith(prefix + "/")):
                 return self.send(200, build(url.path, query))
+        if host == "www.facebook.com" and re.fullmatch(r"/marketplace/(category/[\w-]+/?)?", url.path):
+            cookie = dict(p.strip().split("=", 1) for p in (self.headers.get("Cookie") or "").split(";") if "=" in p)
+            return self.send(200, marketplace_search(query, {k: unquote(v) for k, v in cookie.items()}))
+        if host == "www.facebook.com" and url.path.startswith("/login"):
+            return self.send(200, facebook_login(query))
         if host == "tile.openstreetmap.org":
             return self.send(200, png("#f2efe9", 256, 256, False), "image/png")
         if host == "vpic.nhtsa.dot.gov" and (m := re.fullmatch(r"/api/vehicles/DecodeVinValues/(\w+)", url.path)):
