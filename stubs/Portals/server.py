@@ -315,7 +315,7 @@ def olx_search(path, query):
 
 
 def olx_offer(c):
-    params = "".join(f"<p>{k}: {html.escape(str(v))}</p>" for k, v in (
+    params = "\n".join(f"<p>{k}: {html.escape(str(v))}</p>" for k, v in (
         ("Marka", c["make"]), ("Model", c["model"]), ("Rok produkcji", c["year"]), ("Przebieg", f"{c['mileage']} km"),
         ("Poj. silnika", f"{c['capacity']} cm3"), ("Moc", f"{c['power']} KM"), ("Skrzynia biegów", c["gearbox"]),
         ("Paliwo", c["fuel"]), ("Typ nadwozia", c["body"]), ("Stan techniczny", "Uszkodzony" if c["damaged"] else "Nieuszkodzony")))
@@ -323,7 +323,7 @@ def olx_offer(c):
     reveal = f"<button type=\"button\" onclick=\"this.outerHTML='<p>VIN: {c['vin']}</p>'\">Pokaż VIN</button>" if c.get("vin") else ""
     body = (f"<div data-testid=\"breadcrumbs\"><a href=\"/motoryzacja/samochody/\">Samochody</a> <a href=\"/motoryzacja/samochody/{slug(c['make'])}/\">{html.escape(c['make'])}</a></div>"
             f"<h4 data-testid=\"offer_title\">{html.escape(title(c))}</h4><div data-testid=\"ad-price-container\">{c['price']} zł</div>"
-            f"<p>{html.escape(c['city'])}</p><div data-testid=\"ad-parameters-container\">{params}{reveal}</div>")
+            f"<p>{html.escape(c['city'])}</p><div data-testid=\"ad-parameters-container\">{params}\n{reveal}</div>")
     return doc(title(c), body, f"<meta property=\"og:image\" content=\"{photo(c, 'OLX')}\">")
 
 
