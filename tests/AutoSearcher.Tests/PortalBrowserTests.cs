@@ -4,13 +4,24 @@ namespace AutoSearcher.Tests;
 
 public class PortalBrowserTests
 {
-    [Fact]
-    public void BrowserSmokeReadsTheListingsOfASavedOlxPage()
+    /// <summary>Starts the program's browser check on a saved page and gives its browser-result.json.</summary>
+    static System.Text.Json.JsonElement Smoke(string mode, string html)
     {
         string data = Path.Combine(Path.GetTempPath(), "as-browser-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
-        string page = Path.Combine(data, "olx.html");
-        File.WriteAllText(page, """
+        string page = Path.Combine(data, "page.html");
+        File.WriteAllText(page, html);
+        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{ProgramStartTests.Exe}\" {mode} \"{page}\" --data \"{data}\"") { UseShellExecute = false });
+        Assert.True(program!.WaitForExit(180_000), "The program did not end its browser check.");
+        string error = Path.Combine(data, "browser-error.txt");
+        Assert.False(File.Exists(error), File.Exists(error) ? File.ReadAllText(error) : "");
+        return System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "browser-result.json"))).RootElement;
+    }
+
+    [Fact]
+    public void BrowserSmokeReadsTheListingsOfASavedOlxPage()
+    {
+        var result = Smoke("--browser-smoke", """
             <!doctype html><html lang="pl"><head><meta charset="utf-8"><title>Samochody osobowe - OLX.pl</title></head><body>
             <div data-cy="l-card"><a data-testid="card-title-link" href="/d/oferta/ford-focus-CID5-IDabc123.html" aria-label="Ford Focus">Ford Focus</a>
              <p data-testid="ad-price">45 000 zł</p><p data-testid="location-date">Wrocław, Krzyki - Dzisiaj o 10:00</p><span>2019 - 120 000 km</span>
@@ -20,15 +31,25 @@ public class PortalBrowserTests
              <p data-testid="ad-price">62 900 zł</p><p data-testid="location-date">Opole - Wczoraj</p><span>2020 - 54 300 km</span></div>
             </body></html>
             """);
-        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{ProgramStartTests.Exe}\" --browser-smoke \"{page}\" --data \"{data}\"") { UseShellExecute = false });
-        Assert.True(program!.WaitForExit(180_000), "The program did not end its browser check.");
-        string error = Path.Combine(data, "browser-error.txt");
-        Assert.False(File.Exists(error), File.Exists(error) ? File.ReadAllText(error) : "");
-        var result = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "browser-result.json"))).RootElement;
         // The hidden card is not rendered, so the browser's snapshot leaves it out.
         var listings = result.GetProperty("Listings").EnumerateArray().Select(l => (l.GetProperty("SourceId").GetString(), l.GetProperty("Title").GetString(),
             l.GetProperty("Price").GetInt32(), l.GetProperty("City").GetString(), l.GetProperty("Year").GetInt32(), l.GetProperty("Mileage").GetInt32())).ToList();
         Assert.Equal([("abc123", "Ford Focus", 45000, "Wrocław", 2019, 120000), ("def456", "Kia Ceed", 62900, "Opole", 2020, 54300)], listings);
         Assert.Equal("https://ireland.apollo.olxcdn.com/v1/files/abc/image", result.GetProperty("Listings")[0].GetProperty("PhotoUrl").GetString());
+    }
+
+    [Fact]
+    public void MarketplaceDetailSmokeReadsTheItemPageThroughTheSnapshotScript()
+    {
+        var result = Smoke("--marketplace-detail-smoke", """
+            <!doctype html><html lang="pl"><head><meta charset="utf-8"><title>2018 Ford Focus | Marketplace</title></head><body>
+            <div role="main"><h1>2018 Ford Focus 1.5 Benzyna</h1><div>52 900 zł</div><div>Wrocław, PL</div>
+            <h2>Informacje</h2><div>Rok produkcji</div><div>2018</div><div>Przebieg: 123 456 km</div><div>Skrzynia biegów: Manualna</div>
+            <h2>Podobne oferty</h2><div>Przebieg: 99 000 km</div><div>Automatyczna skrzynia biegów</div></div>
+            </body></html>
+            """);
+        var listing = result.GetProperty("Listings")[0];
+        Assert.Equal((2018, 123456, 52900, "Manualna"), (listing.GetProperty("Year").GetInt32(), listing.GetProperty("Mileage").GetInt32(),
+            listing.GetProperty("Price").GetInt32(), listing.GetProperty("Gearbox").GetString()));
     }
 }
