@@ -241,7 +241,9 @@ public class CoreWebView2
     // JSON cannot hold and when the script throws.
     public async Task<string> ExecuteScriptAsync(string javaScript)
     {
-        var reply = (await Send("Runtime.evaluate", new { expression = javaScript, returnByValue = true })).Value;
+        JsonElement reply;
+        try { reply = (await Send("Runtime.evaluate", new { expression = javaScript, returnByValue = true })).Value; }
+        catch (MessageException e) when (e.Message.Contains("reference chain") || e.Message.Contains("by value")) { return "null"; }
         return !reply.TryGetProperty("exceptionDetails", out _) && reply.GetProperty("result").TryGetProperty("value", out var value) ? value.GetRawText() : "null";
     }
 

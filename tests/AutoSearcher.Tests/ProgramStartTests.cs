@@ -22,4 +22,16 @@ public class ProgramStartTests
         Assert.False(File.Exists(error), File.Exists(error) ? File.ReadAllText(error) : "");
         Assert.Contains("session.end", File.ReadAllText(Path.Combine(data, "logs", "sync.log")));
     }
+
+    [Fact]
+    public void MapSelfCheckOnNewDataFolderWritesItsResultAndNoError()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "as-map-" + Guid.NewGuid().ToString("N"));
+        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" --map-ui-smoke --data \"{data}\"") { UseShellExecute = false });
+        Assert.True(program!.WaitForExit(180_000), "The program did not end its map check.");
+        string error = Path.Combine(data, "map-ui-error.txt");
+        Assert.False(File.Exists(error), File.Exists(error) ? File.ReadAllText(error) : "");
+        Assert.True(File.Exists(Path.Combine(data, "map-ui-test.json")));
+        Assert.Equal(0, program.ExitCode);
+    }
 }
