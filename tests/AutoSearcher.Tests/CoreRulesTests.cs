@@ -124,4 +124,21 @@ public class CoreRulesTests
         var gone = await inspector.Inspect(Car("OLX", "2", l => l.Url = "https://www.olx.pl/d/oferta/a-ID2.html"), false, CancellationToken.None);
         Assert.Equal(ListingAvailability.Missing, gone.Availability);
     }
+
+    [Fact]
+    public void NhtsaAnswerIsSavedListedAndLoadedBack()
+    {
+        const string vin = "WF0XXXGCDGK124567";
+        string Answer(string values) => "{\"Count\": 1, \"Results\": [{" + values + ", \"VIN\": \"" + vin + "\"}]}";
+        var report = VinDecoding.ParseNhtsa(vin.ToLowerInvariant(), Answer("\"Make\": \"FORD\", \"ModelYear\": \"2016\", \"Model\": \"Focus\", \"BodyClass\": \"Hatchback\", \"ErrorCode\": \"0\", \"ErrorText\": \"\""));
+        using var store = PortalScanTests.NewStore();
+        store.SaveVinReport(report);
+        var saved = Assert.Single(store.VinReports());
+        Assert.Equal((vin, "nhtsa", VinDecoding.NhtsaUrl(vin)), (saved.Vin, saved.ProviderId, saved.SourceUrl));
+        Assert.Equal(report.Fields, saved.Fields);
+        Assert.Contains(new VinField("Dane NHTSA", "Model", "Focus"), saved.Fields);
+        // A VIN the decoder does not know keeps its make and year but is marked partial; one without a make is refused.
+        Assert.StartsWith("WYNIK CZĘŚCIOWY", VinDecoding.ParseNhtsa(vin, Answer("\"Make\": \"FORD\", \"ModelYear\": \"2016\", \"ErrorCode\": \"11\"")).Method);
+        Assert.Throws<InvalidDataException>(() => VinDecoding.ParseNhtsa(vin, Answer("\"Make\": \"\", \"ErrorCode\": \"11\"")));
+    }
 }
