@@ -49,7 +49,7 @@ def number(text):
 
 def pick(portal, make, model, rules):
     """The portal's cars whose make and model slugs fit the path and whose values fit every rule:
-    (field, 'min'|'max'|'in'|'is', value) with portal values already turned into the car's own."""
+    (field, 'min'|'max'|'in'|'is'|'text', value) with portal values already turned into the car's own."""
     def fits(c):
         if make and slug(c["make"]) != make or model and slug(c["model"]) != model:
             return False
@@ -118,6 +118,13 @@ def otomoto_url(c):
     return f"https://www.otomoto.pl/osobowe/oferta/{slug(title(c))}-ID{c['id']}.html"
 
 
+def otomoto_params(c):
+    return [(k, str(v)) for k, v in (
+        ("make", c["make"]), ("model", c["model"]), ("year", c["year"]), ("mileage", c["mileage"]),
+        ("engine_power", c["power"]), ("engine_capacity", c["capacity"]), ("gearbox", c["gearbox"]),
+        ("fuel_type", c["fuel"]), ("body_type", c["body"]), ("damaged", "Tak" if c["damaged"] else "Nie"))]
+
+
 def otomoto_search(path, query):
     make, model = path_make_model(path, "/osobowe")
     fields = {"year": "year", "price": "price", "mileage": "mileage", "engine_power": "power", "engine_capacity": "capacity"}
@@ -128,10 +135,7 @@ def otomoto_search(path, query):
                        "thumbnail": {"x1": photo(c, "OTOMOTO")},
                        "price": {"amount": {"value": str(c["price"]), "currencyCode": c["currency"]}, "isGross": True},
                        "location": {"city": {"name": c["city"]}},
-                       "parameters": [{"key": k, "displayValue": str(v)} for k, v in (
-                           ("make", c["make"]), ("model", c["model"]), ("year", c["year"]), ("mileage", c["mileage"]),
-                           ("engine_power", c["power"]), ("engine_capacity", c["capacity"]), ("gearbox", c["gearbox"]),
-                           ("fuel_type", c["fuel"]), ("body_type", c["body"]), ("damaged", "Tak" if c["damaged"] else "Nie"))]}}
+                       "parameters": [{"key": k, "displayValue": v} for k, v in otomoto_params(c)]}}
              for c in shown]
     search = {"advertSearch": {"totalCount": len(found), "pageInfo": {"pageSize": PAGE, "currentOffset": (page - 1) * PAGE}, "edges": edges}}
     state = {"props": {"pageProps": {"urqlState": {"search": {"data": json.dumps(search, ensure_ascii=False)}}}}}
@@ -141,10 +145,7 @@ def otomoto_search(path, query):
 def otomoto_offer(c):
     advert = {"id": str(c["id"]), "title": title(c), "url": otomoto_url(c),
               "images": {"photos": [{"url": photo(c, "OTOMOTO")}]},
-              "details": [{"key": k, "value": str(v)} for k, v in (
-                  ("make", c["make"]), ("model", c["model"]), ("year", c["year"]), ("mileage", c["mileage"]),
-                  ("engine_power", c["power"]), ("engine_capacity", c["capacity"]), ("gearbox", c["gearbox"]),
-                  ("fuel_type", c["fuel"]), ("body_type", c["body"]), ("damaged", "Tak" if c["damaged"] else "Nie"))],
+              "details": [{"key": k, "value": v} for k, v in otomoto_params(c)],
               "price": {"value": str(c["price"]), "currency": c["currency"], "labels": []},
               "advertPriceForPriceDrop": {"showNet": False},
               "seller": {"location": {"city": c["city"], "map": {"latitude": c["lat"], "longitude": c["lon"]}}}}
@@ -367,12 +368,11 @@ def zl(price):
 def marketplace_search(query, cookie):
     q = dict(query)
     place = cookie.get("mp_location", "").split("|")
-    found = cars("Marketplace")
+    found = pick("Marketplace", None, None, ranges(query, {"minPrice": ("price", "min"), "maxPrice": ("price", "max")}))
     if len(place) == 4:
         found = [c for c in found if distance(float(place[1]), float(place[2]), c["lat"], c["lon"]) <= float(place[3])]
-    rules = ranges(query, {"minPrice": ("price", "min"), "maxPrice": ("price", "max")})
     words = q.get("query", "").lower().split()
-    found = [c for c in found if all(w in f"{c['year']} {title(c)}".lower() for w in words) and c in pick("Marketplace", None, None, rules)]
+    found = [c for c in found if all(w in f"{c['year']} {title(c)}".lower() for w in words)]
     cards = "".join(f"<a href=\"/marketplace/item/{c['id']}/\" aria-label=\"{c['year']} {html.escape(title(c))}, {zl(c['price'])}, {html.escape(c['city'])}\"{' hidden' if i >= PAGE else ''}>"
                     f"<img src=\"{photo(c, 'Marketplace')}\" width=\"320\" height=\"200\"><div>{zl(c['price'])}</div><div>{c['year']} {html.escape(title(c))}</div>"
                     f"<div>{html.escape(c['city'])}, PL</div></a>" for i, c in enumerate(found))
@@ -430,28 +430,28 @@ def nhtsa(vin):
                                                      ErrorText="" if known else "11 - VIN not found in the decoder's data")]})
 
 
-def lines(vin):
-    _, values = decode(vin)
+def lines(values):
     names = {"Make": "Marka", "Model": "Model", "ModelYear": "Rok modelowy", "BodyClass": "Nadwozie", "DisplacementL": "Pojemność (l)",
              "FuelTypePrimary": "Paliwo", "EngineHP": "Moc (KM)", "TransmissionStyle": "Skrzynia biegów"}
     return [(names[k], v) for k, v in values.items() if v]
 
 
 def ford_card(vin):
+    car, values = decode(vin)
     rows = "".join(f"<div class=\"c-vin-car-info__item\"><div class=\"c-vin-car-info__attribute\">{k}:</div>"
-                   f"<div class=\"c-vin-car-info__value\">{html.escape(v)}</div></div>" for k, v in lines(vin))
+                   f"<div class=\"c-vin-car-info__value\">{html.escape(v)}</div></div>" for k, v in lines(values))
     equipment = "".join(f"<div class=\"c-vin-car-info__value\"><div>{k}</div><div>{v}</div></div>" for k, v in
                         (("Klimatyzacja", "automatyczna"), ("Czujniki parkowania", "przód i tył")))
     card = (f"<div class=\"c-vin-car-info\">{rows}<div class=\"c-vin-car-info__item\"><div class=\"c-vin-car-info__attribute\">Wyposażenie:</div>{equipment}</div></div>"
-            if decode(vin)[0] else "<p>Nie znaleziono karty tego pojazdu.</p>")
+            if car else "<p>Nie znaleziono karty tego pojazdu.</p>")
     return doc("Karta pojazdu", f"<h1>Karta pojazdu {html.escape(vin.upper())}</h1>{card}")
 
 
 def lastvin_card(vin):
-    car, _ = decode(vin)
+    car, values = decode(vin)
     if not car:
         return doc("LastVIN", "<p>Nie znaleziono pojazdu.</p>")
-    general = "".join(f"<tr><td>{k}</td><td>{html.escape(v)}</td></tr>" for k, v in [("VIN", vin.upper())] + lines(vin))
+    general = "".join(f"<tr><td>{k}</td><td>{html.escape(v)}</td></tr>" for k, v in [("VIN", vin.upper())] + lines(values))
     codes = "<tr><td>L</td><td>Lakier metalizowany</td></tr><tr><td>K</td><td>Klimatyzacja automatyczna</td></tr>"
     return doc("LastVIN", f"<div class=\"dataTableGeneral\"><table><tbody>{general}</tbody></table></div>"
                           f"<div class=\"dataTable\"><table><tbody>{codes}</tbody></table></div>")
@@ -460,7 +460,7 @@ def lastvin_card(vin):
 def decoder_page(name, vin):
     form = (f"<form method=\"get\"><label>VIN <input name=\"vin\" value=\"{html.escape(vin or '')}\"></label>"
             "<button type=\"submit\">Dekoduj</button></form>")
-    result = f"<pre>{html.escape(chr(10).join(f'{k}: {v}' for k, v in lines(vin)))}</pre>" if vin else ""
+    result = f"<pre>{html.escape(chr(10).join(f'{k}: {v}' for k, v in lines(decode(vin)[1])))}</pre>" if vin else ""
     return doc(f"{name} · dekoder VIN", f"<h1>{name}</h1>{form}{result}")
 
 
@@ -509,7 +509,7 @@ class Handler(BaseHTTPRequestHandler):
         if url.path == "/robots.txt":
             return self.send(200, "User-agent: *\nAllow: /\n", "text/plain; charset=utf-8")
         if host in PHOTO_HOSTS and (m := re.fullmatch(r"/photo/(\d+)\.png", url.path)):
-            c = next((c for c in cars() if str(c["id"]) == m.group(1)), None)
+            c = by_id(None, m.group(1))
             return self.send(200, png(c["colour"]), "image/png") if c else self.send(404, "")
         for h, pattern, portal, build in ROUTES:
             if host == h and (m := re.fullmatch(pattern, url.path)):
