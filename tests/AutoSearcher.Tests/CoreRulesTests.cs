@@ -89,6 +89,34 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void ImportWritesNoProfileWhenOneIsInvalidAndAddsValidOnesUnderNewIds()
+    {
+        using var store = PortalScanTests.NewStore();
+        var existing = new SearchProfile { Name = "Focus", Sources = ["OTOMOTO"] };
+        store.SaveProfile(existing);
+        Assert.Throws<ArgumentException>(() => store.ImportProfiles([new SearchProfile { Name = "Ceed", Sources = ["Autoplac"] }, new SearchProfile { Sources = ["Allegro"] }]));
+        Assert.Single(store.Profiles());
+        store.ImportProfiles([new SearchProfile { Id = existing.Id, Name = "Kopia", Sources = ["OTOMOTO"] }, new SearchProfile { Name = "Ceed", Sources = ["Autoplac"] }]);
+        var profiles = store.Profiles();
+        Assert.Equal(3, profiles.Select(p => p.Id).Distinct().Count());
+        Assert.Equal("Focus", Assert.Single(profiles, p => p.Id == existing.Id).Name);
+    }
+
+    [Fact]
+    public void BackupOpensAsAStoreWithTheSameListings()
+    {
+        using var store = PortalScanTests.NewStore();
+        var p = new SearchProfile { Sources = ["Autoplac"] };
+        store.SaveProfile(p);
+        var car = Car("Autoplac", "1");
+        store.Ingest([car], p, car.Source, new ScanResult([car], true, "Test"), store.State(p.Id + ":" + car.Source), store.Settings());
+        string path = Path.Combine(Path.GetTempPath(), "as-backup-" + Guid.NewGuid().ToString("N") + ".db");
+        store.Backup(path);
+        using var copy = new Store(path);
+        Assert.Equal(store.Listings().Select(l => (l.Key, l.Price)), copy.Listings().Select(l => (l.Key, l.Price)));
+    }
+
+    [Fact]
     public void CopiesOfOneCarOnTwoPortalsBecomeOneOffer()
     {
         using var store = PortalScanTests.NewStore();
@@ -111,7 +139,9 @@ public class CoreRulesTests
     sealed class EndedPage : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(request.RequestUri!.AbsolutePath == "/robots.txt" ? "" : "<h1>Ogłoszenie nie jest już dostępne</h1><div data-testid=\"advert-description\">VIN: WF0XXXGCDXKA12345</div>") });
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(request.RequestUri!.AbsolutePath == "/robots.txt" ? "" : request.RequestUri.Host == "sprzedajemy.pl"
+                ? "<script type=\"application/ld+json\">{\"@type\": \"Vehicle\", \"name\": \"Ford Focus\", \"url\": \"https://sprzedajemy.pl/ford-focus-nr3\", \"vehicleIdentificationNumber\": \"WF0XXXGCDXKA54321\"}</script>"
+                : "<h1>Ogłoszenie nie jest już dostępne</h1><div data-testid=\"advert-description\">VIN: WF0XXXGCDXKA12345</div>") });
     }
 
     [Fact]
@@ -123,6 +153,9 @@ public class CoreRulesTests
         Assert.Equal((ListingAvailability.Ended, "WF0XXXGCDXKA12345", true), (ended.Availability, ended.Vin, ended.VinAttempted));
         var gone = await inspector.Inspect(Car("OLX", "2", l => l.Url = "https://www.olx.pl/d/oferta/a-ID2.html"), false, CancellationToken.None);
         Assert.Equal(ListingAvailability.Missing, gone.Availability);
+        // A VIN that stands only in the offer's JSON-LD is read by the portal's detail parser.
+        var structured = await inspector.Inspect(Car("Sprzedajemy", "3", l => l.Url = "https://sprzedajemy.pl/ford-focus-nr3"), true, CancellationToken.None);
+        Assert.Equal((ListingAvailability.Active, "WF0XXXGCDXKA54321"), (structured.Availability, structured.Vin));
     }
 
     [Fact]

@@ -23,15 +23,20 @@ public class ProgramStartTests
         Assert.Contains("session.end", File.ReadAllText(Path.Combine(data, "logs", "sync.log")));
     }
 
-    [Fact]
-    public void MapSelfCheckOnNewDataFolderWritesItsResultAndNoError()
+    [Theory]
+    [InlineData("--map-ui-smoke", "map-ui-test.json")]
+    [InlineData("--embedded-map-ui-smoke", "embedded-map-test.json")]
+    [InlineData("--toast-smoke", "toast-test.json")]
+    [InlineData("--trip-ui-smoke", "trip-ui-test.json")]
+    [InlineData("--privacy-ui-smoke", "privacy-ui-test.json")]
+    public void SelfCheckOnNewDataFolderWritesItsResultAndNoError(string mode, string result)
     {
-        string data = Path.Combine(Path.GetTempPath(), "as-map-" + Guid.NewGuid().ToString("N"));
-        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" --map-ui-smoke --data \"{data}\"") { UseShellExecute = false });
-        Assert.True(program!.WaitForExit(180_000), "The program did not end its map check.");
-        string error = Path.Combine(data, "map-ui-error.txt");
-        Assert.False(File.Exists(error), File.Exists(error) ? File.ReadAllText(error) : "");
-        Assert.True(File.Exists(Path.Combine(data, "map-ui-test.json")));
+        string data = Path.Combine(Path.GetTempPath(), "as-check-" + Guid.NewGuid().ToString("N"));
+        using var program = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" {mode} --data \"{data}\"") { UseShellExecute = false });
+        Assert.True(program!.WaitForExit(180_000), "The program did not end its check " + mode + ".");
+        var errors = Directory.Exists(data) ? Directory.GetFiles(data, "*-error.txt") : [];
+        Assert.True(errors.Length == 0, string.Join("\n", errors.Select(File.ReadAllText)));
+        Assert.True(File.Exists(Path.Combine(data, result)), result);
         Assert.Equal(0, program.ExitCode);
     }
 }
