@@ -34,7 +34,7 @@ internal sealed class DashboardPanel : UserControl
         foreach (var item in new[] { ("Nowe / zmiany ceny", fresh, showNew), ("Obejrzane", viewed, showViewed), ("Ulubione", favorites, showFavorites), ("Aktywne profile", profiles, showProfiles) })
         {
             metrics.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
-            Panel card = Card();
+            Panel card = Card<MetricCard>();
             Label title = TextLabel(item.Item1, 10, false);
             title.Dock = DockStyle.Bottom;
             title.Height = 26;
@@ -64,7 +64,7 @@ internal sealed class DashboardPanel : UserControl
         layout.Controls.Add(metrics, 0, 1);
         layout.SetColumnSpan(metrics, 2);
 
-        Panel status = Card();
+        Panel status = Card<Panel>();
         state.Dock = DockStyle.Top;
         state.Height = 34;
         schedule.Dock = DockStyle.Fill;
@@ -73,7 +73,7 @@ internal sealed class DashboardPanel : UserControl
         status.Controls.Add(state);
         layout.Controls.Add(status, 0, 2);
 
-        Panel health = Card();
+        Panel health = Card<Panel>();
         attention.Dock = DockStyle.Fill;
         Button button = Ui.Button("Sprawdź źródła", showSources, false);
         button.Dock = DockStyle.Bottom;
@@ -163,7 +163,9 @@ internal sealed class DashboardPanel : UserControl
                 : $"Wybrane źródła: {used.Length}.\nZakres i wyniki kontroli są w diagnostyce.";
     }
 
-    private static Panel Card() => new() { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(14, 10, 14, 10), Margin = new Padding(0, 0, 10, 10) };
+    private static T Card<T>() where T : Panel, new() => new() { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(14, 10, 14, 10), Margin = new Padding(0, 0, 10, 10) };
+    /// <summary>A plain panel never takes the focus; a metric card does, so Tab reaches it and Enter or Space run its action.</summary>
+    private sealed class MetricCard : Panel { public MetricCard() => SetStyle(ControlStyles.Selectable, true); }
     private static Label Value() => TextLabel("0", 27, true);
     private static Label TextLabel(string text, float size, bool bold = false) => new() { Text = text, Dock = DockStyle.Fill, AutoEllipsis = true, Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = Ui.Ink, TextAlign = ContentAlignment.MiddleLeft, Margin = Padding.Empty };
 }

@@ -114,7 +114,7 @@ internal sealed partial class MainForm : Form
         if (!photoPreview.IsShowing || !store.Settings().ShowPhotoPreview) throw new Exception("Ponowne włączenie podglądu nie działa.");
         await HoverAndWaitAsync(PreviewListing("disable"));
         photoOption.Checked = false;
-        disabledDownload.SetResult(SolidImage(Color.Red));
+        disabledDownload.TrySetResult(SolidImage(Color.Red));
         await Task.Delay(50);
         if (!cancelledBySetting || photoPreview.IsShowing) throw new Exception("Wyłączenie nie anulowało pobierania lub spóźniony obraz wrócił.");
         photoOption.Checked = true;

@@ -160,7 +160,7 @@ internal sealed class VinPanel : UserControl
         if (report is not null) Display(report);
         else status.Text = value is null
             ? "Ogłoszenie nie zawiera pełnego VIN-u. Wpisz go ręcznie, gdy otrzymasz numer od sprzedającego."
-            : $"VIN z ogłoszenia: {listing.Title}. Wybierz „Otwórz dekoder”.";
+            : $"VIN z ogłoszenia: {value}. Wybierz „Otwórz dekoder”.";
         vin.Focus();
     }
 

@@ -99,6 +99,7 @@ public sealed class AutoplacAdapter : IPortalAdapter
         ScanProgress?.Invoke($"odświeżam wcześniejsze oferty: {refreshed + 1}/6");
         try { var old = DetailCache.Read(ParseDetail(await http.GetAsync(new Uri(l.Url), ct))); if (old.Key == l.Key) { old.Published ??= l.Published; all.Add(old); refreshed++; } }
         catch (PortalException ex) when (ex.Message.Contains("HTTP 404") || ex.Message.Contains("HTTP 410")) { }
+        catch (PortalException ex) { return new(all, false, "Autoplac: przerwany odczyt wcześniejszych ofert. " + ex.Message, ex); }
       }
       Diagnostics.Write("adapter.summary", ("pages", pages), ("details", details), ("deferred", deferred), ("refreshed", refreshed), ("partialReasons", SyncDiagnostics.PartialReasons(message)));
       return new(all, complete && deferred == 0, message + (deferred > 0 ? $" Szczegóły {deferred} ofert oczekują na kolejne skany." : "") + (refreshed > 0 ? $" Odświeżono też {refreshed} wcześniejszych ofert." : ""), null);

@@ -34,7 +34,7 @@ public static class DetailCache
         // so one city's coordinates never land on another.
         if ((string.IsNullOrWhiteSpace(result.City) || Normalize.Text(result.City) == Normalize.Text(known.City)) && result.Latitude is null && result.Longitude is null)
         {
-            result.City ??= known.City;
+            if (string.IsNullOrWhiteSpace(result.City)) result.City = known.City;
             result.Latitude = known.Latitude;
             result.Longitude = known.Longitude;
         }

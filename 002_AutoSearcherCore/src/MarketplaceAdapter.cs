@@ -32,7 +32,7 @@ public sealed class MarketplaceAdapter : IPortalAdapter
     {
         get;
         set;
-    }
+    } = SyncDiagnostics.None;
 
     public string? ConfigurationError(SearchProfile p)
     {

@@ -34,7 +34,7 @@ public sealed class OlxAdapter : IPortalAdapter
     {
         get;
         set;
-    }
+    } = SyncDiagnostics.None;
 
     /// <summary>
     /// A saved OlxSearchUrl takes precedence, and every other profile filter is then ignored.
@@ -105,7 +105,7 @@ public sealed class OlxAdapter : IPortalAdapter
             ["Benzyna"] = "petrol",
             ["Diesel"] = "diesel",
             ["Benzyna + LPG"] = "lpg",
-            ["Hybryda"] = "cng",
+            ["Hybryda"] = "hybrid",
             ["Hybryda Plug-in"] = "plugin-hybrid",
             ["Elektryczny"] = "electric"
         });
@@ -427,7 +427,7 @@ public sealed class OlxAdapter : IPortalAdapter
 
         // Afterwards, up to 6 stored listings not seen this scan are re-read, oldest LastSeen
         // first. They must be visible, active and still matching the profile. 404 or 410 drops
-        // one, and other errors propagate.
+        // one, and any other portal error ends the scan with the listings read so far.
         foreach (Listing value in (from l in known
                                    where !l.Hidden && !l.InactiveAt.HasValue && !seen.Contains(l.Key) && Matcher.Evaluate(p, l).Kind != MatchKind.Rejected
                                    orderby l.LastSeen
@@ -439,6 +439,10 @@ public sealed class OlxAdapter : IPortalAdapter
             }
             catch (PortalException error) when (error.Message.Contains("HTTP 404") || error.Message.Contains("HTTP 410"))
             {
+            }
+            catch (PortalException error)
+            {
+                return new ScanResult(all, Complete: false, "OLX: przerwany odczyt wcześniejszych ofert. " + error.Message, error);
             }
         }
 

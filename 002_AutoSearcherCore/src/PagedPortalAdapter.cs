@@ -21,7 +21,7 @@ public abstract class PagedPortalAdapter : IPortalAdapter
 
     public abstract string Name { get; }
     public System.Action<string>? ScanProgress { get; set; }
-    public SyncDiagnostics? Diagnostics { get; set; }
+    public SyncDiagnostics? Diagnostics { get; set; } = SyncDiagnostics.None;
     public abstract Uri BuildSearchUrl(SearchProfile profile);
     public abstract PortalPage ReadPage(string html, Uri url);
     public abstract Listing ReadDetail(string html);
@@ -138,7 +138,7 @@ public abstract class PagedPortalAdapter : IPortalAdapter
                 !seen.Contains(item.Key) &&
                 Matcher.Evaluate(profile, item).Kind != MatchKind.Rejected)
             .OrderBy(l => l.LastSeen).Take(6);
-        // A refresh failure other than 404 or 410 propagates out of ScanAsync with no result.
+        // A refresh failure other than 404 or 410 ends the scan with the listings read so far.
         foreach (var item in refreshCandidates)
         {
             try
@@ -154,6 +154,10 @@ public abstract class PagedPortalAdapter : IPortalAdapter
             catch (PortalException error) when (IsGone(error))
             {
                 // A stale known row may disappear while the search is being refreshed.
+            }
+            catch (PortalException error)
+            {
+                return new(listings, false, $"{Name}: przerwany odczyt wcześniejszych ofert. {error.Message}", error);
             }
         }
 

@@ -235,6 +235,13 @@ PRAGMA user_version=2;");
                 var matching = profiles.Where(p =>
                 { var m = Matcher.Evaluate(p, l); return m.Kind == MatchKind.Matched || (p.NotifyUnverified && m.Kind == MatchKind.Unverified); }).ToArray();
                 PutListing(l);
+                // The row of the offer's old key gives way to the new one and hands it its price
+                // history, so a later scan cannot find the stale row first.
+                if (previous is not null && previous.Key != l.Key)
+                {
+                    Execute("UPDATE prices SET listing=$new WHERE listing=$old", ("$new", l.Key), ("$old", previous.Key));
+                    Execute("DELETE FROM listings WHERE id=$old", ("$old", previous.Key));
+                }
                 // Only enabled profiles are re-evaluated here.
                 foreach (var profile in profiles) PutMatch(profile, l);
                 long priceParent = 0;

@@ -289,7 +289,7 @@ def sprzedajemy_offer(c):
 
 # OLX (read in the program's browser) -------------------------------------------------------------
 OLX_ENUM = {"transmission": ("gearbox", {"manual": "Manualna", "automatic": "Automatyczna"}),
-            "petrol": ("fuel", {"petrol": "Benzyna", "diesel": "Diesel", "lpg": "Benzyna + LPG", "cng": "Hybryda", "plugin-hybrid": "Hybryda Plug-in", "electric": "Elektryczny"}),
+            "petrol": ("fuel", {"petrol": "Benzyna", "diesel": "Diesel", "lpg": "Benzyna + LPG", "hybrid": "Hybryda", "plugin-hybrid": "Hybryda Plug-in", "electric": "Elektryczny"}),
             "car_body": ("body", {"estate-car": "Kombi", "sedan": "Sedan", "hatchback": "Hatchback", "suv": "SUV", "mvp": "Minivan", "coupe": "Coupe", "cabriolet": "Kabriolet"})}
 
 

@@ -131,6 +131,22 @@ public class CoreRulesTests
         Assert.All(grouped.Copies, c => Assert.Equal(DuplicateEvidence.Vin, c.GroupingEvidence));
     }
 
+    [Fact]
+    public void OfferWhoseIdChangedKeepsOneRowWithItsPriceHistory()
+    {
+        using var store = PortalScanTests.NewStore();
+        var p = new SearchProfile { Sources = ["Autoplac"] };
+        store.SaveProfile(p);
+        foreach (var (id, price) in new[] { ("1", 45000), ("1b", 42000), ("1b", 42000) })
+        {
+            var car = Car("Autoplac", id, l => { l.Url = "https://autoplac.pl/oferta/1"; l.Price = price; });
+            store.Ingest([car], p, car.Source, new ScanResult([car], true, "Test"), store.State(p.Id + ":" + car.Source), store.Settings());
+        }
+        Assert.Equal("Autoplac:1b", Assert.Single(store.Listings()).Key);
+        Assert.Single(store.Pending(), n => n.Key.StartsWith("price:"));
+        Assert.Equal(2, store.History("Autoplac:1b").Split('\n').Length);
+    }
+
     sealed class GoneBrowser : IPortalBrowser
     {
         public Task<BrowserDocument> ReadAsync(Uri url, int scrolls, CancellationToken ct) => throw new PortalException("Portal zwrócił HTTP 410.", null, 410);

@@ -58,5 +58,57 @@ public class PortalScanTests
         Assert.Contains(second.Shown, n => n.Key.StartsWith("new:") && n.Title.StartsWith("Ford Focus kombi"));
         Assert.Contains(second.Shown, n => n.Key.StartsWith("price:OTOMOTO:6abc12:") && n.Title == "Spadek ceny: Ford Focus 1.5");
         Assert.Equal(2, store.Listings().Count);
+
+        // The two earlier offers are gone from the results and their pages cannot be read: the new one is kept all the same.
+        await Scan(store, new([("8ghi56", "Ford Focus ST", 41000)]));
+        Assert.Equal(3, store.Listings().Count);
+    }
+
+    /// <summary>Answers each request with the page given for its path, or HTTP 500 where there is none.</summary>
+    sealed class Site(Func<string, string?> page) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(page(request.RequestUri!.AbsolutePath) is { } body ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) } : new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent("") });
+    }
+
+    static readonly SearchProfile Focus = new() { Make = "Ford", Model = "Focus" };
+
+    [Fact]
+    public async Task AutoplacScanKeepsItsOffersWhenAnEarlierOfferFailsToRefresh()
+    {
+        var offer = new { offer = new { id = "2", webUrl = "/oferta/ford-focus-2", title = "Ford Focus", brand = "Ford", model = "Focus", priceInfo = new { currency = "PLN", primary = new { price = 41000, brutto = true } } } };
+        string search = "<script id=\"ng-state\" type=\"application/json\">" + Json.Write(new Dictionary<string, object> { ["offer-response"] = new { offerCount = 1, offerList = new[] { offer } } }) + "</script>";
+        using var http = new PortalHttp(new Site(path => path == "/robots.txt" ? "" : path.StartsWith("/oferty/") ? search : null));
+        var known = new Listing { Source = "Autoplac", SourceId = "1", Url = "https://autoplac.pl/oferta/ford-focus-1", Title = "Ford Focus", Make = "Ford", Model = "Focus" };
+        var result = await new AutoplacAdapter(http, () => [known]).ScanAsync(Focus, 1, CancellationToken.None);
+        Assert.Equal("Autoplac:2", Assert.Single(result.Listings).Key);
+        Assert.False(result.Complete);
+        Assert.Contains("HTTP 500", result.Failure!.Message);
+    }
+
+    sealed class OlxBrowser : IPortalBrowser
+    {
+        public readonly List<string> Asked = [];
+        public Task<BrowserDocument> ReadAsync(Uri url, int scrolls, CancellationToken ct)
+        {
+            Asked.Add(Uri.UnescapeDataString(url.AbsoluteUri));
+            string html = url.AbsolutePath == "/d/oferta/ford-focus-CID5-IDnew1.html"
+                ? "<h4 data-testid=\"offer_title\">Ford Focus</h4><div data-testid=\"ad-price-container\">41 000 zł</div><div data-testid=\"ad-parameters-container\"><p>Paliwo: Hybryda</p></div>"
+                : url.AbsolutePath.StartsWith("/d/oferta/") ? throw new PortalException("Portal zwrócił HTTP 500.", null, 500)
+                : "<div data-cy=\"l-card\"><a data-testid=\"card-title-link\" href=\"/d/oferta/ford-focus-CID5-IDnew1.html\" aria-label=\"Ford Focus\">Ford Focus</a><p data-testid=\"ad-price\">41 000 zł</p></div>";
+            return Task.FromResult(new BrowserDocument(url.AbsoluteUri, "", html, ""));
+        }
+    }
+
+    [Fact]
+    public async Task OlxScanAsksForTheProfilesFuelAndKeepsItsOffersWhenAnEarlierOfferFailsToRefresh()
+    {
+        var browser = new OlxBrowser();
+        using var http = new PortalHttp();
+        var known = new Listing { Source = "OLX", SourceId = "old1", Url = "https://www.olx.pl/d/oferta/ford-focus-CID5-IDold1.html", Title = "Ford Focus", Make = "Ford", Model = "Focus" };
+        var result = await new OlxAdapter(browser, http, () => [known]).ScanAsync(new() { Make = "Ford", Model = "Focus", Fuels = ["Hybryda"] }, 1, CancellationToken.None);
+        Assert.Contains("search[filter_enum_petrol][0]=hybrid", browser.Asked[0]);
+        Assert.Equal(("OLX:new1", "Hybryda"), (Assert.Single(result.Listings).Key, result.Listings[0].Fuel));
+        Assert.Contains("HTTP 500", result.Failure!.Message);
     }
 }
