@@ -86,10 +86,7 @@ public sealed class PortalHttp : IDisposable
                 if (!robots.TryGetValue(uri.Host, out var rule) || DateTimeOffset.UtcNow - rule.At > TimeSpan.FromHours(6))
                 using (var r = await RequestAsync(new(uri.GetLeftPart(UriPartial.Authority) + "/robots.txt"), ct))
                 {
-                    // A robots file that is missing or redirected allows everything.
-                    if ((int)r.StatusCode is (>= 300 and < 400) or 404 or 410) rule = ("", DateTimeOffset.UtcNow);
-                    else { await Check(r, new(uri.GetLeftPart(UriPartial.Authority) + "/robots.txt")); rule = (await r.Content.ReadAsStringAsync(ct), DateTimeOffset.UtcNow); }
-                    robots[uri.Host] = rule;
+                    await Check(r, new(uri.GetLeftPart(UriPartial.Authority) + "/robots.txt")); rule = (await r.Content.ReadAsStringAsync(ct), DateTimeOffset.UtcNow); robots[uri.Host] = rule;
                 }
                 string? match = uri.Host is "motogratka.pl" ? "Gratka" : uri.Host is "sprzedajemy.pl" ? "Sprzedajemy" : null;
                 // An authorised source can override robots.txt, but only for these two hosts.
