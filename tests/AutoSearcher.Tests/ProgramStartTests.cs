@@ -5,7 +5,7 @@ namespace AutoSearcher.Tests;
 
 public class ProgramStartTests
 {
-    internal static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_AutoSearcher/bin/Debug/net48/AutoSearcher.exe"));
+    internal static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../AutoSearcher/bin/Debug/net48/AutoSearcher.exe"));
 
     [Fact]
     public void ProgramStartsOnNewDataFolderWithItsEightTabs()
