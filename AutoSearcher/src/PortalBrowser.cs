@@ -10,10 +10,10 @@ namespace AutoSearcher;
 /// </summary>
 sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
 {
-    // Browser search form and detail DOM contract.
+    // Marketplace item-page snapshot script (Resources/MarketplaceDetailSnapshot.js).
     static readonly string detailScript = ReadDetailScript();
 
-    string ro; Func<AutoSearcher.Core.AppSettings> rp;
+    string dataFolder; Func<AutoSearcher.Core.AppSettings> settings;
     private readonly AutoSearcher.Core.SyncDiagnostics sync;
     /// <summary>
     /// The keys are the only accepted sources. Any other value makes gates[source] throw. Each gate
@@ -43,7 +43,7 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
     public PortalBrowser(string dataFolder, Func<AutoSearcher.Core.AppSettings> settings,
         AutoSearcher.Core.SyncDiagnostics? diagnostics = null)
     {
-        ro=dataFolder;rp=settings;sync=diagnostics??AutoSearcher.Core.SyncDiagnostics.None;
+        this.dataFolder=dataFolder;this.settings=settings;sync=diagnostics??AutoSearcher.Core.SyncDiagnostics.None;
     }
 
     static string ReadResource(string name)
@@ -93,7 +93,7 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
             // Each source gets its own user data folder under the data folder. Cookies and
             // sign-ins persist per portal and never mix between portals.
             var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
-                null, Path.Combine(ro, "browser", source), options);
+                null, Path.Combine(dataFolder, "browser", source), options);
             await window.View.EnsureCoreWebView2Async(env);
             window.Configure(); window.Park();
             sync.Write("browser.runtime.ready", ("version", env.BrowserVersionString));
@@ -188,7 +188,7 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
                 robots[url.Host] = rules;
             }
             bool marketplaceAuthorized = source == "Marketplace"
-                && rp().AuthorizedSources.Contains("Marketplace");
+                && settings().AuthorizedSources.Contains("Marketplace");
             // The path and query are unescaped before matching and checked for the "AutoSearcher"
             // agent. The Marketplace setting only affects Marketplace URLs.
             if (!AutoSearcher.Core.RobotsRules.Allows(rules.Text, Uri.UnescapeDataString(url.PathAndQuery),
@@ -219,13 +219,13 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
             // Polls until a source-specific marker appears. Detail pages poll up to 20 × 500 ms ≈
             // 10 s; other pages up to 360 × 1000 ms ≈ 6 minutes. Running out does not throw: the
             // last snapshot goes on to CheckAccess and the caller.
-            var document = await Snapshot(window,false,false);int checkpoints=0,checkpointLimit=detailUrl?20:360;
-            while(checkpoints<checkpointLimit&&(source=="OTOMOTO"?!document.Html.Contains("advert-vin"):
+            var document = await Snapshot(window,false,false);int attempts=0,attemptLimit=detailUrl?20:360;
+            while(attempts<attemptLimit&&(source=="OTOMOTO"?!document.Html.Contains("advert-vin"):
                 source=="OLX"?!document.Html.Contains("l-card")&&!document.Html.Contains("ad-parameters-container"):
                 detailUrl?!document.Html.Contains("data-fenlaren-marketplace-detail"):!document.Html.Contains("/marketplace/item/")))
-            {await Task.Delay(detailUrl?500:1000,ct);document=await Snapshot(window,false,false);checkpoints++;}
+            {await Task.Delay(detailUrl?500:1000,ct);document=await Snapshot(window,false,false);attempts++;}
             CheckAccess(document);
-            sync.Write("browser.snapshot",("attempts",checkpoints),("characters",document.Html.Length));
+            sync.Write("browser.snapshot",("attempts",attempts),("characters",document.Html.Length));
             // The reveal script's JSON result must be exactly "true" before re-reading. Up to 6 ×
             // 500 ms = 3 s is then spent waiting until ReadVin finds a value.
             if(revealVin&&(source=="OTOMOTO"||source=="OLX")&&(await window.View.CoreWebView2.ExecuteScriptAsync(vinRevealScript))=="true")
@@ -380,8 +380,8 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
         // The detail script takes two booleans. Local-detail mode applies only while the window is
         // in LocalDocumentMode. A non-"null" result means it recognized the page and the generic
         // fallback is skipped.
-        string script1 = $"{detailScript}({(localDetail && window.LocalDocumentMode ? "true" : "false")},{(expandDetail?"true":"false")})";
-        var result = await window.View.CoreWebView2.ExecuteScriptAsync(script1);
+        string detailCall = $"{detailScript}({(localDetail && window.LocalDocumentMode ? "true" : "false")},{(expandDetail?"true":"false")})";
+        var result = await window.View.CoreWebView2.ExecuteScriptAsync(detailCall);
         if (result != "null")
             return AutoSearcher.Core.Json.Read<AutoSearcher.Core.BrowserDocument>(result);
         const string offerSelectors =
@@ -444,7 +444,7 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
         {
             // File-backed content can share the WebView2 Marketplace origin; the fixture
             // therefore uses an unresolvable HTTPS host mapped to this process-local folder.
-            string root = Path.Combine(ro, "local-setup-fixture");Directory.CreateDirectory(root);
+            string root = Path.Combine(dataFolder, "local-setup-fixture");Directory.CreateDirectory(root);
             File.WriteAllText(Path.Combine(root,"index.html"),html);
             // The ".invalid" name never resolves on the network, so this host can only be served
             // from the mapped folder.
@@ -552,12 +552,12 @@ sealed class PortalBrowser : AutoSearcher.Core.IPortalBrowser, IDisposable
             // View is added first so its Fill docking takes only the space left by the top address
             // bar and the bottom bar.
             Controls.Add(View); Controls.Add(address);
-            var h = Ui.Flow(Ui.Label("Zaloguj się w razie potrzeby. Marketplace ustawi " +
+            var bar = Ui.Flow(Ui.Label("Zaloguj się w razie potrzeby. Marketplace ustawi " +
                 "wyszukiwanie z profilu po zamknięciu sesji.", 9, false),
                 Ui.Button("Kopiuj adres (opcjonalnie)", () =>
                     Clipboard.SetText(View.Source?.AbsoluteUri ?? "")),
                 Ui.Button("Gotowe — zamknij sesję", Park));
-            h.Dock = DockStyle.Bottom; Controls.Add(h);
+            bar.Dock = DockStyle.Bottom; Controls.Add(bar);
             FormClosing += (_, e) =>
             {
                 // Only the user's close is turned into parking. Closes for other reasons, such as
