@@ -42,7 +42,7 @@ sealed partial class MainForm : Form
     {
         if (!smoke) throw new InvalidOperationException("Test VIN wymaga izolowanej instancji.");
         tabs.SelectedTab = vinPage;
-        vinPanel.VerifyStateAndCapture(output, path => vinPanel.CaptureRequested(path));
+        vinPanel.VerifyStateAndCapture(output, path => vinPanel.CaptureWindow(path));
         // The panel is checked and captured twice, at the current size and at MinimumSize. The
         // original size is restored afterwards.
         var normal = Size;
@@ -50,7 +50,7 @@ sealed partial class MainForm : Form
         PerformLayout();
         // Lets the shrunken layout settle and paint before the second capture.
         Application.DoEvents();
-        vinPanel.VerifyStateAndCapture(output, path => vinPanel.CaptureRequested(path));
+        vinPanel.VerifyStateAndCapture(output, path => vinPanel.CaptureWindow(path));
         Size = normal;
     }
 

@@ -247,8 +247,7 @@ internal sealed class VehicleMapForm : WinForms.Form
                 ready.TrySetResult();
                 break;
             case "open":
-                MapVehicle linkedCar = Find(message.GetProperty("id").GetString());
-                openLink(linkedCar.Url);
+                openLink(Find(message.GetProperty("id").GetString()).Url);
                 break;
             case "location":
                 MapVehicle car = Find(message.GetProperty("id").GetString());
@@ -409,16 +408,14 @@ internal sealed class VehicleMapForm : WinForms.Form
         
         static Listing Ad(string id, string city = "Wrocław")
         {
-            int price = 60000;
-            return new Listing { VehicleId = id, Source = "OTOMOTO", SourceId = id, Title = "Ford Focus " + id, Make = "Ford", Model = "Focus", City = city, Price = price, PriceKind = "gross", Read = true, Url = "https://www.otomoto.pl/osobowe/oferta/test-ID" + id + ".html" };
+            return new Listing { VehicleId = id, Source = "OTOMOTO", SourceId = id, Title = "Ford Focus " + id, Make = "Ford", Model = "Focus", City = city, Price = 60000, PriceKind = "gross", Read = true, Url = "https://www.otomoto.pl/osobowe/oferta/test-ID" + id + ".html" };
         }
 
         async Task<string> Script(string script) => await form.view.CoreWebView2.ExecuteScriptAsync(script);
 
         async Task AssertMap(string condition, string name)
         {
-            var result = await Script(condition);
-            if (result != "true")
+            if (await Script(condition) != "true")
                 throw new Exception("Test mapy: " + name + "; " + await Script("JSON.stringify(window.fenlarenMap.state())"));
         }
 

@@ -1,6 +1,7 @@
 using AutoSearcher.Core;using Microsoft.Web.WebView2.Core;using Microsoft.Web.WebView2.WinForms;using System.Text.Json;namespace AutoSearcher;
 /// <summary>
-/// Stays null until a transfer succeeds, and is then set together with DialogResult.OK.
+/// A VIN decoder's page in an embedded browser. Its Report stays null until a transfer succeeds,
+/// and is then set together with DialogResult.OK.
 /// </summary>
 internal sealed class VinBrowserForm:Form{readonly WebView2 view=new(){Dock=DockStyle.Fill};readonly Label info=new(){Dock=DockStyle.Bottom,Height=64,Padding=new(10),AutoEllipsis=true};readonly Button transfer;readonly VinProvider provider;readonly string vin;bool busy,loaded;public VinReport? Report{get;private set;}
 public VinBrowserForm(string folder,VinProvider provider,string vin){this.provider=provider;this.vin=VinDecoding.Validate(vin);Text="VIN · "+provider.Name;Size=new(1160,850);MinimumSize=new(800,600);StartPosition=FormStartPosition.CenterParent;Font=new("Segoe UI",10);BackColor=Ui.Background;

@@ -329,7 +329,7 @@ internal sealed class VinPanel : UserControl
     /// Saves a picture of the window holding this panel under the given file name in the data
     /// folder.
     /// </summary>
-    internal void CaptureRequested(string name)
+    internal void CaptureWindow(string name)
     {
         Control window = FindForm() ?? (Control)this;
         using var image = new Bitmap(window.Width, window.Height);
