@@ -31,31 +31,31 @@ internal sealed class DashboardPanel : UserControl
         layout.SetColumnSpan(heading, 2);
 
         TableLayoutPanel metrics = new() { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, Margin = Padding.Empty };
-        foreach (var item in new[] { ("Nowe / zmiany ceny", fresh, showNew), ("Obejrzane", viewed, showViewed), ("Ulubione", favorites, showFavorites), ("Aktywne profile", profiles, showProfiles) })
+        foreach ((string Caption, Label Figure, Action Open) item in new[] { ("Nowe / zmiany ceny", fresh, showNew), ("Obejrzane", viewed, showViewed), ("Ulubione", favorites, showFavorites), ("Aktywne profile", profiles, showProfiles) })
         {
             metrics.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
             Panel card = Card<MetricCard>();
-            Label title = TextLabel(item.Item1, 10, false);
+            Label title = TextLabel(item.Caption, 10, false);
             title.Dock = DockStyle.Bottom;
             title.Height = 26;
-            item.Item2.Dock = DockStyle.Fill;
+            item.Figure.Dock = DockStyle.Fill;
             // The Fill control is added before the docked title because WinForms docks the
             // last-added control first. Reversing the order would let the value cover the title.
-            card.Controls.Add(item.Item2);
+            card.Controls.Add(item.Figure);
             card.Controls.Add(title);
             card.Cursor = Cursors.Hand;
-            card.AccessibleName = item.Item1;
+            card.AccessibleName = item.Caption;
             card.TabStop = true;
             // Clicks on child labels do not reach the card, so each control gets the same handler.
-            card.Click += (_, _) => item.Item3();
-            title.Click += (_, _) => item.Item3();
-            item.Item2.Click += (_, _) => item.Item3();
+            card.Click += (_, _) => item.Open();
+            title.Click += (_, _) => item.Open();
+            item.Figure.Click += (_, _) => item.Open();
             // Enter or Space on a focused card runs the same action as a click.
             card.KeyDown += (_, e) =>
             {
                 if (e.KeyCode is Keys.Enter or Keys.Space)
                 {
-                    item.Item3();
+                    item.Open();
                     e.Handled = true;
                 }
             };
@@ -128,21 +128,21 @@ internal sealed class DashboardPanel : UserControl
                     ? "kontrola w toku"
                     : enabled.SelectMany(p => p.Sources.Where(source => PortalCatalog.CanScan(source, settings)).Select(source =>
                     {
-                        SourceState? raw = relevant.FirstOrDefault(s => s.Key == p.Id + ":" + source);
+                        SourceState? own = relevant.FirstOrDefault(s => s.Key == p.Id + ":" + source);
                         // Sources that need configuration drop out. If every source drops out, Min
                         // over an empty nullable sequence yields null and the text becomes
                         // "skonfiguruj źródła".
-                        if (raw?.ConfigurationRequired == true) return default(DateTimeOffset?);
+                        if (own?.ConfigurationRequired == true) return default(DateTimeOffset?);
                         // With no state yet, the candidate is MinValue, so it is already due and
                         // shows as the nearest check.
-                        DateTimeOffset candidate = raw?.NextTry ?? DateTimeOffset.MinValue;
+                        DateTimeOffset candidate = own?.NextTry ?? DateTimeOffset.MinValue;
                         DateTimeOffset? shared = states.FirstOrDefault(s => s.Key == "portal:" + source)?.NextTry;
                         if (shared is DateTimeOffset wait && wait > candidate) candidate = wait;
                         // The due time is the latest of the profile's own retry time, the
                         // portal-wide retry time and the last scan plus the interval. Example:
                         // last scan 10:00 with a 30-minute interval gives 10:30, but a portal
                         // retry at 10:45 makes it 10:45.
-                        if (raw?.LastScanAt is DateTimeOffset last && last.AddMinutes(settings.IntervalMinutes) > candidate) candidate = last.AddMinutes(settings.IntervalMinutes);
+                        if (own?.LastScanAt is DateTimeOffset last && last.AddMinutes(settings.IntervalMinutes) > candidate) candidate = last.AddMinutes(settings.IntervalMinutes);
                         return candidate;
                     })).Where(t => t.HasValue).Min() is DateTimeOffset due
                         ? due <= DateTimeOffset.UtcNow ? "przy najbliższej kontroli" : due.ToLocalTime().ToString("g")

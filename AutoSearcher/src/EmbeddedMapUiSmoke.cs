@@ -12,8 +12,8 @@ internal static class EmbeddedMapUiSmoke
         // With no adapters and a silent notifier, nothing is fetched or shown as a notice.
         Scheduler scheduler = new(storage, Array.Empty<IPortalAdapter>(), notifier);
         using PortalBrowser browser = new(folder, storage.Settings);
-        using EventWaitHandle interactionGate = new(false, EventResetMode.AutoReset);
-        using MainForm form = new(storage, scheduler, notifier, folder, interactionGate,
+        using EventWaitHandle openEvent = new(false, EventResetMode.AutoReset);
+        using MainForm form = new(storage, scheduler, notifier, folder, openEvent,
             false, true, browser);
         // The map is checked only once the form is on screen. The form exits even on failure, so
         // Application.Run always returns.

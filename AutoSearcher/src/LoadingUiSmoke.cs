@@ -11,11 +11,11 @@ internal static partial class LoadingUiSmoke
         var names = PortalCatalog.All.Select(p => p.Name).ToArray();
         var profile = new SearchProfile { Name = "Test animacji", Sources = names };
         store.SaveProfile(profile);
-        var removeable = new SearchProfile { Name = profile.Name, Sources = ["OTOMOTO"] };
-        store.SaveProfile(removeable);
+        var waitingProfile = new SearchProfile { Name = profile.Name, Sources = ["OTOMOTO"] };
+        store.SaveProfile(waitingProfile);
         store.SaveSettings(new AppSettings { FirstRun = false, AuthorizedSources = names });
         var waiting = new Waiting();
-        var immediate = new Immediate { WaitProfileId = removeable.Id };
+        var immediate = new Immediate { WaitProfileId = waitingProfile.Id };
         INotifier notifier = new Silent();
         var scheduler = new Scheduler(store, new IPortalAdapter[] { immediate, waiting }, notifier);
         using var portal = new PortalBrowser(output, store.Settings);
@@ -34,24 +34,24 @@ internal static partial class LoadingUiSmoke
             // first.
             await Task.Delay(220);
             var second = form.CaptureLoadingFrame(Path.Combine(output, "loading-frame-2.png"));
-            if (!first.Visible || !first.Running || first.Angle == second.Angle || first.Mode != 2 || !first.Status.Contains("Skanowanie równoległe"))
+            if (!first.Visible || !first.Running || first.Angle == second.Angle || first.LoadingRows != 2 || !first.Status.Contains("Skanowanie równoległe"))
                 throw new InvalidOperationException("Nieprawidłowy stan animacji pobierania.");
             // Progress counts all profiles and portals together. Five of seven checks done is 5/7,
             // shown as 71% filled, and 2/7 (about 28.6%) is shown as 29% left.
-            if (first.Shown != 71 || !first.Label.Contains("5/7 kontroli") || !first.Label.Contains("29% pozostało"))
+            if (first.Progress != 71 || !first.Label.Contains("5/7 kontroli") || !first.Label.Contains("29% pozostało"))
                 throw new InvalidOperationException("Pasek nie pokazuje postępu całej kolejki profili i portali.");
-            if (first.Item8 || first.Item9)
+            if (first.ScanButtonEnabled || first.ScanMenuEnabled)
                 throw new InvalidOperationException("Przycisk sprawdzania pozostał aktywny podczas skanu.");
             cancellation.Cancel();
             // Awaiting the cancelled scan lets it finish before the idle frame is captured. The
             // expected OperationCanceledException is swallowed.
             try { await active; } catch (OperationCanceledException) { }
             var stopped = form.CaptureLoadingFrame(Path.Combine(output, "loading-idle.png"));
-            if (stopped.Visible || stopped.Running || stopped.Mode != 0)
+            if (stopped.Visible || stopped.Running || stopped.LoadingRows != 0)
                 throw new InvalidOperationException("Animacja nie zgasła po anulowaniu skanu.");
-            if (stopped.Shown != 71 || !stopped.Label.StartsWith("Przerwano"))
+            if (stopped.Progress != 71 || !stopped.Label.StartsWith("Przerwano"))
                 throw new InvalidOperationException("Anulowany skan nie może pokazywać zakończenia.");
-            if (!stopped.Item8 || !stopped.Item9)
+            if (!stopped.ScanButtonEnabled || !stopped.ScanMenuEnabled)
                 throw new InvalidOperationException("Przycisk sprawdzania nie został przywrócony po anulowaniu.");
 
             var removed = scheduler.ScanAsync(force: true, default);
@@ -60,10 +60,10 @@ internal static partial class LoadingUiSmoke
             // TimeoutException after 3 seconds, which fails the run.
             await removed.WaitAsync(TimeSpan.FromSeconds(3));
             var removedState = form.CaptureLoadingFrame(Path.Combine(output, "loading-profiles-removed.png"));
-            if (removedState.Visible || removedState.Running || removedState.Mode != 0 || removedState.Shown != 0
+            if (removedState.Visible || removedState.Running || removedState.LoadingRows != 0 || removedState.Progress != 0
                 || !removedState.Label.Contains("Brak aktywnych profili"))
                 throw new InvalidOperationException("Usunięcie profili nie zatrzymało skanu i wskaźników pobierania.");
-            if (!removedState.Item8 || !removedState.Item9)
+            if (!removedState.ScanButtonEnabled || !removedState.ScanMenuEnabled)
                 throw new InvalidOperationException("Przycisk sprawdzania nie został przywrócony po usunięciu profili.");
 
             // Every profile was deleted above, and an empty profile list leaves the fill at 0.
@@ -71,22 +71,22 @@ internal static partial class LoadingUiSmoke
             store.SaveProfile(new SearchProfile { Sources = ["OTOMOTO"] });
             await scheduler.ScanAsync(force: true, default);
             var completed = form.CaptureLoadingFrame(Path.Combine(output, "loading-complete.png"));
-            if (!completed.Item8 || !completed.Item9 || completed.Shown != 100)
+            if (!completed.ScanButtonEnabled || !completed.ScanMenuEnabled || completed.Progress != 100)
                 throw new InvalidOperationException("Przycisk nie został przywrócony po zakończeniu skanu.");
 
             immediate.Fail = true;
             await scheduler.ScanAsync(force: true, default);
             var failed = form.CaptureLoadingFrame(Path.Combine(output, "loading-failure.png"));
-            if (!failed.Item8 || !failed.Item9 || scheduler.ProblemChecks != 1)
+            if (!failed.ScanButtonEnabled || !failed.ScanMenuEnabled || scheduler.ProblemChecks != 1)
                 throw new InvalidOperationException("Przycisk nie został przywrócony po błędzie portalu.");
             File.WriteAllText(Path.Combine(output, "loading-test.json"), Json.Write(new
             {
                 ok = true,
                 firstAngle = first.Angle,
                 secondAngle = second.Angle,
-                firstMode = first.Mode,
+                firstMode = first.LoadingRows,
                 firstStatus = first.Status,
-                firstFill = first.Shown,
+                firstFill = first.Progress,
                 firstLabel = first.Label,
                 cancelledLabel = stopped.Label,
                 cancellationStopsAnimation = !stopped.Running && !stopped.Visible,

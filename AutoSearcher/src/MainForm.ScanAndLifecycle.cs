@@ -259,7 +259,7 @@ sealed partial class MainForm : Form
         Close();
     }
 
-    internal (bool Visible, bool Running, int Angle, int Mode, string Status, int Shown, string Label, bool, bool) CaptureLoadingFrame(string path)
+    internal (bool Visible, bool Running, int Angle, int LoadingRows, string Status, int Progress, string Label, bool ScanButtonEnabled, bool ScanMenuEnabled) CaptureLoadingFrame(string path)
     {
         tabs.SelectedIndex = 2;
         RefreshViews();

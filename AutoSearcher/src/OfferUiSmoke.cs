@@ -10,8 +10,8 @@ namespace AutoSearcher;
 internal static class OfferUiSmoke
 {
     /// <summary>
-    /// Each check runs on its own form, and each form is closed before the next one is created. A
-    /// check that throws ends the run before the report is written.
+    /// Each group of checks runs on its own form, and each form is closed before the next one is
+    /// created. A check that throws ends the run before the report is written.
     /// </summary>
     internal static async Task Run(string output)
     {

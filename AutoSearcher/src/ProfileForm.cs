@@ -22,11 +22,11 @@ internal sealed class ProfileForm:Form
     readonly TextBox olxUrl=new(){Width=770};
     readonly TextBox marketplaceUrl=new(){Width=770};
 
-    public ProfileForm(SearchProfile source)
+    public ProfileForm(SearchProfile original)
     {
-        // Controls below are filled from source. Save writes only to Profile, so the caller should
+        // Controls below are filled from original. Save writes only to Profile, so the caller should
         // read Profile after DialogResult OK.
-        Profile=Json.Copy(source);
+        Profile=Json.Copy(original);
         Text="Profil wyszukiwania · FenlaRen"; Font=new("Segoe UI",10); BackColor=Ui.Background; StartPosition=FormStartPosition.CenterParent; Size=new(970,870); MinimumSize=new(820,650);
         var scroll=new Panel{Dock=DockStyle.Fill,AutoScroll=true,Padding=new(18)};
         var root=new FlowLayoutPanel{FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoSize=true,Dock=DockStyle.Top};
@@ -37,8 +37,8 @@ internal sealed class ProfileForm:Form
         root.Controls.Add(Ui.Flow(Ui.Label("Marka"),make,Ui.Label("Model"),model));
         var table=new TableLayoutPanel{AutoSize=true,ColumnCount=5,Padding=new(6),Margin=new(0,10,0,10)};
         foreach(var h in new[]{"Kryterium","Warunek od","Wartość od","Warunek do","Wartość do"})table.Controls.Add(Ui.Label(h,9,true));
-        AddRange(table,"Rok produkcji",source.Year); AddRange(table,"Cena [PLN brutto]",source.Price); AddRange(table,"Moc [KM]",source.Power);
-        AddRange(table,"Pojemność [cm³]",source.Capacity); AddRange(table,"Przebieg [km]",source.Mileage);
+        AddRange(table,"Rok produkcji",original.Year); AddRange(table,"Cena [PLN brutto]",original.Price); AddRange(table,"Moc [KM]",original.Power);
+        AddRange(table,"Pojemność [cm³]",original.Capacity); AddRange(table,"Przebieg [km]",original.Mileage);
         root.Controls.Add(table);
         var options=new FlowLayoutPanel{AutoSize=true,WrapContents=true,MaximumSize=new(850,0)};
         options.Controls.Add(Group("Nadwozie",bodies)); options.Controls.Add(Group("Skrzynia biegów",gears)); options.Controls.Add(Group("Paliwo",fuels)); options.Controls.Add(Group("Portale",sources));
@@ -54,30 +54,30 @@ internal sealed class ProfileForm:Form
         root.Controls.Add(Ui.Label("Marketplace — wyszukiwanie automatyczne z profilu",10,true));
         root.Controls.Add(Ui.Label("Miasto, promień, nadwozie i cena ustawiają się automatycznie. Nie musisz kopiować linku.\nPozostałe parametry są sprawdzane lokalnie, jeśli oferta je udostępnia.",9));
         // This box starts checked only when the profile already has a custom Marketplace address.
-        var customMarketplace=new CheckBox{Text="Własny adres Marketplace (opcje zaawansowane)",AutoSize=true,Checked=!string.IsNullOrWhiteSpace(source.MarketplaceSearchUrl)};
+        var customMarketplace=new CheckBox{Text="Własny adres Marketplace (opcje zaawansowane)",AutoSize=true,Checked=!string.IsNullOrWhiteSpace(original.MarketplaceSearchUrl)};
         marketplaceUrl.Visible=customMarketplace.Checked;
         // Unchecking clears the address, so Save stores an empty Marketplace URL.
         customMarketplace.CheckedChanged+=(_,_)=>{marketplaceUrl.Visible=customMarketplace.Checked;if(!customMarketplace.Checked)marketplaceUrl.Clear();};
         root.Controls.Add(customMarketplace);
         root.Controls.Add(marketplaceUrl);
-        olxUrl.Text=source.OlxSearchUrl;
-        marketplaceUrl.Text=source.MarketplaceSearchUrl;
+        olxUrl.Text=original.OlxSearchUrl;
+        marketplaceUrl.Text=original.MarketplaceSearchUrl;
         root.Controls.Add(Ui.Label("Sesję portalu otworzysz w Ustawieniach, jeśli będzie potrzebne logowanie.\nMarketplace może zwracać niepełne dane. Aby dostawać ich alerty, zaznacz opcję powiadomień powyżej.\nBrakujące parametry pozostają niepotwierdzone. Własny adres zastępuje automatyczne filtry portalu.",9));
         summary.MaximumSize=new(820,0); root.Controls.Add(summary);
         var save=Ui.Button("Zapisz profil",Save,true); var cancel=Ui.Button("Anuluj",()=>Close(),false);
         var buttons=Ui.Flow(save,cancel,Ui.Button("Przykład: kombi 2021+",Example)); buttons.Dock=DockStyle.Bottom; Controls.Add(buttons);
         AcceptButton=save; CancelButton=cancel;
-        name.Text=source.Name; make.Text=source.Make; model.Text=source.Model; city.Text=source.City; enabled.Checked=source.Enabled; unverified.Checked=source.NotifyUnverified; radius.Value=source.RadiusKm??0;
+        name.Text=original.Name; make.Text=original.Make; model.Text=original.Model; city.Text=original.City; enabled.Checked=original.Enabled; unverified.Checked=original.NotifyUnverified; radius.Value=original.RadiusKm??0;
         // A stored city is matched on name and both coordinates, so only the exact list entry is
         // selected. If nothing matches, SelectedItem becomes null and the index stays -1.
-        if(!string.IsNullOrWhiteSpace(source.City))city.SelectedItem=Geo.Cities.FirstOrDefault(c=>c.Latitude==source.CenterLatitude&&c.Longitude==source.CenterLongitude&&c.Name==source.City);
+        if(!string.IsNullOrWhiteSpace(original.City))city.SelectedItem=Geo.Cities.FirstOrDefault(c=>c.Latitude==original.CenterLatitude&&c.Longitude==original.CenterLongitude&&c.Name==original.City);
         // No list entry matched, so this puts the stored name back as free text.
-        if(city.SelectedIndex<0)city.Text=source.City;
+        if(city.SelectedIndex<0)city.Text=original.City;
         // CheckedChanged fires only when the value changes. Enabled is set here too, because a
         // profile without a city leaves the box unchecked and raises no event.
-        limitLocation.Checked=!string.IsNullOrWhiteSpace(source.City); city.Enabled=radius.Enabled=limitLocation.Checked;
-        damaged.SelectedIndex=source.Damaged is null?0:(source.Damaged.Value?2:1);
-        Check(bodies,source.Bodies);Check(gears,source.Gearboxes);Check(fuels,source.Fuels);Check(sources,source.Sources);
+        limitLocation.Checked=!string.IsNullOrWhiteSpace(original.City); city.Enabled=radius.Enabled=limitLocation.Checked;
+        damaged.SelectedIndex=original.Damaged is null?0:(original.Damaged.Value?2:1);
+        Check(bodies,original.Bodies);Check(gears,original.Gearboxes);Check(fuels,original.Fuels);Check(sources,original.Sources);
         // These handlers are attached only after every field is loaded, so loading does not
         // rebuild the summary once per control. The ranges dictionary must already be filled by
         // AddRange.

@@ -7,7 +7,7 @@ namespace AutoSearcher;
 /// </summary>
 sealed class SettingsPanel:UserControl{public SettingsPanel(Store store,INotifier notifier,string folder,Action refresh,PortalBrowser browser,ProductTelemetry? telemetry=null){AutoScroll=true;var s=store.Settings();var interval=new NumericUpDown{Minimum=30,Maximum=1440,Value=s.IntervalMinutes,Width=110,AccessibleName="Odstęp sprawdzania w minutach"};
 // Index 1 of the unit combo means the threshold is a percentage; index 0 means an amount in PLN.
-var pages=new NumericUpDown{Minimum=1,Maximum=10,Value=s.MaxPages,Width=110};var threshold=new NumericUpDown{Minimum=0,Maximum=10000000,DecimalPlaces=2,Value=s.PriceThreshold,Width=130};var percent=Ui.Combo("PLN","%");percent.SelectedIndex=s.ThresholdPercent?1:0;
+var pages=new NumericUpDown{Minimum=1,Maximum=10,Value=s.MaxPages,Width=110};var threshold=new NumericUpDown{Minimum=0,Maximum=10000000,DecimalPlaces=2,Value=s.PriceThreshold,Width=130};var unit=Ui.Combo("PLN","%");unit.SelectedIndex=s.ThresholdPercent?1:0;
 var increases=new CheckBox{Text="Powiadamiaj także o wzrostach ceny",AutoSize=true,Checked=s.PriceIncreases};var empty=new CheckBox{Text="Powiadamiaj, jeśli kontrola nie znalazła nowych ofert",AutoSize=true,Checked=s.NotifyEmpty};
 var autostart=new CheckBox{Text="Uruchamiaj po zalogowaniu do Windows",AutoSize=true,Checked=WindowsIntegration.AutostartEnabled};
 // A source counts as enabled when its exact name is in AuthorizedSources. The save handler writes
@@ -19,7 +19,7 @@ var olx=new CheckBox{Text="Mam uprawniony dostęp do danych OLX — włącz moni
 var quiet=new CheckBox{Text="Godziny ciszy",AutoSize=true,Checked=s.QuietEnabled};var from=new NumericUpDown{Minimum=0,Maximum=23,Value=s.QuietFrom,Width=60};var to=new NumericUpDown{Minimum=0,Maximum=23,Value=s.QuietTo,Width=60};
 var panel=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(10)};
 panel.Controls.Add(Ui.Label("Dopasuj działanie programu",23,true));panel.Controls.Add(Ui.Flow(Ui.Label("Sprawdzaj co [min]",10),interval,Ui.Label("Limit stron na profil",10),pages));panel.Controls.Add(Ui.Label("Minimum 30 minut. Zapytania są wykonywane kolejno, z odstępem co najmniej 3 sekund.\nPrzycisk „Sprawdź teraz” respektuje przerwy narzucone przez portal.",9));
-panel.Controls.Add(Ui.Flow(Ui.Label("Minimalna zmiana ceny",10),threshold,percent));panel.Controls.Add(increases);panel.Controls.Add(empty);panel.Controls.Add(Ui.Flow(quiet,Ui.Label("od godziny",10),from,Ui.Label("do godziny",10),to));
+panel.Controls.Add(Ui.Flow(Ui.Label("Minimalna zmiana ceny",10),threshold,unit));panel.Controls.Add(increases);panel.Controls.Add(empty);panel.Controls.Add(Ui.Flow(quiet,Ui.Label("od godziny",10),from,Ui.Label("do godziny",10),to));
 panel.Controls.Add(Ui.Label("Godziny według zegara Windows. Zdarzenia z ciszy czekają na późniejsze podsumowanie.\nTa sama godzina od i do oznacza ciszę przez całą dobę.",9));panel.Controls.Add(autostart);
 // Reloads the stored settings before changing one flag, so unsaved edits in other fields are not
 // saved along with it.
@@ -43,7 +43,7 @@ panel.Controls.Add(Ui.Flow(Ui.Button("Warunki Gratki",()=>WindowsIntegration.Ope
 // sources become empty strings that are then filtered out: with only OLX and Marketplace checked
 // the result is ["OLX","Marketplace"]. Validate runs before the autostart change and the save, so
 // if it throws, neither is applied. The GUID makes each test notice's id unique.
-panel.Controls.Add(Ui.Flow(Ui.Button("Zapisz ustawienia",()=>Ui.Try(this,()=>{var cfg=store.Settings();cfg.IntervalMinutes=(int)interval.Value;cfg.MaxPages=(int)pages.Value;cfg.PriceThreshold=threshold.Value;cfg.ThresholdPercent=percent.SelectedIndex==1;cfg.PriceIncreases=increases.Checked;cfg.NotifyEmpty=empty.Checked;cfg.QuietEnabled=quiet.Checked;cfg.QuietFrom=(int)from.Value;cfg.QuietTo=(int)to.Value;cfg.AuthorizedSources=new[]{gratka.Checked?"Gratka":"",sprzedajemy.Checked?"Sprzedajemy":"",olx.Checked?"OLX":"",marketplace.Checked?"Marketplace":""}.Where(x=>x.Length>0).ToArray();cfg.Validate();WindowsIntegration.SetAutostart(autostart.Checked);store.SaveSettings(cfg);refresh();MessageBox.Show(this,"Ustawienia zapisane.","IzerKa");}),true),Ui.Button("Test powiadomienia",()=>Ui.Try(this,()=>notifier.Show(new Notice("test:"+Guid.NewGuid(),"IzerKa działa","Kliknij, aby otworzyć Autoplac. Jeśli nic nie widać, sprawdź ustawienia powiadomień i tryb Nie przeszkadzać w Windows.","https://autoplac.pl/oferty/samochody-osobowe",DateTimeOffset.UtcNow))))));
+panel.Controls.Add(Ui.Flow(Ui.Button("Zapisz ustawienia",()=>Ui.Try(this,()=>{var cfg=store.Settings();cfg.IntervalMinutes=(int)interval.Value;cfg.MaxPages=(int)pages.Value;cfg.PriceThreshold=threshold.Value;cfg.ThresholdPercent=unit.SelectedIndex==1;cfg.PriceIncreases=increases.Checked;cfg.NotifyEmpty=empty.Checked;cfg.QuietEnabled=quiet.Checked;cfg.QuietFrom=(int)from.Value;cfg.QuietTo=(int)to.Value;cfg.AuthorizedSources=new[]{gratka.Checked?"Gratka":"",sprzedajemy.Checked?"Sprzedajemy":"",olx.Checked?"OLX":"",marketplace.Checked?"Marketplace":""}.Where(x=>x.Length>0).ToArray();cfg.Validate();WindowsIntegration.SetAutostart(autostart.Checked);store.SaveSettings(cfg);refresh();MessageBox.Show(this,"Ustawienia zapisane.","IzerKa");}),true),Ui.Button("Test powiadomienia",()=>Ui.Try(this,()=>notifier.Show(new Notice("test:"+Guid.NewGuid(),"IzerKa działa","Kliknij, aby otworzyć Autoplac. Jeśli nic nie widać, sprawdź ustawienia powiadomień i tryb Nie przeszkadzać w Windows.","https://autoplac.pl/oferty/samochody-osobowe",DateTimeOffset.UtcNow))))));
 // The copy may not target the live database file. The comparison ignores case because Windows
 // paths do. The suggested name includes the local date in yyyy-MM-dd form.
 panel.Controls.Add(Ui.Label("Twoje dane",16,true));panel.Controls.Add(Ui.Label(folder,9));panel.Controls.Add(Ui.Flow(Ui.Button("Kopia bazy",()=>Ui.Try(this,()=>{using var d=new SaveFileDialog{Filter="Baza SQLite|*.db",FileName="izerka-kopia-"+DateTime.Now.ToString("yyyy-MM-dd")+".db"};if(d.ShowDialog(this)==DialogResult.OK){if(Path.GetFullPath(d.FileName).Equals(Path.Combine(folder,"autosearcher.db"),StringComparison.OrdinalIgnoreCase))throw new ArgumentException("Wybierz inne miejsce dla kopii.");store.Backup(d.FileName);}})),Ui.Button("Otwórz folder danych",()=>WindowsIntegration.OpenFolder(folder))));
@@ -53,7 +53,7 @@ if(telemetry!=null)panel.Controls.Add(PrivacyDialog.Settings(telemetry));
 Controls.Add(panel);
 // The stored unit is selected again when the control loads, so the combo shows it once the control
 // is displayed.
-Load+=(_,__)=>percent.SelectedIndex=s.ThresholdPercent?1:0;
+Load+=(_,__)=>unit.SelectedIndex=s.ThresholdPercent?1:0;
 // This is async void, so an exception that escaped would not return to any caller. It is caught
 // here and shown to the user instead.
 async void Open(string source,bool login=false){try{await browser.ShowAsync(source,login);}catch(Exception x){Ui.Error(this,x);}}}}
