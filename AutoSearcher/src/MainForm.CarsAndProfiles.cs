@@ -18,7 +18,7 @@ sealed partial class MainForm : Form
         int oldHorizontalScroll = cars.HorizontalScrollingOffset;
         int oldColumn = cars.CurrentCell?.ColumnIndex ?? 0;
         int oldRow = cars.CurrentRow?.Index ?? -1;
-        var oldVisibleKey = oldRow >= 0 && oldRow < visibleCarRows.Count ? visibleCarRows[oldRow] : null;
+        var oldCurrentRow = oldRow >= 0 && oldRow < visibleCarRows.Count ? visibleCarRows[oldRow] : null;
         var oldSelected = cars.SelectedRows.Cast<DataGridViewRow>()
             .Where(r => r.Visible)
             .Select(r => r.Index)
@@ -29,7 +29,7 @@ sealed partial class MainForm : Form
         var profilesToUse = selectedProfile != null
             ? new[] { selectedProfile }
             : store.Profiles().Where(p => p.Enabled).ToArray();
-        bool hasNew = onlyNew.Checked && stateFilter.Text != "Nieaktywne";
+        bool newOnly = onlyNew.Checked && stateFilter.Text != "Nieaktywne";
         // Hidden cars show only in the Ukryte view. The portal and text filters pick single
         // listings, so a group keeps only its copies that pass them.
         var allListings = store.Listings()
@@ -40,7 +40,7 @@ sealed partial class MainForm : Form
         // favourite, or in the Nieaktywne view. State index 0 shows every state.
         var allOffers = OfferView.Build(allListings, profilesToUse)
             .Where(o => (o.Status != "Nieaktywne" || o.Copies.Any(c => c.Favorite) || stateFilter.Text == "Nieaktywne")
-                && (stateFilter.SelectedIndex <= 0 || o.Status == stateFilter.Text) && (!hasNew || o.HasUnread))
+                && (stateFilter.SelectedIndex <= 0 || o.Status == stateFilter.Text) && (!newOnly || o.HasUnread))
             .ToList();
         // A SelectedIndex of -1 falls back to the first sort option.
         var sortOption = CarSortOptions[Math.Max(0, sortFilter.SelectedIndex)];
@@ -77,13 +77,13 @@ sealed partial class MainForm : Form
             ? " Lokalizacja: " + activeCity + (activeProfile.RadiusKm is { } activeRadius ? $" + {activeRadius} km." : " — tylko ta miejscowość.")
             : "";
         carSummary.Text = $"Widok „{stateFilter.Text}”: {allOffers.Count} samochodów · {allOffers.Sum(o => o.Copies.Length)} ogłoszeń." +
-            (hasNew ? " Tylko nowe i zmiany ceny." : "") + locationFilter +
+            (newOnly ? " Tylko nowe i zmiany ceny." : "") + locationFilter +
             (allOffers.Count == 0
-                ? hasNew ? "\nNie ma nieobejrzanych ofert w tym widoku. Wyłącz filtr nowych, aby zobaczyć pozostałe."
+                ? newOnly ? "\nNie ma nieobejrzanych ofert w tym widoku. Wyłącz filtr nowych, aby zobaczyć pozostałe."
                     : "\nBrak ofert dla tego widoku i kryteriów. Wynik skanu sprawdzisz w Źródłach i diagnostyce."
                 : "");
         var selectedProfileForLog = profileFilter.SelectedItem as SearchProfile;
-        var log = new { profile = selectedProfileForLog is null ? null : SyncDiagnostics.Token(selectedProfileForLog.Id), source = sourceFilter.SelectedIndex == 0 ? null : SyncDiagnostics.Source(sourceFilter.Text), stateFilter = stateFilter.SelectedIndex, onlyNew = hasNew, hasSearch = !string.IsNullOrWhiteSpace(search.Text), listings = allListings.Count, cars = allOffers.Count };
+        var log = new { profile = selectedProfileForLog is null ? null : SyncDiagnostics.Token(selectedProfileForLog.Id), source = sourceFilter.SelectedIndex == 0 ? null : SyncDiagnostics.Source(sourceFilter.Text), stateFilter = stateFilter.SelectedIndex, onlyNew = newOnly, hasSearch = !string.IsNullOrWhiteSpace(search.Text), listings = allListings.Count, cars = allOffers.Count };
         var logText = Json.Write(log);
         // The view is logged only when its summary differs from the last one written.
         if (logText != lastViewLog) { lastViewLog = logText; Log.Sync.Write("cars.view", ("view", log)); }
@@ -92,7 +92,7 @@ sealed partial class MainForm : Form
             var entry = rows[row];
             var l = entry.Listing;
             var o = entry.Group.Offer;
-            string line = entry.IsChild ? "" : o.Copies.Length >= 2
+            string groupText = entry.IsChild ? "" : o.Copies.Length >= 2
                 ? (expandedCars.Contains(l.VehicleId) ? "▼ " : "▶ ") + o.Copies.Length
                 : "";
             // A child row lists only the profiles that match that one listing, not the whole
@@ -100,7 +100,7 @@ sealed partial class MainForm : Form
             string copyProfiles = entry.IsChild
                 ? string.Join(", ", profilesToUse.Where(p => Matcher.Evaluate(p, l).Kind != MatchKind.Rejected).Select(p => p.Name).Distinct().Order(StringComparer.Ordinal))
                 : entry.Group.Profiles;
-            var values = new object[] { entry.IsChild ? OfferView.Status([l]) : o.Status, (entry.IsChild ? "↳ " : "") + l.Title, l.PriceText, l.YearText, l.Mileage?.ToString("N0") ?? "?", l.Power?.ToString("0.#") ?? "?", entry.IsChild ? l.Source : entry.Group.Sources, copyProfiles, (entry.IsChild ? l.FirstSeen : o.FirstSeen).ToLocalTime().ToString("g"), "Otwórz · " + l.Source, line };
+            var values = new object[] { entry.IsChild ? OfferView.Status([l]) : o.Status, (entry.IsChild ? "↳ " : "") + l.Title, l.PriceText, l.YearText, l.Mileage?.ToString("N0") ?? "?", l.Power?.ToString("0.#") ?? "?", entry.IsChild ? l.Source : entry.Group.Sources, copyProfiles, (entry.IsChild ? l.FirstSeen : o.FirstSeen).ToLocalTime().ToString("g"), "Otwórz · " + l.Source, groupText };
             if (keepRows)
                 for (int i = 0; i < values.Length; i++)
                 {
@@ -117,17 +117,16 @@ sealed partial class MainForm : Form
             cars.Rows[row].DefaultCellStyle.BackColor = entry.IsChild ? Color.FromArgb(234, 242, 239) : row % 2 == 0 ? Color.White : Color.FromArgb(247, 250, 249);
             cars.Rows[row].Cells[1].Style.Padding = entry.IsChild ? new Padding(22, 5, 5, 5) : new Padding(5);
             cars.Rows[row].Cells["OfferGroup"].ToolTipText = o.Copies.Length > 1 ? DuplicateMatcher.Explanation(o.Copies) + (entry.IsChild ? "" : "\nKliknij, aby rozwinąć lub zwinąć pozostałe ogłoszenia.") : "Jedno ogłoszenie tego samochodu.";
-            var priceCell = cars.Rows[row].Cells[0];
-            priceCell.ToolTipText = entry.IsChild || !o.Copies.Any(a => a.PriceChangedSinceRead) ? "" : "Zmiana ceny: " + string.Join(", ", o.Copies.Where(a => a.PriceChangedSinceRead).Select(a => a.Source + " · " + a.PriceText)) + ". Rozwiń grupę, aby porównać oferty.";
+            cars.Rows[row].Cells[0].ToolTipText = entry.IsChild || !o.Copies.Any(a => a.PriceChangedSinceRead) ? "" : "Zmiana ceny: " + string.Join(", ", o.Copies.Where(a => a.PriceChangedSinceRead).Select(a => a.Source + " · " + a.PriceText)) + ". Rozwiń grupę, aby porównać oferty.";
         }
         if (!keepRows)
         {
             // Keep a selected offer anchored while sorting or responding to filters. A copy row
             // that is gone (its group collapsed) hands over to its car's main row.
-            if (oldVisibleKey is not null)
+            if (oldCurrentRow is not null)
             {
-                int newRow = visibleRowIndex(oldVisibleKey);
-                if (newRow < 0) newRow = rows.FindIndex(x => !x.IsChild && x.Listing.VehicleId == oldVisibleKey.Listing.VehicleId);
+                int newRow = visibleRowIndex(oldCurrentRow);
+                if (newRow < 0) newRow = rows.FindIndex(x => !x.IsChild && x.Listing.VehicleId == oldCurrentRow.Listing.VehicleId);
                 if (newRow >= 0) cars.CurrentCell = cars.Rows[newRow].Cells[oldColumn];
             }
             // Setting CurrentCell selects its row, so the selection is cleared afterwards and the
@@ -144,7 +143,7 @@ sealed partial class MainForm : Form
             // The view scrolls back to the previous top row, or to the previous current row if
             // that row is gone. With resetScroll it scrolls to the top instead.
             int first = resetScroll ? 0 : rows.FindIndex(x => x.RowId == topRow?.RowId);
-            if (!resetScroll && first < 0 && oldVisibleKey is not null) first = rows.FindIndex(x => x.RowId == oldVisibleKey.RowId);
+            if (!resetScroll && first < 0 && oldCurrentRow is not null) first = rows.FindIndex(x => x.RowId == oldCurrentRow.RowId);
             if (first >= 0) cars.FirstDisplayedScrollingRowIndex = first;
             cars.HorizontalScrollingOffset = oldHorizontalScroll;
         }

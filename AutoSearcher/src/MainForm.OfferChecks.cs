@@ -92,8 +92,7 @@ internal sealed partial class MainForm : Form
         RefreshViews();ShowCars(0,true);
         if(cars.Rows.Count!=2||cars.Rows.Cast<DataGridViewRow>().Any(r=>((Listing)r.Tag!).SourceId=="1"))
             throw new InvalidOperationException("Filtr nie ukrył obejrzanego duplikatu lub zgubił nowe auto.");
-        var toHide=store.Listings().Single(l=>l.SourceId=="2").VehicleId;
-        store.SetFlags(toHide,null,null,true);RefreshViews();
+        store.SetFlags(store.Listings().Single(l=>l.SourceId=="2").VehicleId,null,null,true);RefreshViews();
         if(cars.Rows.Count!=1)throw new InvalidOperationException("Obejrzana oferta pozostała w nowych.");
         // Droższa kopia nie może przesłonić nowej ceny, której momentu użytkownik jeszcze nie widział.
         Car("1",79999,"Autoplac");Car("1",80000,"OTOMOTO");
@@ -108,7 +107,7 @@ internal sealed partial class MainForm : Form
         ShowCars(1,false);
         if(cars.Rows.Count!=1||((Listing)cars.Rows[0].Tag!).SourceId!="3")throw new InvalidOperationException("Widok Nowy zawiera obejrzane auto lub auto ze zmianą ceny.");
         // Dwa różne profile z identyczną nazwą nie mogą nadpisać się nawzajem.
-        profileFilter.SelectedItem=profileFilter.Items.Cast<object>().OfType<SearchProfile>().Single(p=>p.Id==q.Id);
+        profileFilter.SelectedItem=profileFilter.Items.OfType<SearchProfile>().Single(p=>p.Id==q.Id);
         RefreshViews();
         if((profileFilter.SelectedItem as SearchProfile)?.Id!=q.Id)throw new InvalidOperationException("Zmieniono wybrany profil na inny o tej samej nazwie.");
         ShowCars(0,true);
@@ -131,8 +130,8 @@ internal sealed partial class MainForm : Form
         // Pending window messages are processed before the settings tab's controls are collected.
         Application.DoEvents();
         var visible=Descendants(tabs.SelectedTab).ToArray();
-        var speed=visible.OfType<NumericUpDown>().Single(c=>c.AccessibleName=="Odstęp sprawdzania w minutach");
-        if(speed.Minimum!=30||speed.Value!=30)throw new InvalidOperationException("Nieprawidłowe minimum odstępu w ustawieniach.");
+        var interval=visible.OfType<NumericUpDown>().Single(c=>c.AccessibleName=="Odstęp sprawdzania w minutach");
+        if(interval.Minimum!=30||interval.Value!=30)throw new InvalidOperationException("Nieprawidłowe minimum odstępu w ustawieniach.");
         if(visible.OfType<ComboBox>().Single(c=>c.Items.Contains("PLN")).Text!="%")
             throw new InvalidOperationException("Nie przywrócono procentowego progu zmiany ceny.");
         Shot("settings-interval.png");

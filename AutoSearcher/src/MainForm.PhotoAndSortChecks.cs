@@ -19,7 +19,7 @@ internal sealed partial class MainForm : Form
         var slow = new TaskCompletionSource<Bitmap>(TaskCreationOptions.RunContinuationsAsynchronously);
         var disabledDownload = new TaskCompletionSource<Bitmap>(TaskCreationOptions.RunContinuationsAsynchronously);
         var cancelledBySetting = false;
-        // The real preview is disposed and replaced by one that uses the fake downloader above.
+        // The real preview is disposed and replaced by one that uses the fake downloader below.
         photoPreview.Dispose();
         photoPreview = new OfferPhotoPreview(this, cars, async (url, token) =>
         {
@@ -185,7 +185,7 @@ internal sealed partial class MainForm : Form
         }
         // This mileage goes to the car added below. Under descending mileage it sorts to the top,
         // above the anchored rows, so the scroll and selection checks must still hold.
-        const decimal silentNullMileage = 999_999;
+        const decimal silentCarMileage = 999_999;
         if (!smoke) throw new InvalidOperationException("Test wymaga izolowanej instancji.");
         var p = new SearchProfile();
         store.SaveProfile(p);
@@ -241,7 +241,7 @@ internal sealed partial class MainForm : Form
         RefreshViews();
         // Reference equality shows a refresh without changes reused the row objects.
         if (rowBefore != cars.Rows[5]) throw new Exception("Niezmienione wiersze zostały przebudowane.");
-        var silent = Car(80); silent.Mileage = silentNullMileage;
+        var silent = Car(80); silent.Mileage = silentCarMileage;
         Add(silent); RefreshViews();
         if (((Listing)cars.Rows[cars.FirstDisplayedScrollingRowIndex].Tag!).VehicleId != anchorId || !selectedBefore.SetEquals(SelectedCarIds()) || ((Listing)cars.CurrentRow!.Tag!).VehicleId != currentBefore)
             throw new Exception("Nowa oferta zgubiła pozycję przewinięcia lub zaznaczenie.");

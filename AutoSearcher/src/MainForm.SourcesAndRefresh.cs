@@ -20,8 +20,8 @@ internal sealed partial class MainForm : Form
             Ui.Button("Sesja Marketplace", async () => { try { await browser.ShowAsync("Marketplace", false); } catch (Exception ex) { Ui.Error(this, ex); } }, false),
             Ui.Button("Odśwież stan", RefreshViews, false),
             Ui.Button("Folder danych i logów", () => WindowsIntegration.OpenFolder(folder), false));
-        var synch = Ui.Flow(Ui.Button("Zapisz diagnostykę ZIP", ExportSyncDiagnostics, true), Ui.Label("Do zgłoszenia problemu z wyszukiwaniem. Bez bazy ofert i danych logowania.", 9f, false));
-        page.Controls.Add(split); page.Controls.Add(synch); page.Controls.Add(actions);
+        var diagnosticsRow = Ui.Flow(Ui.Button("Zapisz diagnostykę ZIP", ExportSyncDiagnostics, true), Ui.Label("Do zgłoszenia problemu z wyszukiwaniem. Bez bazy ofert i danych logowania.", 9f, false));
+        page.Controls.Add(split); page.Controls.Add(diagnosticsRow); page.Controls.Add(actions);
     }
     private void ExportSyncDiagnostics() => Ui.Try(this, () =>
     {
@@ -74,8 +74,8 @@ internal sealed partial class MainForm : Form
             var canScan = PortalCatalog.CanScan(source.Name, settings);
             // Order sets precedence: not chosen, then portal unavailable, session failure, profile
             // configuration, failures, initialized, ready.
-            var status = chosen.Count == 0 ? "Nie wybrano w profilach" : !canScan ? source.State : runtimes.Any(s => s.LocalSetupFailure) ? "Sprawdź sesję portalu" : runtimes.Any(s => s.ConfigurationRequired) ? "Wymaga konfiguracji profilu" : runtimes.Any(s => s.Failures > 0) ? "Tymczasowo niedostępny" : runtimes.Any(s => s.Initialized) ? "Działa · zobacz zakres" : "Gotowy do sprawdzenia";
-            var rowIndex = sourceGrid.Rows.Add(source.Name, status, chosen.Count == 0 ? $"Profile → Edytuj → zaznacz {source.Name} i zapisz profil." : canScan && runtimes.Count > 0 ? string.Join(" | ", runtimes.Select(s => s.Status)) : source.Explanation);
+            var sourceStatus = chosen.Count == 0 ? "Nie wybrano w profilach" : !canScan ? source.State : runtimes.Any(s => s.LocalSetupFailure) ? "Sprawdź sesję portalu" : runtimes.Any(s => s.ConfigurationRequired) ? "Wymaga konfiguracji profilu" : runtimes.Any(s => s.Failures > 0) ? "Tymczasowo niedostępny" : runtimes.Any(s => s.Initialized) ? "Działa · zobacz zakres" : "Gotowy do sprawdzenia";
+            var rowIndex = sourceGrid.Rows.Add(source.Name, sourceStatus, chosen.Count == 0 ? $"Profile → Edytuj → zaznacz {source.Name} i zapisz profil." : canScan && runtimes.Count > 0 ? string.Join(" | ", runtimes.Select(s => s.Status)) : source.Explanation);
             sourceGrid.Rows[rowIndex].Tag = source;
             // A running scan overrides the computed status and limits text for this row.
             if (scheduler.ActiveScans.Any(a => a.Source == source.Name)) { sourceGrid.Rows[rowIndex].Cells[1].Value = "Skanowanie…"; sourceGrid.Rows[rowIndex].Cells[2].Value = string.Join(" | ", scheduler.ActiveScans.Where(a => a.Source == source.Name).Select(a => a.Progress)); }

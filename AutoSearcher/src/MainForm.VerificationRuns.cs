@@ -8,7 +8,7 @@ internal sealed partial class MainForm
         void Check(bool ok, string message) { if (!ok) throw new InvalidOperationException(message); }
         // relatedPrice is the price the main OTOMOTO offer must keep after its OLX copy changes to
         // priceChange.
-        int profileYear = 2020, firstPrice = 40_000, firstYear = 2010, priceChange = 62_000, relatedPrice = 65_000;
+        int profileYear = 2020, otherPrice = 40_000, excludedYear = 2010, priceChange = 62_000, relatedPrice = 65_000;
         // Both tests save profiles and listings through the store, so they refuse to run outside
         // an isolated instance.
         if (!smoke) throw new InvalidOperationException("Test wymaga izolowanej instancji.");
@@ -16,31 +16,30 @@ internal sealed partial class MainForm
         string vehicle;
         Listing excluded;
         Listing child;
-        AutoSearcher.Core.SearchProfile ford = new()
+        p = new()
         {
             Name = "Ford Focus · grupowanie",
             Year = new(profileYear, null),
             Sources = ["OTOMOTO", "OLX", "Autoplac"]
         };
-        p = ford;
         store.SaveProfile(p);
         AddListing(Photo("Autoplac", "focus"));
         AddListing(Photo("OLX", "focus"));
         AddListing(Photo("OTOMOTO", "focus"));
         var other = Photo("Autoplac", "other");
         other.Title = "Ford Focus · inny samochód";
-        other.Price = firstPrice;
+        other.Price = otherPrice;
         AddListing(other);
-        // This VIN and a year below the profile's lower bound keep the car out of the view, so
-        // five listings must show as 2 cars and 4 offers.
+        // It shares the Focus group's VIN, but a year below the profile's lower bound keeps it out
+        // of the view, so five listings must show as 2 cars and 4 offers.
         excluded = Photo("Autoplac", "old");
         excluded.Vin = "TMBGK6NW9P3010768";
-        excluded.Year = firstYear;
+        excluded.Year = excludedYear;
         AddListing(excluded);
         RefreshViews();
         ShowCars(0, false);
         Check(cars.Rows.Count == 2 && carSummary.Text.Contains("2 samochodów · 4 ogłoszeń"), "Grupy nie są domyślnie zwinięte lub licznik liczy kopie jako auta.");
-        int row = SelectedRowIndex();
+        int row = GroupLeadRowIndex();
         Check(row >= 0 && cars.Rows[row].Cells["OfferGroup"].Value?.ToString() == "▶ 3", "Brak OTOMOTO jako głównej oferty z licznikiem.");
         vehicle = visibleCarRows[row].Listing.VehicleId;
         CarsCellContentClick(cars, new(cars.Columns["OfferGroup"].Index, row));
@@ -54,16 +53,16 @@ internal sealed partial class MainForm
         foreach (var sort in CarSortOptions)
         {
             sortFilter.SelectedIndex = Array.IndexOf(CarSortOptions, sort);
-            row = SelectedRowIndex();
+            row = GroupLeadRowIndex();
             // Under every sort, both copies must stay directly below their main offer.
             Check(row >= 0 && visibleCarRows[row + 1].IsChild && visibleCarRows[row + 2].IsChild, "Sortowanie oderwało kopię od głównej oferty.");
             var rendered = cars.Rows[row + 1];
             RefreshViews();
             // Refreshing an unchanged group must reuse the same grid row object instead of
             // rebuilding it.
-            Check(ReferenceEquals(rendered, cars.Rows[SelectedRowIndex() + 1]), "Odświeżenie przebudowało niezmienioną grupę.");
+            Check(ReferenceEquals(rendered, cars.Rows[GroupLeadRowIndex() + 1]), "Odświeżenie przebudowało niezmienioną grupę.");
         }
-        row = SelectedRowIndex();
+        row = GroupLeadRowIndex();
         // The current cell is on a copy while the main offer is also selected, so one toggle per
         // car is expected, not one per row.
         cars.CurrentCell = cars.Rows[row + 1].Cells[1];
@@ -85,7 +84,7 @@ internal sealed partial class MainForm
         search.Text = "OLX";
         Check(cars.Rows.Count == 1 && visibleCarRows[0].Listing.Source == "OLX", "Wyszukiwanie tekstu pokazuje niewłaściwą kopię.");
         search.Clear();
-        row = SelectedRowIndex();
+        row = GroupLeadRowIndex();
         child = visibleCarRows[row + 1].Listing;
         Check(cars.Rows[row + 1].Cells[2].Value?.ToString() == child.PriceText && child.PhotoUrl != visibleCarRows[row].Listing.PhotoUrl, "Kopia nie zachowała własnej ceny lub zdjęcia.");
         lastOfferOpen = null;
@@ -97,7 +96,7 @@ internal sealed partial class MainForm
         newerOlx.Price = priceChange;
         AddListing(newerOlx);
         RefreshViews();
-        row = SelectedRowIndex();
+        row = GroupLeadRowIndex();
         Check(visibleCarRows[row].Group.Offer.Status == "Nowa Cena" && visibleCarRows[row].Listing.Price == relatedPrice && visibleCarRows[row + 1].Listing.Price == priceChange, "Zmiana ceny kopii nadpisała cenę głównej oferty.");
         Check(cars.Rows[row].Cells[0].ToolTipText.Contains("OLX"), "Brak wskazania portalu ze zmianą ceny.");
         // A price change must keep the group visible when only new offers are shown.
@@ -115,7 +114,7 @@ internal sealed partial class MainForm
             DrawToBitmap(image, new Rectangle(Point.Empty, Size));
             image.Save(Path.Combine(output, "grouped-offers.png"));
         }
-        row = SelectedRowIndex();
+        row = GroupLeadRowIndex();
         cars.CurrentCell = cars.Rows[row + 1].Cells[1];
         DetachOffer();
         // Adding the OLX listing again stands in for a rescan; a manual detach must survive it and
@@ -124,7 +123,7 @@ internal sealed partial class MainForm
         RefreshViews();
         Check(OfferView.Build(store.Listings(), [p]).Count == 3 && visibleCarRows.Count(r => !r.IsChild) == 3, "Odłączona kopia ponownie połączyła się przy skanowaniu.");
         Check(store.Listings().Single(IsDetachedListing).ManualIdentity, "Nie zapamiętano ręcznego odłączenia.");
-        row = SelectedRowIndex();
+        row = GroupLeadRowIndex();
         cars.ClearSelection();
         cars.Rows[row].Selected = true;
         cars.Rows[row + 1].Selected = true;
@@ -153,7 +152,7 @@ internal sealed partial class MainForm
         void AddListing(Listing l) => store.Ingest([l], p, l.Source, new ScanResult([l], true, "Test"), store.State(p.Id + ":" + l.Source), store.Settings());
         // The lead row of the one group with copies; it cannot read vehicle, which is set only
         // after the first call.
-        int SelectedRowIndex() => visibleCarRows.FindIndex(r => !r.IsChild && r.Group.Offer.Copies.Length >= 2);
+        int GroupLeadRowIndex() => visibleCarRows.FindIndex(r => !r.IsChild && r.Group.Offer.Copies.Length >= 2);
         bool CommonMatch(OfferTableRow row) => Matcher.Evaluate(p, row.Listing).Kind != MatchKind.Rejected;
         bool IsSelectedGroupListing(Listing l) => l.VehicleId == vehicle;
         bool IsRevertedGroupListing(Listing l) => l.VehicleId == vehicle;

@@ -173,7 +173,7 @@ internal sealed partial class MainForm : Form
 		var field = (OfferSortField)e.ColumnIndex;
 		var current = CarSortOptions[sortFilter.SelectedIndex];
 		// Clicking the column already sorted flips its direction. A new column starts descending
-		// for Year and Top, and ascending for the rest.
+		// for Year and Detected, and ascending for the rest.
 		var descending = current.Field == field
 			? !current.Descending
 			: field is OfferSortField.Year or OfferSortField.Detected;
@@ -302,8 +302,8 @@ internal sealed partial class MainForm : Form
 			}
 			return await map.MapTestScript(code);
 		}
-		// WaitForMapState runs on the thread pool, which is why Script marshals to the map's
-		// thread when InvokeRequired.
+		// WaitFor runs WaitForMapState on the thread pool, which reaches the page through the
+		// map's thread (map.Invoke).
 		Task WaitFor(string condition, string description) => Task.Run(() => WaitForMapState(map, condition, description));
 		Task WaitUntil(string condition) => WaitFor(condition, condition);
 
