@@ -11,7 +11,7 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
     private readonly IListingInspector? inspector = inspector;
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly object activityGate = new();
-    private readonly Dictionary<string, (SearchProfile Profile, CancellationTokenSource Source, ScanActivity Activity)> jobs = [];
+    private readonly Dictionary<string, (SearchProfile Profile, CancellationTokenSource Stop, ScanActivity Activity)> jobs = [];
     public ScanActivity[] ActiveScans { get { lock (activityGate) return [.. jobs.Values.Select(j => j.Activity)]; } }
     public event Action? Changed;
     public event Action<string>? Progress;
@@ -82,7 +82,7 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
                     ct.ThrowIfCancellationRequested();
                     // A profile changed since the queue was built leaves the total instead of
                     // counting as skipped.
-                    if (!ProfileStillExpected(p)) { DateTimeOffset? nextTry = null; Skip("profile_changed", nextTry); lock (activityGate) TotalChecks--; Changed?.Invoke(); continue; }
+                    if (!ProfileStillExpected(p)) { Skip("profile_changed"); lock (activityGate) TotalChecks--; Changed?.Invoke(); continue; }
                     // Every early continue inside the try leaves this value, so it is counted as
                     // skipped in the finally. "removed" takes the check out of the total, and null
                     // means interrupted and not counted at all.
@@ -95,8 +95,7 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
                         {
                             state.Status = "Wymaga konfiguracji: " + PortalCatalog.All.Single(x => x.Name == source).Explanation;
                             store.SaveState(state);
-                            DateTimeOffset? nextTry = null;
-                            Skip("permission_required", nextTry);
+                            Skip("permission_required");
                             continue;
                         }
                         if (adapter is null)
@@ -104,8 +103,7 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
                             state.Status = "Brak adaptera — integracja nieobsługiwana w tej instancji: " + source;
                             state.NextTry = DateTimeOffset.UtcNow.AddMinutes(settings.IntervalMinutes);
                             store.SaveState(state);
-                            DateTimeOffset nextTry = state.NextTry;
-                            Skip("adapter_missing", nextTry);
+                            Skip("adapter_missing", state.NextTry);
                             continue;
                         }
                         string? configurationError = adapter.ConfigurationError(p);
@@ -118,8 +116,7 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
                             state.Failures = 0;
                             state.NextTry = DateTimeOffset.MinValue;
                             store.SaveState(state);
-                            DateTimeOffset? nextTry = null;
-                            Skip("configuration_required", nextTry);
+                            Skip("configuration_required");
                             continue;
                         }
                         var portalState = store.State("portal:" + source);
@@ -181,8 +178,8 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
                             // Ingest receives the full listing list, duplicates included. The
                             // de-duplicated array only feeds the counts and inspection
                             // diagnostics.
-                            int beforeUi = store.Ingest(result.Listings, p, source, result, state, settings);
-                            Diagnostics.Write("check.saved", ("unique", evaluated.Length), ("newMatches", beforeUi), ("hidden", listings.Count(l => l.Hidden)), ("read", listings.Count(l => l.Read)), ("inactive", listings.Count(l => l.InactiveAt is not null)));
+                            int newMatches = store.Ingest(result.Listings, p, source, result, state, settings);
+                            Diagnostics.Write("check.saved", ("unique", evaluated.Length), ("newMatches", newMatches), ("hidden", listings.Count(l => l.Hidden)), ("read", listings.Count(l => l.Read)), ("inactive", listings.Count(l => l.InactiveAt is not null)));
                             observed = listings.Length;
                             // Listings from a partial scan are already stored before the failure
                             // is thrown. The count is appended to the status so they show as
@@ -326,7 +323,7 @@ public sealed class Scheduler(Store store, IEnumerable<IPortalAdapter> adapters,
     {
         lock (activityGate)
             foreach (var job in jobs.Values.Where(j => j.Profile.Id == id).ToArray())
-                if (!ProfileStillExpected(job.Profile)) job.Source.Cancel();
+                if (!ProfileStillExpected(job.Profile)) job.Stop.Cancel();
     }
     private bool ProfileStillExpected(SearchProfile p)
     {
