@@ -97,7 +97,7 @@ public sealed class AutoplacAdapter : IPortalAdapter
       if (deferred > 0) message = message.Replace("Pełny skan:", "Częściowy skan:", StringComparison.Ordinal);
       foreach (var l in known.Where(l => !l.Hidden && l.InactiveAt is null && !seen.Contains(l.Key) && Matcher.Evaluate(profile, l).Kind != MatchKind.Rejected).OrderBy(l => l.LastSeen).Take(6)) {
         ScanProgress?.Invoke($"odświeżam wcześniejsze oferty: {refreshed + 1}/6");
-        try { var old = DetailCache.Read(ParseDetail(await http.GetAsync(new Uri(l.Url), ct))); if (old.Key == l.Key) { old.Published ??= l.Published; all.Add(old); refreshed++; } }
+        try { var detail = DetailCache.Read(ParseDetail(await http.GetAsync(new Uri(l.Url), ct))); if (detail.Key == l.Key) { detail.Published ??= l.Published; all.Add(detail); refreshed++; } }
         catch (PortalException ex) when (ex.Message.Contains("HTTP 404") || ex.Message.Contains("HTTP 410")) { }
         catch (PortalException ex) { return new(all, false, "Autoplac: przerwany odczyt wcześniejszych ofert. " + ex.Message, ex); }
       }
@@ -116,10 +116,10 @@ public sealed class AutoplacAdapter : IPortalAdapter
       {
         var old = known.FirstOrDefault(k => k.Key == item.Key);
         var l = DetailCache.Merge(item, old, DateTimeOffset.UtcNow);
-        if (DetailCache.NeedsRead(l, old, profile, DateTimeOffset.UtcNow) && details < 24)
+        if (DetailCache.NeedsRead(l, old, profile, DateTimeOffset.UtcNow) && details < DetailCache.PerScanLimit)
         {
           details++;
-          ScanProgress?.Invoke($"strona {pages}/{maxPages}, {seen.Count} ofert; szczegóły {details}/{24}");
+          ScanProgress?.Invoke($"strona {pages}/{maxPages}, {seen.Count} ofert; szczegóły {details}/{DetailCache.PerScanLimit}");
           try
           {
             var d = DetailCache.Read(ParseDetail(await http.GetAsync(new Uri(l.Url), ct)));

@@ -57,9 +57,7 @@ public sealed class MarketplaceAdapter : IPortalAdapter
             // Visible card lines are preferred, and the aria-label is used when the link has no
             // text.
             string text = ((lines.Length != 0) ? string.Join("\n", lines) : label);
-            (decimal? value, string currency) = BrowserUrls.Price(text);
-            decimal? price = value;
-            string currencyCode = currency;
+            (decimal? price, string currencyCode) = BrowserUrls.Price(text);
             string labelTitle = label.Split(',')[0].Trim();
             string? title;
             Listing listing;

@@ -69,14 +69,12 @@ public sealed class OlxAdapter : IPortalAdapter
         {
             if (range.Min.HasValue)
             {
-                decimal min = range.Min.GetValueOrDefault();
-                query.Add("search[filter_float_" + field + ":from]=" + min.ToString(CultureInfo.InvariantCulture));
+                query.Add("search[filter_float_" + field + ":from]=" + range.Min.GetValueOrDefault().ToString(CultureInfo.InvariantCulture));
             }
 
             if (range.Max.HasValue)
             {
-                decimal max = range.Max.GetValueOrDefault();
-                query.Add("search[filter_float_" + field + ":to]=" + max.ToString(CultureInfo.InvariantCulture));
+                query.Add("search[filter_float_" + field + ":to]=" + range.Max.GetValueOrDefault().ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -173,9 +171,7 @@ public sealed class OlxAdapter : IPortalAdapter
             }
 
             string priceText = PortalParsing.Text(card.SelectSingleNode(".//*[@data-testid='ad-price']"));
-            (decimal? value, string currency) = BrowserUrls.Price(priceText);
-            decimal? price = value;
-            string currencyCode = currency;
+            (decimal? price, string currencyCode) = BrowserUrls.Price(priceText);
             string title = link?.GetAttributeValue("aria-label", "") ?? "";
             if (title.Length == 0)
             {
@@ -206,7 +202,7 @@ public sealed class OlxAdapter : IPortalAdapter
             // Year and mileage are set only when the card has exactly one distinct "year - mileage
             // km" span outside links, such as "2015 - 180 000 km". The year also may not be later
             // than next year. A null year fails this comparison, so both fields stay empty.
-            if (facts.Length == 1 && facts[0].year <= (decimal)(DateTime.UtcNow.Year + 1))
+            if (facts.Length == 1 && facts[0].year <= DateTime.UtcNow.Year + 1)
             {
                 listing.Year = facts[0].year;
                 listing.Mileage = facts[0].mileage;
@@ -263,9 +259,7 @@ public sealed class OlxAdapter : IPortalAdapter
         }
 
         string priceText = PortalParsing.Text(document.DocumentNode.SelectSingleNode("//*[@data-testid='ad-price-container']"));
-        (decimal? value, string currency) = BrowserUrls.Price(priceText);
-        decimal? price = value;
-        string currencyCode = currency;
+        (decimal? price, string currencyCode) = BrowserUrls.Price(priceText);
         Listing listing = new Listing
         {
             Source = "OLX",
@@ -391,7 +385,7 @@ public sealed class OlxAdapter : IPortalAdapter
 
                 // Past the 24-read cap, the merged card is kept and counted as deferred for later
                 // scans.
-                if (details >= 24)
+                if (details >= DetailCache.PerScanLimit)
                 {
                     all.Add(merged);
                     deferred++;
@@ -399,7 +393,7 @@ public sealed class OlxAdapter : IPortalAdapter
                 }
 
                 details++;
-                ScanProgress?.Invoke($"strona {pages}/{maxPages}, {seen.Count} ofert; szczegóły {details}/{24}");
+                ScanProgress?.Invoke($"strona {pages}/{maxPages}, {seen.Count} ofert; szczegóły {details}/{DetailCache.PerScanLimit}");
                 // HTTP 404 or 410 leaves the listing out of the results entirely. Any other portal
                 // error ends the scan at once with the merged card kept and pagination incomplete.
                 try
