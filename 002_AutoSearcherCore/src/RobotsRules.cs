@@ -73,27 +73,27 @@ public sealed class PortalHttp : IDisposable
         await gate.WaitAsync(ct);
         try
         {
-            string origin = uri.AbsoluteUri;
+            string requestedUrl = uri.AbsoluteUri;
             // Results are cached for 60 seconds under the URI as first requested, not the final
             // redirected one.
-            if (cache.TryGetValue(origin, out var cached) && DateTimeOffset.UtcNow - cached.At < TimeSpan.FromSeconds(60)) { diagnostics.Write("http.cache_hit", ("host", uri.Host)); return cached.Document; }
+            if (cache.TryGetValue(requestedUrl, out var cached) && DateTimeOffset.UtcNow - cached.At < TimeSpan.FromSeconds(60)) { diagnostics.Write("http.cache_hit", ("host", uri.Host)); return cached.Document; }
             int n = 0;
             while (n < 5)
             {
                 // After a redirect, the new URI must again pass the host check.
                 ValidateHost(uri);
                 // robots.txt is fetched at most once every 6 hours per host.
-                if (!robots.TryGetValue(uri.Host, out var rule) || DateTimeOffset.UtcNow - rule.At > TimeSpan.FromHours(6))
+                if (!robots.TryGetValue(uri.Host, out var rules) || DateTimeOffset.UtcNow - rules.At > TimeSpan.FromHours(6))
                 using (var r = await RequestAsync(new(uri.GetLeftPart(UriPartial.Authority) + "/robots.txt"), ct))
                 {
-                    await Check(r, new(uri.GetLeftPart(UriPartial.Authority) + "/robots.txt")); rule = (await r.Content.ReadAsStringAsync(ct), DateTimeOffset.UtcNow); robots[uri.Host] = rule;
+                    await Check(r, new(uri.GetLeftPart(UriPartial.Authority) + "/robots.txt")); rules = (await r.Content.ReadAsStringAsync(ct), DateTimeOffset.UtcNow); robots[uri.Host] = rules;
                 }
-                string? match = uri.Host is "motogratka.pl" ? "Gratka" : uri.Host is "sprzedajemy.pl" ? "Sprzedajemy" : null;
+                string? source = uri.Host is "motogratka.pl" ? "Gratka" : uri.Host is "sprzedajemy.pl" ? "Sprzedajemy" : null;
                 // An authorised source can override robots.txt, but only for these two hosts.
-                bool authorized = match is not null && settings?.Invoke().AuthorizedSources.Contains(match) == true;
+                bool authorized = source is not null && settings?.Invoke().AuthorizedSources.Contains(source) == true;
                 // The path and query are unescaped so that percent-encoded paths compare against
                 // the plain patterns.
-                if (!RobotsRules.Allows(rule.Text, Uri.UnescapeDataString(uri.PathAndQuery)) && !authorized)
+                if (!RobotsRules.Allows(rules.Text, Uri.UnescapeDataString(uri.PathAndQuery)) && !authorized)
                     throw new PortalException("Portal wyklucza ten adres w robots.txt. Brak skonfigurowanego uprawnionego dostępu.");
                 using var response = await RequestAsync(uri, ct); int code = (int)response.StatusCode;
                 if (code is >= 300 and < 400 && response.Headers.Location is { } loc)
@@ -111,7 +111,7 @@ public sealed class PortalHttp : IDisposable
                 // The whole cache is dropped once it holds more than 100 entries.
                 if (cache.Count > 100) cache.Clear();
                 var loaded = new BrowserDocument(uri.AbsoluteUri, "", html, "");
-                cache[origin] = (loaded, DateTimeOffset.UtcNow);
+                cache[requestedUrl] = (loaded, DateTimeOffset.UtcNow);
                 return loaded;
             }
             throw new PortalException("Portal zwrócił zbyt wiele przekierowań.");

@@ -244,13 +244,13 @@ PRAGMA user_version=2;");
                 }
                 // Only enabled profiles are re-evaluated here.
                 foreach (var profile in profiles) PutMatch(profile, l);
-                long priceParent = 0;
+                long priceRowId = 0;
                 // A history row is added for a new offer or any change in price, currency or kind.
-                // priceParent stays 0 when no row is added.
+                // priceRowId stays 0 when no row is added.
                 if (previous is null || l.Price != previous.Price || l.Currency != previous.Currency || l.PriceKind != previous.PriceKind)
                 {
                     Execute("INSERT INTO prices(listing,price,currency,kind,at) VALUES($l,$p,$c,$k,$t)", ("$l", l.Key), ("$p", l.Price?.ToString(CultureInfo.InvariantCulture)), ("$c", l.Currency), ("$k", l.PriceKind), ("$t", time.ToString("O")));
-                    priceParent = Convert.ToInt64(Scalar("SELECT last_insert_rowid()"));
+                    priceRowId = Convert.ToInt64(Scalar("SELECT last_insert_rowid()"));
                 }
                 // Hidden or inactive offers never raise alerts.
                 if (matching.Length > 0 && !l.Hidden && l.InactiveAt is null)
@@ -261,11 +261,11 @@ PRAGMA user_version=2;");
                     if (!visibleAlreadyKnown) notices++;
                     // The prefix marks alerts where every matching profile matched only on
                     // unverified data.
-                    string names = string.Join(", ", matching.Select(p => p.Name)), mode = matching.All(p => Matcher.Evaluate(p, l).Kind == MatchKind.Unverified) ? "Do weryfikacji · " : "";
+                    string names = string.Join(", ", matching.Select(p => p.Name)), prefix = matching.All(p => Matcher.Evaluate(p, l).Kind == MatchKind.Unverified) ? "Do weryfikacji · " : "";
                     // The first scan of a source only counts matches; they are reported in the
                     // baseline notice.
                     if (!visibleAlreadyKnown && state.Initialized)
-                        AddNotice(new Notice("new:" + l.VehicleId, mode + l.Title + " · " + l.PriceText, $"{l.Parameters}\n{l.Source} · {names}", l.Url, time));
+                        AddNotice(new Notice("new:" + l.VehicleId, prefix + l.Title + " · " + l.PriceText, $"{l.Parameters}\n{l.Source} · {names}", l.Url, time));
                     if (priceChanged && (l.PriceKind == "gross" || matching.Any(p => p.NotifyUnverified)))
                     {
                         // Only PLN prices are compared. Increases alert only when enabled.
@@ -275,11 +275,11 @@ PRAGMA user_version=2;");
                             // Example: 40000 → 38000 moves 2000, which is 5 in percent mode or
                             // 2000 PLN in absolute mode. An old price of 0 always passes in
                             // percent mode.
-                            decimal percent = settings.ThresholdPercent ? (oldPrice == 0 ? decimal.MaxValue : movement / oldPrice.Value * 100) : movement;
+                            decimal changeSize = settings.ThresholdPercent ? (oldPrice == 0 ? decimal.MaxValue : movement / oldPrice.Value * 100) : movement;
                             // The history row id in the key gives each price change its own
                             // notice.
-                            if (percent >= settings.PriceThreshold)
-                            AddNotice(new Notice($"price:{l.Key}:{priceParent}", mode + (l.Price < oldPrice ? "Spadek ceny: " : "Wzrost ceny: ") + l.Title, $"{oldPrice:N0} → {l.PriceText}\n{l.Source} · {names}", l.Url, time));
+                            if (changeSize >= settings.PriceThreshold)
+                            AddNotice(new Notice($"price:{l.Key}:{priceRowId}", prefix + (l.Price < oldPrice ? "Spadek ceny: " : "Wzrost ceny: ") + l.Title, $"{oldPrice:N0} → {l.PriceText}\n{l.Source} · {names}", l.Url, time));
                         }
                     }
                 }
@@ -351,8 +351,7 @@ PRAGMA user_version=2;");
     {
         lock (gate)
         {
-            var builder = new SqliteConnectionStringBuilder { DataSource = path };
-            using var target = new SqliteConnection(builder.ToString()); target.Open(); db.BackupDatabase(target);
+            using var target = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path }.ToString()); target.Open(); db.BackupDatabase(target);
         }
     }
     public void ImportProfiles(IEnumerable<SearchProfile> profiles)
