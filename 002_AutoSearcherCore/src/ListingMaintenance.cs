@@ -21,18 +21,18 @@ public static class ListingMaintenance
             at is null || now - at.Value >= TimeSpan.FromHours(24);
         // Both checks must be stale, so a listing checked for either VIN or availability within 24
         // hours is skipped entirely.
-        var configured = listings
+        var eligible = listings
             .Where(l => l.Source == source && !l.Hidden &&
                 Matcher.Evaluate(profile, l).Kind != MatchKind.Rejected &&
                 Stale(l.VinCheckedAt) && Stale(l.AvailabilityCheckedAt))
             .ToArray();
         // Never-checked listings sort first via MinValue; ties go to the listing seen longest ago.
-        var availability = configured
+        var availability = eligible
             .Where(l => settings.CheckInactiveOffers && Stale(l.AvailabilityCheckedAt))
             .OrderBy(l => l.AvailabilityCheckedAt ?? DateTimeOffset.MinValue)
             .ThenBy(l => l.LastSeen).ToArray();
         // Only active listings still lacking a valid VIN; ties favour the most recently seen.
-        var vins = configured.Where(l =>
+        var vins = eligible.Where(l =>
                 settings.RevealListingVin && l.InactiveAt is null &&
                 Normalize.Vin(l.Vin) is null && Stale(l.VinCheckedAt))
             .OrderBy(l => l.VinCheckedAt ?? DateTimeOffset.MinValue)

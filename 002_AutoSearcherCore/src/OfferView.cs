@@ -44,7 +44,7 @@ public static class OfferView
         }).ThenBy(l => l.Key, StringComparer.Ordinal);
 
     /// <summary>
-    /// ogloszenia pasujace do profilu pogrupowane po pojezdzie, posortowane (glowne okno i eksport githuba)
+    /// ogloszenia pasujace do profilu pogrupowane po pojezdzie, posortowane (glowne okno, pulpit i mapa)
     /// </summary>
     public static List<VehicleOffer> Build(IEnumerable<Listing> listings, IEnumerable<SearchProfile> profiles)
     {

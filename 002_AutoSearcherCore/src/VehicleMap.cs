@@ -68,7 +68,7 @@ public static class VehicleMap
             .Select(offer =>
             {
                 // Dokładniejszy punkt z kopii ogłoszenia nie jest gubiony przez pierwszy wpis oferty.
-                var woj = offer.Copies.Select(l =>
+                var best = offer.Copies.Select(l =>
                 {
                     var located = Locate(l, manual);
                     // Rank 0 is a valid user point, 1 is the listing's own coordinates and 2 is a
@@ -77,8 +77,8 @@ public static class VehicleMap
                     var rank = manual?.TryGetValue(l.Key, out var manualPoint) == true && ValidPoint(manualPoint.Latitude, manualPoint.Longitude) ? 0 : ValidPoint(l.Latitude, l.Longitude) ? 1 : 2;
                     return (listing: l, location: located, rank);
                 }).OrderBy(x => x.location.Located ? x.rank : 3).First();
-                var listing = woj.listing;
-                return new MapVehicle(listing.VehicleId, listing.Key, listing.Title, listing.PriceText, listing.City ?? "Nie podano", listing.Source, listing.Url, offer.Copies.Any(c => c.Favorite), ps.Where(p => offer.Copies.Any(c => Matcher.Evaluate(p, c).Kind != MatchKind.Rejected)).Select(p => p.Id).ToArray(), woj.location);
+                var listing = best.listing;
+                return new MapVehicle(listing.VehicleId, listing.Key, listing.Title, listing.PriceText, listing.City ?? "Nie podano", listing.Source, listing.Url, offer.Copies.Any(c => c.Favorite), ps.Where(p => offer.Copies.Any(c => Matcher.Evaluate(p, c).Kind != MatchKind.Rejected)).Select(p => p.Id).ToArray(), best.location);
             }).ToList();
     }
 
