@@ -376,7 +376,7 @@ def marketplace_search(query, cookie):
     cards = "".join(f"<a href=\"/marketplace/item/{c['id']}/\" aria-label=\"{c['year']} {html.escape(title(c))}, {zl(c['price'])}, {html.escape(c['city'])}\"{' hidden' if i >= PAGE else ''}>"
                     f"<img src=\"{photo(c, 'Marketplace')}\" width=\"320\" height=\"200\"><div>{zl(c['price'])}</div><div>{c['year']} {html.escape(title(c))}</div>"
                     f"<div>{html.escape(c['city'])}, PL</div></a>" for i, c in enumerate(found))
-    with open(os.path.join(HERE, "..", "..", "002_AutoSearcherCore", "Cities.json"), encoding="utf-8") as f:
+    with open(os.path.join(HERE, "..", "..", "AutoSearcher.Core", "Cities.json"), encoding="utf-8") as f:
         cities = f.read()
     shown = f"{place[0]} · {place[3]} km" if len(place) == 4 else "cała Polska"
     radii = "".join(f"<option value=\"{r}\">{r} km</option>" for r in (1, 2, 5, 10, 20, 40, 60, 80, 100, 250, 500))
