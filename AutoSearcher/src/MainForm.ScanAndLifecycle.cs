@@ -133,6 +133,8 @@ sealed partial class MainForm : Form
             var settings = store.Settings();
             settings.FirstRun = false;
             store.SaveSettings(settings);
+            // The settings tab, built before this choice, is rebuilt so its autostart box shows it.
+            RebuildSettings();
             welcome.DialogResult = DialogResult.OK;
             welcome.Close();
         }), true));
@@ -223,8 +225,14 @@ sealed partial class MainForm : Form
         // Closing the dialog without a choice counts as refusal.
         if (!telemetry.SetConsent(dialog.Choice == true))
             MessageBox.Show(this, "Nie udało się zapisać wyboru. Telemetria w tej sesji jest wyłączona. Sprawdź możliwość zapisu w folderze danych.", "Ustawienia prywatności");
-        // The settings tab is rebuilt so it reflects the new consent. ToArray is needed because
-        // disposing a control removes it from the collection being enumerated.
+        // The settings tab is rebuilt so it reflects the new consent.
+        RebuildSettings();
+    }
+
+    void RebuildSettings()
+    {
+        // ToArray is needed because disposing a control removes it from the collection being
+        // enumerated.
         var settingsPage = tabs.TabPages[4];
         foreach (var control in settingsPage.Controls.Cast<Control>().ToArray()) control.Dispose();
         settingsPage.Controls.Add(new SettingsPanel(store, notifier, folder, RefreshViews, browser, telemetry) { Dock = DockStyle.Fill });
