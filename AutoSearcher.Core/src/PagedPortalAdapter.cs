@@ -12,7 +12,7 @@ public abstract class PagedPortalAdapter : IPortalAdapter
 {
     private PortalHttp? http;
     private Func<List<Listing>>? knownListings;
-    private const int DetailLimitPerScan = 24;
+    private const int DetailLimitPerScan = DetailCache.PerScanLimit;
 
     protected PagedPortalAdapter(PortalHttp http, Func<List<Listing>>? knownListings = null)
     {
